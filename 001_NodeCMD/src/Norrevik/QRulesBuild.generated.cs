@@ -1,0 +1,3 @@
+internal class QRulesBuildConstants {
+    internal const string Version = "8.1";
+}

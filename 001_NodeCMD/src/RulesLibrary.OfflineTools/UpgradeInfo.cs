@@ -1,0 +1,7 @@
+namespace Norrevik.Tools.RulesLibrary
+{
+    class UpgradeInfo
+    {
+        internal string UpgradeFile { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using System.Collections.Generic;
+
+namespace Norrevik.Tools.RulesLibrary {
+    // ReSharper disable once UnusedMember.Global
+    class LoadPlugin : CommandStarter {
+        protected override System.Collections.Generic.IEnumerable<QRulesParameter> RequiredParameters {
+            get {
+                return new QRulesParameterSet {
+                    { PARAM_FILENAME, "The name of the file from which the assembly should be loaded." },
+                    { PARAM_TYPE, "The name of the type that implements the qRulesPlugin interface." }
+                };
+            }
+        }
+        protected override ICommandResult Execute() {
+            throw MakeNonSandboxOnlyError();
+        }
+    }
+}

@@ -1,0 +1,3 @@
+namespace Norrevik.Tools.RulesLibrary
+{
+}

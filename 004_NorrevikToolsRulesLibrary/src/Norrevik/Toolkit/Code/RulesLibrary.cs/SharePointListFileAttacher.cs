@@ -1,0 +1,6 @@
+using System.Xml.XPath;
+using Microsoft.SharePoint;
+
+namespace Norrevik.Tools.RulesLibrary
+{
+}

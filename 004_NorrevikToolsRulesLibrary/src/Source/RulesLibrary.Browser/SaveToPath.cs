@@ -1,0 +1,11 @@
+namespace Norrevik.Tools.RulesLibrary
+{
+	class SaveToPath : CommandStarter
+	{
+		protected override ICommandResult Execute()
+		{
+			throw MakeClientOnlyError();
+		}
+
+	}
+}
