@@ -214,6 +214,7 @@ namespace Norrevik.Tools.RulesLibrary {
         private const string ERROR = "An error occurred trying to get the time zone.";
     }
 
+#if !COMPILE_BROWSER_CODE // the Browser2013 edition builds the 004 copies of AlterImage and EncodeBase64
     internal class AlterImage : Commands {
 
         internal override void Run() {
@@ -472,4 +473,5 @@ EncodeBase64
         private const string Error_Unicode_Encode = "An error occurred encoding the data to unicode.";
         private const string Error_Base64_Encode = "An error occurred converting the data to Base64.";
     }
+#endif
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Norrevik.Tools.RulesLibrary.Definitions;
 using System.Xml.XPath;
 
 namespace Norrevik.Tools.RulesLibrary

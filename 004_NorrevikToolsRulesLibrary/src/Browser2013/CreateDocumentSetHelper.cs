@@ -1,5 +1,4 @@
 using System;
-using Norrevik.Tools.RulesLibrary.Definitions;
 using System.Diagnostics.CodeAnalysis;
 using Microsoft.SharePoint;
 using Microsoft.Office.DocumentManagement.DocumentSets;

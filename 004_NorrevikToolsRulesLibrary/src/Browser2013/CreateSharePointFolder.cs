@@ -1,10 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Norrevik.Tools.RulesLibrary.Definitions;
 using System.Xml.XPath;
-using Norrevik.Tools.RulesLibrary.Attributes;
 using System.Linq;
-using Norrevik.Tools.RulesLibrary.Configuration;
 using Microsoft.Office.InfoPath;
 
 namespace Norrevik.Tools.RulesLibrary

@@ -13,7 +13,7 @@ using Microsoft.Office.InfoPath;
 
 using RulesLibrary = Norrevik.Tools.RulesLibrary;
 using RulesLibraryException = Norrevik.Tools.RulesLibrary.RulesLibraryException;
-using Utilities = Norrevik.Tools.RulesLibrary.Utilities.Utilities;
+using Utilities = Norrevik.Utilities;
 
 namespace Norrevik.Tools.RulesLibrary
 {
@@ -935,6 +935,8 @@ namespace Norrevik.Tools.RulesLibrary
         #endregion
 
         #region Plugin Methods
+        private static readonly List<Norrevik.Tools.RulesLibrary.Plugins.qRulesPlugin> Plugins = new List<Norrevik.Tools.RulesLibrary.Plugins.qRulesPlugin>();
+
         protected internal static void RegisterPlugin(Plugins.qRulesPlugin plugin)
         {
             Plugins.Add(plugin);

@@ -149,6 +149,11 @@ namespace Norrevik.Tools.RulesLibrary
         {
         }
 
+        internal override void Run()
+        {
+            throw new NotSupportedException();
+        }
+
         internal void PerformSubmit(Mapping mapping, SubmitToListSettings settings, IEnumerable<INodeWithId> baseNodes)
         {
             string idPath = SubmitToSharePointList.GetIdPath(mapping, settings.IDXPath);

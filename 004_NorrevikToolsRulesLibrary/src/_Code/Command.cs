@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
@@ -1005,6 +1006,24 @@ namespace Norrevik.Tools.RulesLibrary
 		{
 			string xpfilter = "//Property/Value[../Name = '{0}']";
 			GetTermSetInfoFromSchemaXml(null, field.SchemaXml, xpfilter, out info);
+		}
+
+		private static XPathNavigator GetXPathNavigatorForInnerXml(string xml)
+		{
+			XmlDocument doc = new XmlDocument();
+			doc.LoadXml(xml);
+			return doc.CreateNavigator();
+		}
+
+		/// <summary>
+		/// Adds the namespaces of the form's data sources (dfs, the SharePoint and taxonomy prefixes) to the given manager.
+		/// </summary>
+		private static void AddFields(XmlNamespaceManager nsmgr)
+		{
+			foreach (KeyValuePair<string, string> ns in FormHost.NamespaceManager.GetNamespacesInScope(XmlNamespaceScope.Local))
+			{
+				nsmgr.AddNamespace(ns.Key, ns.Value);
+			}
 		}
 
 		#endregion

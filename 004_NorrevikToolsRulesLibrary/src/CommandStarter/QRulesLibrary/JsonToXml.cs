@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Norrevik.Tools.RulesLibrary.Attributes;
 using System.Xml.XPath;
 
 

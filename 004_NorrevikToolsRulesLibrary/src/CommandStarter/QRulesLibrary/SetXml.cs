@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Xml.XPath;
-using Norrevik.Tools.RulesLibrary.Attributes;
 using System.Linq;
 using System.Diagnostics.CodeAnalysis;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using Norrevik.Tools.RulesLibrary.Attributes;
 using System.Xml.XPath;
 
 

@@ -149,7 +149,7 @@ namespace Norrevik.Tools.RulesLibrary
 			}
 			Microsoft.Office.InfoPath.DataConnection connection = Commands.FormHost.DataConnections[submit];
 			Microsoft.Office.InfoPath.DataSource dataSource = Commands.FormHost.DataSources[submit];
-			Norrevik.Tools.RulesLibrary.SubmitDocument submiter = new Norrevik.Tools.RulesLibrary.SubmitDocument(dataSource.CreateNavigator(), connection);
+			Norrevik.SubmitDocument submiter = new Norrevik.SubmitDocument(dataSource.CreateNavigator(), connection);
 			string emailWarehouseID, folderWarehousePath;
 			Utilities.SubmitDocument("QdEmailFlow", "Document Assignment", modifiedByAlias, comment, submiter, xmldoc.CreateNavigator(), out emailWarehouseID, out folderWarehousePath);
 
@@ -174,7 +174,7 @@ namespace Norrevik.Tools.RulesLibrary
 			{
 				Microsoft.Office.InfoPath.DataConnection connection = Commands.FormHost.DataConnections[userInfo];
 				Microsoft.Office.InfoPath.DataSource dataSource = Commands.FormHost.DataSources[userInfo];
-				Norrevik.Tools.RulesLibrary.GetUserInfo getter = new Norrevik.Tools.RulesLibrary.GetUserInfo(dataSource.CreateNavigator(), connection);
+				Norrevik.GetUserInfo getter = new Norrevik.GetUserInfo(dataSource.CreateNavigator(), connection);
 				getter.PerformQuery();
                 if (getter.QuerySucceeded && !string.IsNullOrEmpty(modifiedByAlias = getter["sAMAccountName"]))
 				{

@@ -8,6 +8,7 @@ using System.Net.Security;
 using System.Windows.Threading;
 using System.Threading;
 using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Office.DocumentManagement.DocumentSets;
 using System.Windows;
 using System.Runtime.InteropServices;
@@ -1025,6 +1026,64 @@ namespace Norrevik.Tools.RulesLibrary
             SortTable(dsname, nodeXpath, compareXPath, order, type);
 
             SetSuccess(SUCCESS_TRUE);
+        }
+
+        /// <summary>
+        /// Sorts the rows by the comma-separated compare fields, each with its own order (asc | desc) and type (text | number).
+        /// </summary>
+        private static void SortTable(string dsname, string rowXPath, string compareXPaths, string orders, string types)
+        {
+            XPathNavigator dom = GetDataSource(dsname);
+            List<XPathNavigator> rows = new List<XPathNavigator>();
+            foreach (XPathNavigator row in dom.Select(rowXPath, FormHost.NamespaceManager))
+            {
+                rows.Add(row.Clone());
+            }
+            if (rows.Count == 0) throw new RulesLibraryException(SORTTABLE_ERROR_FAILED_TO_SELECT_ROW);
+            XPathNavigator table = rows[0].Clone();
+            if (!table.MoveToParent()) throw new RulesLibraryException(SORTTABLE_ERROR_FAILED_TO_SELECT_TABLE);
+
+            string[] compares = compareXPaths.Split(',');
+            string[] orderList = orders.Split(',');
+            string[] typeList = types.Split(',');
+            if (orderList.Length != compares.Length || typeList.Length != compares.Length)
+                throw new RulesLibraryException(SORTTABLE_ERROR_SORT_FIELD_COUNT_MISMATCH);
+
+            Comparison<XPathNavigator> comparison = (a, b) => 0;
+            for (int i = compares.Length - 1; i >= 0; i--)
+            {
+                string compare = compares[i].Trim();
+                string sortOrder = orderList[i].Trim().ToLowerInvariant();
+                if (sortOrder != "asc" && sortOrder != "desc") throw new RulesLibraryException(SORTTABLE_ERROR_INVALID_ORDER);
+                int sign = sortOrder == "desc" ? -1 : 1;
+                bool numeric = typeList[i].Trim().ToLowerInvariant() == "number";
+                Comparison<XPathNavigator> next = comparison;
+                comparison = (a, b) =>
+                {
+                    string x = GetSortValue(a, compare), y = GetSortValue(b, compare);
+                    int result = numeric ? ToSortNumber(x).CompareTo(ToSortNumber(y)) : string.Compare(x, y, StringComparison.CurrentCulture);
+                    return result != 0 ? sign * result : next(a, b);
+                };
+            }
+
+            List<string> sorted = rows.OrderBy(row => row, Comparer<XPathNavigator>.Create(comparison)).Select(row => row.OuterXml).ToList();
+            for (int i = 0; i < rows.Count; i++)
+            {
+                rows[i].ReplaceSelf(sorted[i]);
+            }
+        }
+
+        private static string GetSortValue(XPathNavigator row, string compareXPath)
+        {
+            XPathNavigator field = row.SelectSingleNode(compareXPath, FormHost.NamespaceManager);
+            if (field == null) throw new RulesLibraryException(SORTTABLE_ERROR_FAILED_TO_SELECT_FIELD + compareXPath);
+            return field.Value;
+        }
+
+        private static double ToSortNumber(string value)
+        {
+            double number;
+            return double.TryParse(value, out number) ? number : double.MinValue;
         }
     }
 }

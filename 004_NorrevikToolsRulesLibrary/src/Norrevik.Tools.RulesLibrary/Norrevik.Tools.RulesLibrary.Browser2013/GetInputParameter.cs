@@ -2,7 +2,6 @@ namespace Norrevik.Tools.RulesLibrary
 {
     using System.Collections.Generic;
 
-    using Norrevik.Tools.RulesLibrary.FillerAbstraction;
 
     /// <summary>
     /// Sharepoint version of GetInputParameter, which uses the optimistic and direct hooks provided by the FillerAbstraction

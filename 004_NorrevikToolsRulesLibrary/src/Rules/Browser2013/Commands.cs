@@ -12,7 +12,6 @@ using xslt = System.Xml.Xsl;
 using xpath = System.Xml.XPath;
 using System.Xml.XPath;
 using dict = System.Collections.Generic.Dictionary<string, string>;
-using Norrevik.Tools.RulesLibrary.TaxonomyWebService;
 using System.Windows.Threading;
 using System.IO;
 
@@ -1236,6 +1235,10 @@ SetValue
 
         protected const string PARAM_RESULTPATH_USAGE = "[/resultxpath]=XPath for result destination field - if no destination is provided, result is returned to Result node only.\r\n\t";
 
+        internal static readonly QRulesParameter PARAM_RESULTDS_GUIDANCE = new QRulesParameter(PARAM_RESULTDS, "Data Source Name for result destination.");
+
+        internal static readonly QRulesParameter PARAM_RESULTPATH_GUIDANCE = new QRulesParameter(PARAM_RESULTPATH, "XPath for result destination field - if no destination is provided, result is returned to Result node only.");
+
         protected const string PARAM_ASXML = "asxml";
 
         protected const string PARAM_EXCLUDESOURCEROOT = "excludesourceroot";
@@ -1245,6 +1248,10 @@ SetValue
         protected const string PARAM_FORMAT = "format";
 
         protected const string NEWLINE = "\r\n";
+
+        protected const string EOL = NEWLINE;
+
+        private const string QRULES_EMPTYSTRING = "";
 
         protected const string NEWLINEWTAB = "\r\n\t";
 
@@ -1535,6 +1542,20 @@ SortTable
         /// Variables for progress 
         /// </summary>
         private static XPathNavigator progressNode;
+
+        private static int processedNodeCount;
+
+        private static int errorCount;
+
+        private static bool isRunningAsync;
+
+        private static string link;
+
+        private static string RELINK_ERROR_USAGE;
+        private static bool isInside;
+        private static string origFileName;
+        private static bool _extendedErrorMessages = true;
+        private static bool _useBrowserAPIs = false;
         #endregion
 
         #region (abstract explicit)

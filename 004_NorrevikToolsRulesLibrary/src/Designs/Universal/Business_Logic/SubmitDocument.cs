@@ -2,7 +2,6 @@ using Microsoft.Office.InfoPath;
 using System.Xml;
 using System.Xml.XPath;
 using Norrevik.Tools.RulesLibrary.SharedCode;
-using Norrevik.Tools.RulesLibrary.SharedCode.Connections;
 
 namespace Norrevik
 {

@@ -7,7 +7,6 @@ using System.Xml.XPath;
 using Norrevik.Tools.RulesLibrary.SharedCode;
 using System.Xml.Schema;
 using System.Diagnostics;
-using Norrevik.Tools.RulesLibrary.SharedCode.Connections;
 
 namespace Norrevik {
     /// <summary>

@@ -1,0 +1,46 @@
+// The start of the hosted library: does InfoPath's part of opening a form and no more. It opens the form template with
+// the InfoPath stand-in, creates FormCode, starts it and raises Loading, then writes each command line read from
+// standard input into /NorrevikRules/Command and prints Result, Success and Error.
+using System;
+using System.Linq;
+using System.Xml.XPath;
+using Microsoft.Office.InfoPath;
+using Norrevik.Tools.RulesLibrary;
+
+namespace RunForm
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length == 0 || args[0].StartsWith("--"))
+            {
+                Console.Error.WriteLine("Usage: RunForm <form-template-folder-or-xsn> [--client] [--dump] [--param name=value]...");
+                return 2;
+            }
+            if (args.Contains("--client")) Environment.SetEnvironmentVariable("INFOPATH_ENVIRONMENT", "client");
+
+            FormContext context = FormContext.Open(args[0]);
+            for (int i = 1; i < args.Length - 1; i++)
+            {
+                if (args[i] != "--param") continue;
+                string[] pair = args[i + 1].Split(new[] { '=' }, 2);
+                context.InputParameters[pair[0]] = pair.Length > 1 ? pair[1] : "";
+            }
+            FormCode form = new FormCode(context);
+            context.Start(form);
+
+            XPathNavigator rules = form.DataSources["NorrevikRules"].CreateNavigator();
+            string line;
+            while ((line = Console.In.ReadLine()) != null)
+            {
+                rules.SelectSingleNode("/NorrevikRules/Command").SetValue(line);
+                Console.WriteLine("Result: " + rules.SelectSingleNode("/NorrevikRules/Result").Value);
+                Console.WriteLine("Success: " + rules.SelectSingleNode("/NorrevikRules/Success").Value);
+                Console.WriteLine("Error: " + rules.SelectSingleNode("/NorrevikRules/Error").Value);
+            }
+            if (args.Contains("--dump")) Console.WriteLine(form.MainDataSource.CreateNavigator().OuterXml);
+            return 0;
+        }
+    }
+}
