@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Norrevik.Tests
+{
+    /// <summary>Runs RunForm (the start of the hosted library) on a form template with command lines as its input.</summary>
+    internal static class RunFormHelper
+    {
+        internal static string SampleForm { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SampleForm"); } }
+
+        internal static string Run(string template, string commands, params string[] options)
+        {
+            TextReader oldIn = Console.In;
+            TextWriter oldOut = Console.Out;
+            StringWriter output = new StringWriter();
+            try
+            {
+                Console.SetIn(new StringReader(commands));
+                Console.SetOut(output);
+                Assert.Equal(0, RunForm.Program.Main(new[] { template }.Concat(options).ToArray()));
+            }
+            finally
+            {
+                Console.SetIn(oldIn);
+                Console.SetOut(oldOut);
+                Environment.SetEnvironmentVariable("INFOPATH_ENVIRONMENT", null);
+            }
+            return output.ToString();
+        }
+
+        /// <summary>The main data source RunForm printed with --dump.</summary>
+        internal static XmlDocument Dump(string output)
+        {
+            XmlDocument document = new XmlDocument();
+            document.LoadXml(output.Substring(output.IndexOf("<?mso-infoPathSolution", StringComparison.Ordinal)));
+            return document;
+        }
+
+        internal static XmlNamespaceManager My(XmlDocument document)
+        {
+            XmlNamespaceManager namespaces = new XmlNamespaceManager(document.NameTable);
+            namespaces.AddNamespace("my", document.DocumentElement.NamespaceURI);
+            return namespaces;
+        }
+    }
+}
