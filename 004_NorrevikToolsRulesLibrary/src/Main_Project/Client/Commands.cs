@@ -1066,10 +1066,13 @@ namespace Norrevik.Tools.RulesLibrary
                 };
             }
 
-            List<string> sorted = rows.OrderBy(row => row, Comparer<XPathNavigator>.Create(comparison)).Select(row => row.OuterXml).ToList();
-            for (int i = 0; i < rows.Count; i++)
+            foreach (XPathNavigator row in rows.OrderBy(row => row, Comparer<XPathNavigator>.Create(comparison)).ToList())
             {
-                rows[i].ReplaceSelf(sorted[i]);
+                rows[0].InsertBefore(row);
+            }
+            foreach (XPathNavigator row in rows)
+            {
+                row.DeleteSelf();
             }
         }
 
