@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml;
 using Xunit;
 
@@ -31,6 +32,25 @@ namespace Norrevik.Tests
                 Environment.SetEnvironmentVariable("INFOPATH_ENVIRONMENT", null);
             }
             return output.ToString();
+        }
+
+        /// <summary>Result, Success and Error that RunForm printed after each command line.</summary>
+        internal static string[][] Results(string output)
+        {
+            return Regex.Matches(output.Replace("\r\n", "\n"), @"Result: (.*?)\nSuccess: (.*?)\nError: (.*?)(?=\nResult: |\n<|\n?\z)", RegexOptions.Singleline)
+                .Cast<Match>().Select(m => new[] { m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value }).ToArray();
+        }
+
+        /// <summary>A copy of the sample form in a new temporary folder.</summary>
+        internal static string CopyOfSampleForm()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "form-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string file in Directory.GetFiles(SampleForm))
+            {
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            }
+            return folder;
         }
 
         /// <summary>The main data source RunForm printed with --dump.</summary>

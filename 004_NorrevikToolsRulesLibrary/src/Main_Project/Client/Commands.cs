@@ -1049,26 +1049,26 @@ namespace Norrevik.Tools.RulesLibrary
             if (orderList.Length != compares.Length || typeList.Length != compares.Length)
                 throw new RulesLibraryException(SORTTABLE_ERROR_SORT_FIELD_COUNT_MISMATCH);
 
-            Comparison<XPathNavigator> comparison = (a, b) => 0;
-            for (int i = compares.Length - 1; i >= 0; i--)
+            string[][] keys = rows.Select(row => compares.Select(compare => GetSortValue(row, compare.Trim())).ToArray()).ToArray();
+            IOrderedEnumerable<int> sorted = null;
+            for (int i = 0; i < compares.Length; i++)
             {
-                string compare = compares[i].Trim();
                 string sortOrder = orderList[i].Trim().ToLowerInvariant();
                 if (sortOrder != "asc" && sortOrder != "desc") throw new RulesLibraryException(SORTTABLE_ERROR_INVALID_ORDER);
-                int sign = sortOrder == "desc" ? -1 : 1;
-                bool numeric = typeList[i].Trim().ToLowerInvariant() == "number";
-                Comparison<XPathNavigator> next = comparison;
-                comparison = (a, b) =>
-                {
-                    string x = GetSortValue(a, compare), y = GetSortValue(b, compare);
-                    int result = numeric ? ToSortNumber(x).CompareTo(ToSortNumber(y)) : string.Compare(x, y, StringComparison.CurrentCulture);
-                    return result != 0 ? sign * result : next(a, b);
-                };
+                bool descending = sortOrder == "desc";
+                int field = i;
+                Func<int, IComparable> key = typeList[i].Trim().ToLowerInvariant() == "number"
+                    ? (Func<int, IComparable>)(row => ToSortNumber(keys[row][field]))
+                    : row => keys[row][field];
+                if (sorted == null)
+                    sorted = descending ? Enumerable.Range(0, rows.Count).OrderByDescending(key) : Enumerable.Range(0, rows.Count).OrderBy(key);
+                else
+                    sorted = descending ? sorted.ThenByDescending(key) : sorted.ThenBy(key);
             }
 
-            foreach (XPathNavigator row in rows.OrderBy(row => row, Comparer<XPathNavigator>.Create(comparison)).ToList())
+            foreach (int row in sorted.ToList())
             {
-                rows[0].InsertBefore(row);
+                rows[0].InsertBefore(rows[row]);
             }
             foreach (XPathNavigator row in rows)
             {
