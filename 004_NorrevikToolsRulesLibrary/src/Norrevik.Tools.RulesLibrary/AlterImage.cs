@@ -63,9 +63,9 @@ namespace Norrevik.Tools.RulesLibrary
             settings.ImageXPath = GetParamValue(Param_ImageXPath, null);
             settings.ImageDataSource = GetParamValue(Param_ImageDataSource, null);
 
-            var widthSpecified = GetIntParamValue(Param_Width);
-            var heightSpecified = GetIntParamValue(Param_Height);
-            var quality = GetIntParamValue(Param_Quality);
+            var widthSpecified = GetIntParamValue(Param_Width, int.MinValue);
+            var heightSpecified = GetIntParamValue(Param_Height, int.MinValue);
+            var quality = GetIntParamValue(Param_Quality, int.MinValue);
 
             settings.Width = (widthSpecified != int.MinValue) ? (int?) widthSpecified : null;
             settings.Height = (heightSpecified != int.MinValue) ? (int?) heightSpecified : null;
