@@ -1,5 +1,6 @@
 // Stand-in for the InfoPath host: opens a form template (a folder with manifest.xsf and the files it names, or an
-// .xsn cabinet, unpacked with gcab), loads the main and secondary data sources, and starts the form's code.
+// .xsn cabinet, unpacked with gcab), loads the main and secondary data sources, and starts the form's code. It checks
+// the main data source against the template's schema after each change: what does not match becomes a form error.
 // Not Microsoft's code. Settings (environment variables):
 //   INFOPATH_ENVIRONMENT          browser (default), client or mobile
 //   INFOPATH_USERNAME             the user name (default: the login name)
@@ -11,6 +12,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using System.Xml.Schema;
 using System.Xml.XPath;
 
 namespace Microsoft.Office.InfoPath
@@ -38,6 +40,7 @@ namespace Microsoft.Office.InfoPath
         internal bool ReadOnly;
         internal bool Dirty;
         private bool loaded;
+        private bool validating;
         private XmlFormHostItem form;
 
         /// <summary>The input parameters handed to the Loading event.</summary>
@@ -79,6 +82,16 @@ namespace Microsoft.Office.InfoPath
             main.NodeChanged += MarkDirty;
             main.NodeInserted += MarkDirty;
             main.NodeRemoved += MarkDirty;
+            foreach (XmlElement schema in manifest.SelectNodes("/xsf:xDocumentClass/xsf:documentSchemas/xsf:documentSchema", xsf))
+            {
+                string location = schema.GetAttribute("location");
+                main.Schemas.Add(null, ResolvePath(location.Substring(location.LastIndexOf(' ') + 1)));
+            }
+            main.NodeChanged += Validate;
+            main.NodeInserted += Validate;
+            main.NodeRemoved += Validate;
+            Validate(null, null);
+            Window.Caption = documentPath != null ? Path.GetFileName(documentPath) : Value(manifest, "/xsf:xDocumentClass/xsf:fileNew/xsf:initialXmlDocument/@caption", xsf);
 
             foreach (XmlElement dataObject in manifest.SelectNodes("/xsf:xDocumentClass/xsf:dataObjects/xsf:dataObject", xsf))
             {
@@ -89,12 +102,6 @@ namespace Microsoft.Office.InfoPath
                 DataConnection connection = DataConnection.Create(this, adapter, xsf);
                 if (connection != null) DataConnections.Add(connection);
             }
-            foreach (XmlElement dataObject in manifest.SelectNodes("//xsf:dataObject[@initOnLoad = 'yes']", xsf))
-            {
-                DataConnection connection = DataConnections[dataObject.GetAttribute("name")];
-                if (connection != null) connection.Execute();
-            }
-
             foreach (XmlElement view in manifest.SelectNodes("/xsf:xDocumentClass/xsf:views/xsf:view", xsf))
             {
                 string caption = view.GetAttribute("caption");
@@ -105,12 +112,20 @@ namespace Microsoft.Office.InfoPath
             if (first != null) CurrentView = new View(first);
         }
 
-        /// <summary>Starts the form's code (OnStartup, FinishInitialization), raises Loading, opens the default view
-        /// (the one Loading chose, if any) and raises ViewSwitched, as InfoPath does when a form opens.</summary>
+        /// <summary>Starts the form's code (OnStartup, FinishInitialization), runs the queries of the data objects that
+        /// load with the form (their Changed events fire), raises Loading, opens the default view (the one Loading chose,
+        /// if any) and raises ViewSwitched, as InfoPath does when a form opens.</summary>
         public void Start(XmlFormHostItem formCode)
         {
             form = formCode;
             form.Start();
+            XmlNamespaceManager xsf = new XmlNamespaceManager(new NameTable());
+            xsf.AddNamespace("xsf", XsfNamespace);
+            foreach (XPathNavigator dataObject in Template.Manifest.Select("//xsf:dataObject[@initOnLoad = 'yes']/@name", xsf))
+            {
+                DataConnection connection = DataConnections[dataObject.Value];
+                if (connection != null) connection.Execute();
+            }
             LoadingEventArgs loading = new LoadingEventArgs(InputParameters);
             EventManager.FormEvents.RaiseLoading(form, loading);
             if (loading.DefaultView != null) CurrentView = new View(loading.DefaultView);
@@ -127,7 +142,29 @@ namespace Microsoft.Office.InfoPath
 
         private void MarkDirty(object sender, XmlNodeChangedEventArgs e)
         {
-            if (loaded) Dirty = true;
+            if (loaded && !validating) Dirty = true;
+        }
+
+        /// <summary>Validates the main data source against the template's schema after each change, as InfoPath does:
+        /// each node that does not match its schema becomes a form error (until the next change or DeleteAll).</summary>
+        private void Validate(object sender, XmlNodeChangedEventArgs e)
+        {
+            XmlDocument main = DataSources[""].Document;
+            if (validating || main.Schemas.Count == 0) return;
+            validating = true;
+            Errors.DeleteAll();
+            try
+            {
+                main.Validate((validator, error) =>
+                {
+                    XmlNode site = ((XmlSchemaValidationException)error.Exception).SourceObject as XmlNode;
+                    if (error.Severity == XmlSeverityType.Error) Errors.Add(site == null ? null : site.CreateNavigator(), error.Message);
+                });
+            }
+            finally
+            {
+                validating = false;
+            }
         }
 
         private void AddNamespaces(XmlDocument document)

@@ -118,6 +118,8 @@ namespace Microsoft.Office.InfoPath
         public string UserName { get; private set; }
     }
 
+    /// <summary>The form's window: its caption is the opened form's file name, or for a new form the template's
+    /// caption (manifest initialXmlDocument/@caption).</summary>
     public class Window
     {
         public string Caption { get; set; }
@@ -302,7 +304,7 @@ namespace Microsoft.Office.InfoPath
     {
         private readonly List<FormError> errors = new List<FormError>();
         public int Count { get { return errors.Count; } }
-        public void Add(XPathNavigator site, string message) { errors.Add(new FormError(site, message)); }
+        internal void Add(XPathNavigator site, string message) { errors.Add(new FormError(site, message)); }
         public void DeleteAll() { errors.Clear(); }
         public IEnumerator GetEnumerator() { return errors.GetEnumerator(); }
     }

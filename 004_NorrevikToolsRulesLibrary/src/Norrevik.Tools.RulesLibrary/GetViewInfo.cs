@@ -39,7 +39,7 @@ namespace Norrevik.Tools.RulesLibrary
                 case PARAM_NAME: return viewInfo.Name;
                 case "caption": return viewInfo.Caption;
             }
-            throw new RulesLibraryException("Invalid property name: ", property);
+            throw new RulesLibraryException("Invalid property name: {0}", property);
         }
     }
 }
