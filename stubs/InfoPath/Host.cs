@@ -4,12 +4,16 @@
 //   INFOPATH_ENVIRONMENT          browser (default), client or mobile
 //   INFOPATH_USERNAME             the user name (default: the login name)
 //   INFOPATH_SHAREPOINT_SITE_URL  the SharePoint site the form is published to (ServerInfo)
+//   INFOPATH_ADO_CONNECTION_STRING  the PostgreSQL (Npgsql) connection string every ADO query connection runs its SQL at
+//   INFOPATH_EMAIL_FOLDER         the folder e-mail submit connections write their messages (.eml) into
+//                                 (default: $TMPDIR/infopath-mail)
 using System;
 using System.AddIn.Contract.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Xml;
 using System.Xml.XPath;
 
@@ -142,7 +146,7 @@ namespace Microsoft.Office.InfoPath
         {
             if (location.StartsWith("x-soln:///")) location = location.Substring("x-soln:///".Length);
             Uri uri;
-            if (Uri.TryCreate(location, UriKind.Absolute, out uri) && uri.IsFile) return uri.LocalPath;
+            if (Uri.TryCreate(location, UriKind.Absolute, out uri)) return uri.IsFile ? uri.LocalPath : uri.AbsoluteUri;
             return Path.Combine(TemplateFolder, location);
         }
 
@@ -150,7 +154,13 @@ namespace Microsoft.Office.InfoPath
         {
             XmlDocument document = new XmlDocument();
             document.XmlResolver = null;
-            document.Load(path);
+            if (path.StartsWith("http:", StringComparison.OrdinalIgnoreCase) || path.StartsWith("https:", StringComparison.OrdinalIgnoreCase))
+            {
+                WebRequest request = WebRequest.Create(path);
+                request.UseDefaultCredentials = true;
+                using (WebResponse response = request.GetResponse()) document.Load(response.GetResponseStream());
+            }
+            else document.Load(path);
             return document;
         }
 
@@ -160,7 +170,7 @@ namespace Microsoft.Office.InfoPath
             return found == null ? null : found.Value;
         }
 
-        private static string Setting(string name, string defaultValue)
+        internal static string Setting(string name, string defaultValue)
         {
             string value = System.Environment.GetEnvironmentVariable(name);
             return string.IsNullOrEmpty(value) ? defaultValue : value;
