@@ -1042,6 +1042,10 @@ namespace Norrevik.Tools.RulesLibrary
                 SetResult(result.ToString());
                 SetSuccess(SUCCESS_TRUE);
             }
+            catch (RulesLibraryException)
+            {
+                throw;
+            }
             catch
             {
                 throw new RulesLibraryException(COMPARESTRINGS_ERROR);
@@ -1293,6 +1297,10 @@ namespace Norrevik.Tools.RulesLibrary
 
                 SetResult(result.ToString());
                 SetSuccess(SUCCESS_TRUE);
+            }
+            catch (RulesLibraryException)
+            {
+                throw;
             }
             catch (ArgumentOutOfRangeException)
             {

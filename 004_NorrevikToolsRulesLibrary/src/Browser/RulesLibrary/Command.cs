@@ -1138,6 +1138,10 @@ namespace Norrevik.Tools.RulesLibrary
                     throw new RulesLibraryException(GETWEEKDAY_ERROR_INVALID_DAY);
                 }
             }
+            catch (RulesLibraryException)
+            {
+                throw;
+            }
             catch
             {
                 throw new RulesLibraryException(GETWEEKDAY_ERROR_FAILED_TO_GET_DATE);

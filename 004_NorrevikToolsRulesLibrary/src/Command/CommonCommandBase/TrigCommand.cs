@@ -11,7 +11,7 @@ namespace Norrevik.Tools.RulesLibrary
 		
         protected override double Calculate(double value, string angleType)
         {
-            return Action(DetermineAngle(value, angleType));   
+            return Action((angleType == "rad") ? value : value*TRIG_RADIANS_MULTIPLIER);
         }
 
         protected override string DegreeParamName

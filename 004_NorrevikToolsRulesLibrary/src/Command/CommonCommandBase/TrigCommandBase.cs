@@ -43,7 +43,7 @@ namespace Norrevik.Tools.RulesLibrary
 		{
 			var value = Commands.GetParamValue(PARAM_VALUE);
 			var angleType = Commands.GetParamValue(DegreeParamName, "rad");
-			Commands.VerifyTrigParamType(angleType, false);
+			Commands.VerifyTrigParamType(angleType, DegreeParamName == "input");
 			try
 			{
 				var doubleValue = double.Parse(value);
