@@ -176,6 +176,13 @@ namespace Norrevik.Tests
                         Assert.False(enabled);
                     }
                 }
+
+                // A SharePoint list form takes no code
+                File.WriteAllText(Manifest, File.ReadAllText(Manifest).Replace("solutionFormatVersion=\"1.0.0.0\"", "solutionFormatVersion=\"3.0.0.0\"").Replace("</xsf:extensions>",
+                    "<xsf:extension name=\"SolutionPropertiesExtension\"><xsf3:solutionPropertiesExtension2009><xsf3:solutionMode mode=\"list\"/></xsf3:solutionPropertiesExtension2009></xsf:extension></xsf:extensions>"));
+                mireNix.Control<System.Windows.Forms.TextBox>("textBoxPath").Text = Manifest;
+                Assert.Contains("This template appears to be a SharePoint List form and will not be injected.", mireNix.Log);
+                Assert.False(mireNix.Control<System.Windows.Forms.Button>("buttonInject").Enabled);
             }
         }
     }
