@@ -42,7 +42,7 @@ namespace Microsoft.Office.InfoPath
                     connection = new FileQueryConnection { FileLocation = adapter.GetAttribute("fileUrl") };
                     break;
                 case "webServiceAdapter":
-                    connection = new WebServiceConnection { ServiceUrl = new Uri(FormContext.Value(adapter, "xsf:operation/@serviceUrl", xsf)), Timeout = 30 };
+                    connection = new WebServiceConnection { ServiceUrl = WebServiceConnection.OperationUrl(adapter, xsf), Timeout = 30 };
                     break;
                 case "adoAdapter":
                     connection = new AdoQueryConnection { Command = adapter.GetAttribute("commandText"), Timeout = 30 };
@@ -202,6 +202,16 @@ namespace Microsoft.Office.InfoPath
             {
                 if (node.NodeType == XmlNodeType.Element) output.AppendChild(node.OuterXml);
             }
+        }
+
+        /// <summary>The operation's serviceUrl; a DBXL operation's (its SOAPAction in http://norrevik.com/) goes instead to the
+        /// same path on the server of the INFOPATH_DBXL_URL setting, when that is set.</summary>
+        internal static Uri OperationUrl(XmlElement adapter, XmlNamespaceManager xsf)
+        {
+            Uri url = new Uri(FormContext.Value(adapter, "xsf:operation/@serviceUrl", xsf));
+            string dbxl = FormContext.Setting("INFOPATH_DBXL_URL", null);
+            bool isDbxl = (FormContext.Value(adapter, "xsf:operation/@soapAction", xsf) ?? "").StartsWith("http://norrevik.com/", StringComparison.Ordinal);
+            return dbxl != null && isDbxl ? new Uri(new Uri(dbxl), url.PathAndQuery) : url;
         }
 
         /// <summary>The operation's input message as the template holds it (xsf:input/@source), or null.</summary>
