@@ -159,6 +159,7 @@ namespace Norrevik.Tools.RulesLibrary
             
 			return new CommandResult()
 			{
+                Result = emailWarehouseID,
                 Success = emailWarehouseID.Equals("") ? SuccessValue.False : SuccessValue.True
 			};
 		}
