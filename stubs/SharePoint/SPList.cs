@@ -40,8 +40,9 @@ namespace Microsoft.SharePoint
 
         internal SPListCollection(SPWeb web) => this.web = web;
 
-        /// <summary>List by title; null when there is none.</summary>
-        public SPList this[string strListName] => All().FirstOrDefault(l => string.Equals(l.Title, strListName, StringComparison.OrdinalIgnoreCase));
+        /// <summary>List by title; throws ArgumentException when there is none, as SharePoint does.</summary>
+        public SPList this[string strListName] => All().FirstOrDefault(l => string.Equals(l.Title, strListName, StringComparison.OrdinalIgnoreCase))
+            ?? throw new ArgumentException("List '" + strListName + "' does not exist at site with URL '" + web.Url + "'.");
 
         /// <summary>List by ID; null when there is none.</summary>
         public SPList this[Guid uniqueID] => All().FirstOrDefault(l => l.ID == uniqueID);
