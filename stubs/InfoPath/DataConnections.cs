@@ -1,7 +1,8 @@
 // Stand-in for InfoPath's data connections (Microsoft.Office.InfoPath), made from the adapters in the form
 // template's manifest.xsf, each doing the host's part for real: xmlFileAdapter (a file or HTTP query), webServiceAdapter
 // (a SOAP request to its service URL), adoAdapter (SQL on PostgreSQL at INFOPATH_ADO_CONNECTION_STRING), davAdapter
-// (the form written to a file: folder) and emailAdapter (an .eml file in INFOPATH_EMAIL_FOLDER). Not Microsoft's code.
+// (the form written to a file: folder, or to a SharePoint library in the SharePoint stand-in's store) and emailAdapter
+// (an .eml file in INFOPATH_EMAIL_FOLDER). Not Microsoft's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,6 +13,7 @@ using System.Net;
 using System.Text;
 using System.Xml;
 using System.Xml.XPath;
+using Microsoft.SharePoint;
 using Npgsql;
 
 namespace Microsoft.Office.InfoPath
@@ -128,8 +130,8 @@ namespace Microsoft.Office.InfoPath
         }
     }
 
-    /// <summary>Writes the form (or the given node) as an XML file into the folder at FolderUrl (a file: URL), under the
-    /// name the davAdapter's xsf:fileName gives.</summary>
+    /// <summary>Writes the form (or the given node) as an XML file into the folder at FolderUrl (a file: URL, or an http(s)
+    /// SharePoint library URL: then into the SharePoint store), under the name the davAdapter's xsf:fileName gives.</summary>
     public class FileSubmitConnection : DataConnection
     {
         public string FolderUrl { get; set; }
@@ -139,14 +141,40 @@ namespace Microsoft.Office.InfoPath
         public void Execute(XPathNavigator input)
         {
             Uri folder = new Uri(FolderUrl);
-            if (!folder.IsFile) throw new NotSupportedException("This host submits files only to file: folders, not to " + FolderUrl);
+            if (!folder.IsFile && folder.Scheme != Uri.UriSchemeHttp && folder.Scheme != Uri.UriSchemeHttps) throw new NotSupportedException("This host submits files only to file: folders and SharePoint libraries, not to " + FolderUrl);
             XmlElement fileName = (XmlElement)Adapter.SelectSingleNode("xsf:fileName", Xsf);
-            string path = Path.Combine(folder.LocalPath, new XPathTypedValue(fileName, Context).Evaluate());
+            string name = new XPathTypedValue(fileName, Context).Evaluate();
+            if (!folder.IsFile)
+            {
+                SubmitToLibrary(FolderUrl.TrimEnd('/') + "/" + name, input);
+                return;
+            }
+            string path = Path.Combine(folder.LocalPath, name);
             if (File.Exists(path) && Adapter.GetAttribute("overwriteAllowed") != "yes")
                 throw new IOException("The file " + path + " already exists and the connection " + Name + " may not overwrite it.");
             using (XmlWriter writer = XmlWriter.Create(path, new XmlWriterSettings { Indent = true }))
             {
                 input.WriteSubtree(writer);
+            }
+        }
+
+        /// <summary>Saves the form as a file of a SharePoint library (an http(s) URL) into the SharePoint store (stubs/SharePoint).</summary>
+        private void SubmitToLibrary(string url, XPathNavigator input)
+        {
+            using (SPSite site = new SPSite(url))
+            using (SPWeb web = site.OpenWeb())
+            {
+                SPFile file = web.GetFile(url);
+                if (file.Exists && Adapter.GetAttribute("overwriteAllowed") != "yes")
+                    throw new IOException("The file " + url + " already exists and the connection " + Name + " may not overwrite it.");
+                using (MemoryStream content = new MemoryStream())
+                {
+                    using (XmlWriter writer = XmlWriter.Create(content, new XmlWriterSettings { Indent = true }))
+                    {
+                        input.WriteSubtree(writer);
+                    }
+                    file.SaveBinary(content.ToArray());
+                }
             }
         }
     }
