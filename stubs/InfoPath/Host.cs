@@ -117,8 +117,8 @@ namespace Microsoft.Office.InfoPath
         }
 
         /// <summary>Starts the form's code (OnStartup, FinishInitialization), runs the queries of the data objects that
-        /// load with the form (their Changed events fire), raises Loading, opens the default view (the one Loading chose,
-        /// if any) and raises ViewSwitched, as InfoPath does when a form opens.</summary>
+        /// load with the form (their Changed events fire), learns the prefixes their roots declare, raises Loading, opens
+        /// the default view (the one Loading chose, if any) and raises ViewSwitched, as InfoPath does when a form opens.</summary>
         public void Start(XmlFormHostItem formCode)
         {
             form = formCode;
@@ -129,6 +129,10 @@ namespace Microsoft.Office.InfoPath
             {
                 DataConnection connection = DataConnections[dataObject.Value];
                 if (connection != null) connection.Execute();
+            }
+            foreach (DataSource source in DataSources)
+            {
+                if (source.Name.Length > 0 && source.Document.DocumentElement != null) AddNamespaces(source.Document, false);
             }
             LoadingEventArgs loading = new LoadingEventArgs(InputParameters);
             EventManager.FormEvents.RaiseLoading(form, loading);
@@ -171,11 +175,14 @@ namespace Microsoft.Office.InfoPath
             }
         }
 
-        private void AddNamespaces(XmlDocument document)
+        /// <summary>Adds the prefixes declared on the document's root; for a secondary data source (replace = false) only
+        /// those of namespaces that have no prefix yet, as InfoPath knows prefixes for its secondary data sources too.</summary>
+        private void AddNamespaces(XmlDocument document, bool replace = true)
         {
             foreach (XmlAttribute attribute in document.DocumentElement.Attributes)
             {
-                if (attribute.Prefix == "xmlns") NamespaceManager.AddNamespace(attribute.LocalName, attribute.Value);
+                if (attribute.Prefix == "xmlns" && (replace || NamespaceManager.LookupPrefix(attribute.Value) == null && NamespaceManager.LookupNamespace(attribute.LocalName) == null))
+                    NamespaceManager.AddNamespace(attribute.LocalName, attribute.Value);
             }
         }
 
