@@ -103,7 +103,7 @@ namespace Norrevik.Tools.RulesLibrary
 
                                             foreach (XPathNavigator node in nodes)
                                             {
-                                                if ((bool)node.SelectSingleNode("./mname[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue)
+                                                if (node.SelectSingleNode("./mname[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager) != null)
                                                 {
                                                     mname = (string)node.SelectSingleNode("./mname[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
                                                     tname = (string)node.SelectSingleNode("./tname[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;

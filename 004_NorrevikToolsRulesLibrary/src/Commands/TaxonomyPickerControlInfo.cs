@@ -5,7 +5,7 @@ namespace Norrevik.Tools.RulesLibrary
     /// </summary>
     internal static class TaxonomyPickerControlInfo
     {
-        internal static string XML_TAXTERMPROCESSING_FULL_XPATH = "/NorrevikRulesTermSets/GetTermsByLabel";
-        internal static string XML_SOURCE_RESULT_LOCATION = "/NorrevikRulesTermSets/GetTermsByLabel";
+        internal static string XML_TAXTERMPROCESSING_FULL_XPATH = "/q:NorrevikRulesTermSets/q:GetTermsByLabel";
+        internal static string XML_SOURCE_RESULT_LOCATION = "/q:NorrevikRulesTermSets/q:GetTermsByLabel";
     }
 }

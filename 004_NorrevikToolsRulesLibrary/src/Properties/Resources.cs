@@ -21,8 +21,8 @@ namespace Norrevik.Tools.RulesLibrary
 
 		/// <summary>A Customization property of a taxonomy field in a GetList response (SharePoint soap namespace).</summary>
 		internal const string TermSetLocProp = "//ns0:Property/ns0:Value[../ns0:Name = '{0}']";
-		/// <summary>The same property in a field's schema XML, which has no namespace.</summary>
-		internal const string TermSetRemProp = "//Property/Value[../Name = '{0}']";
+		/// <summary>The same property, whatever namespace the service wrote it in.</summary>
+		internal const string TermSetRemProp = "//*[local-name() = 'Property']/*[local-name() = 'Value'][../*[local-name() = 'Name'] = '{0}']";
 		internal const string TermSetIdsOnSave0MarkUpPattern = "<sspIds>.*</sspIds>";
 		internal const string TermSetIdsOnSave1MarkUpPattern = "<termSetIds>.*</termSetIds>";
 	}

@@ -881,12 +881,12 @@ namespace Norrevik.Tools.RulesLibrary
 					TermSetInfo info;
 					GetTermSetInfoFromSchemaXml(nsmgrField, n.OuterXml, xpfilter1, out info);
 					TermInfo term = new TermInfo(info);
-					dtermSets.Add(term.ToString(), term);
+					dtermSets[term.ToString()] = term;
 
 					string xpfilter2 = Resources.TermSetRemProp;
 					GetTermSetInfoFromSchemaXml(nsmgrField, n.OuterXml, xpfilter2, out info);
 					term = new TermInfo(info);
-					dtermSets.Add(term.ToString(), term);
+					dtermSets[term.ToString()] = term;
 				}
 
 
