@@ -241,7 +241,7 @@ namespace Norrevik.Tests
 
         /// <summary>An HTTP server on a free loopback port; it records each request ("METHOD /path SOAPAction body") and
         /// answers with the status and text the answer function gives.</summary>
-        private sealed class LoopbackServer : IDisposable
+        internal sealed class LoopbackServer : IDisposable
         {
             private readonly HttpListener listener = new HttpListener();
             internal readonly List<string> Requests = new List<string>();
