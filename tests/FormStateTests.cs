@@ -94,6 +94,13 @@ namespace Norrevik.Tests
             Assert.StartsWith("Usage is:", a[7][2]);
             Assert.Equal(new[] { "true", "true", "" }, a[8]);
             Assert.Equal(new[] { "true", "false", "" }, a[9]);
+
+            // A saved form of the template opens as not new and not dirty, under its own name and address
+            string folder = SampleFormWith("template.xml", "href=\"manifest.xsf\"", "href=\"" + new Uri(Path.Combine(RunFormHelper.SampleForm, "manifest.xsf")) + "\"");
+            string saved = Path.Combine(folder, "order 7.xml");
+            File.Move(Path.Combine(folder, "template.xml"), saved);
+            a = Answers(RunFormHelper.Run(saved, "IsNew\nIsDirty\nGetFileName\nGetFormProperty /key=CurrentUri\n", "--client"));
+            Assert.Equal(new[] { "false", "false", "order 7.xml", saved }, new[] { a[0][1], a[1][1], a[2][1], a[3][1] });
         }
 
         [Fact]

@@ -1,8 +1,11 @@
-// The start of the hosted library: does InfoPath's part of opening a form and no more. It opens the form template with
-// the InfoPath stand-in, creates FormCode, starts it and raises Loading, then writes each command line read from
-// standard input into /NorrevikRules/Command and prints Result, Success and Error.
+// The start of the hosted library: does InfoPath's part of opening a form and no more. It opens the form template (or a
+// saved form of it) with the InfoPath stand-in, creates FormCode, starts it and raises Loading, then writes each command
+// line read from standard input into /NorrevikRules/Command and prints Result, Success and Error.
 using System;
+using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
+using System.Xml;
 using System.Xml.XPath;
 using Microsoft.Office.InfoPath;
 using Norrevik.Tools.RulesLibrary;
@@ -15,12 +18,22 @@ namespace RunForm
         {
             if (args.Length == 0 || args[0].StartsWith("--"))
             {
-                Console.Error.WriteLine("Usage: RunForm <form-template-folder-or-xsn> [--client] [--dump] [--param name=value]...");
+                Console.Error.WriteLine("Usage: RunForm <form-template-folder | manifest.xsf | .xsn | saved form .xml> [--client] [--dump] [--param name=value]...");
                 return 2;
             }
             if (args.Contains("--client")) Environment.SetEnvironmentVariable("INFOPATH_ENVIRONMENT", "client");
 
-            FormContext context = FormContext.Open(args[0]);
+            string template = args[0], document = null;
+            if (template.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
+            {
+                // A saved form: its mso-infoPathSolution instruction names its template, as InfoPath finds it.
+                document = template;
+                XmlDocument saved = new XmlDocument();
+                saved.Load(document);
+                string solution = saved.SelectSingleNode("/processing-instruction('mso-infoPathSolution')").Value;
+                template = new Uri(new Uri(Path.GetFullPath(document)), Regex.Match(solution, "href=\"([^\"]*)\"").Groups[1].Value).LocalPath;
+            }
+            FormContext context = FormContext.Open(template, document);
             for (int i = 1; i < args.Length - 1; i++)
             {
                 if (args[i] != "--param") continue;
