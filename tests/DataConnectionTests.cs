@@ -190,9 +190,7 @@ namespace Norrevik.Tests
         /// submit (into the folder, if one is given) and an e-mail submit connection.</summary>
         private static string Form(string serverUrl, string submitFolder)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "dc-form-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(RunFormHelper.SampleForm)) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            string folder = RunFormHelper.CopyOfSampleForm();
             File.WriteAllText(Path.Combine(folder, "GetQuote.xml"), "<tns:GetQuote xmlns:tns=\"http://example.org/quotes\"><tns:symbol></tns:symbol></tns:GetQuote>");
             string manifest = File.ReadAllText(Path.Combine(folder, "manifest.xsf"))
                 .Replace(" xmlns:my=", " xmlns:dfs=\"http://schemas.microsoft.com/office/infopath/2003/dataFormSolution\" xmlns:d=\"http://schemas.microsoft.com/office/infopath/2003/ado/dataFields\" xmlns:tns=\"http://example.org/quotes\" xmlns:my=")

@@ -32,10 +32,8 @@ namespace Norrevik.Tests
         /// <summary>A copy of the sample form with one text replaced in one of its files.</summary>
         private string SampleFormWith(string file, string oldText, string newText)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "formstate-" + Guid.NewGuid().ToString("N"));
+            string folder = RunFormHelper.CopyOfSampleForm();
             folders.Add(folder);
-            Directory.CreateDirectory(folder);
-            foreach (string path in Directory.GetFiles(RunFormHelper.SampleForm)) File.Copy(path, Path.Combine(folder, Path.GetFileName(path)));
             string target = Path.Combine(folder, file);
             File.WriteAllText(target, File.ReadAllText(target).Replace(oldText, newText));
             return folder;

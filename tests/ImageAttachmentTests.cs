@@ -4,7 +4,6 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Xml;
 using Xunit;
 
@@ -53,10 +52,7 @@ namespace Norrevik.Tests
         /// <summary>A copy of the sample form holding two pictures and two attachments, each followed by a blank one.</summary>
         static string Form()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "imageform-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            foreach (string file in Directory.GetFiles(RunFormHelper.SampleForm))
-                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            string folder = RunFormHelper.CopyOfSampleForm();
             string template = Path.Combine(folder, "template.xml");
             File.WriteAllText(template, File.ReadAllText(template).Replace("</my:myFields>",
                 "<my:Pictures><my:Picture>" + Png + "</my:Picture><my:Picture>" + Jpeg + "</my:Picture><my:Picture/></my:Pictures>" +
@@ -71,8 +67,7 @@ namespace Norrevik.Tests
             string output = RunFormHelper.Run(folder, commands, "--dump");
             Directory.Delete(folder, true);
             form = RunFormHelper.Dump(output);
-            return Regex.Matches(output, @"Result: (.*?)\nSuccess: (.*?)\nError: (.*?)(?=\nResult: |\n<\?mso)", RegexOptions.Singleline)
-                .Cast<Match>().Select(m => new[] { m.Groups[1].Value, m.Groups[2].Value, m.Groups[3].Value }).ToArray();
+            return RunFormHelper.Results(output);
         }
 
         static void AssertImage(string base64, int width, int height, ImageFormat format)

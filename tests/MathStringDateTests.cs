@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Xml;
 using Xunit;
 
@@ -22,10 +21,7 @@ namespace Norrevik.Tests
         {
             string output = RunFormHelper.Run(RunFormHelper.SampleForm, commands, "--dump");
             form = RunFormHelper.Dump(output);
-            return Regex.Matches(output, @"Result: (.*?)\nSuccess: (.*?)\nError: (.*?)(?=\nResult: |\n<\?mso)", RegexOptions.Singleline)
-                .Cast<Match>()
-                .Select(m => new Answer { Result = m.Groups[1].Value, Success = m.Groups[2].Value, Error = m.Groups[3].Value })
-                .ToArray();
+            return RunFormHelper.Results(output).Select(r => new Answer { Result = r[0], Success = r[1], Error = r[2] }).ToArray();
         }
 
         private static Answer[] Run(string commands)

@@ -199,17 +199,15 @@ namespace Microsoft.Office.InfoPath
         {
             string value = CurrentValue();
             if (value == lastValue) return;
-            string oldValue = lastValue;
             lastValue = value;
-            changed(this, new XmlEventArgs(value, oldValue));
+            changed(this, new XmlEventArgs(value));
         }
     }
 
     public class XmlEventArgs : EventArgs
     {
-        internal XmlEventArgs(string newValue, string oldValue) { NewValue = newValue; OldValue = oldValue; }
+        internal XmlEventArgs(string newValue) { NewValue = newValue; }
         public string NewValue { get; private set; }
-        public string OldValue { get; private set; }
     }
 
     public class LoadingEventArgs : EventArgs
@@ -285,11 +283,12 @@ namespace Microsoft.Office.InfoPath
 
     public class View
     {
-        internal View(ViewInfo viewInfo) { ViewInfo = viewInfo; AutoUpdate = true; }
+        internal View(ViewInfo viewInfo) { ViewInfo = viewInfo; }
         public ViewInfo ViewInfo { get; private set; }
-        internal bool AutoUpdate { get; private set; }
-        public void DisableAutoUpdate() { AutoUpdate = false; }
-        public void EnableAutoUpdate() { AutoUpdate = true; }
+
+        // The stand-in renders no view, so there is nothing to hold back or refresh.
+        public void DisableAutoUpdate() { }
+        public void EnableAutoUpdate() { }
         public void ForceUpdate() { }
     }
 
@@ -329,22 +328,17 @@ namespace Microsoft.Office.InfoPath
 
     public class XmlForm
     {
-        internal XmlForm(string uri) { Uri = uri; }
-        public string Uri { get; private set; }
     }
 
-    /// <summary>The forms this host opened; each is only recorded, as the stand-in shows no window.</summary>
+    /// <summary>Opening another form: the stand-in shows no window, so it only hands back a form.</summary>
     public class XmlFormCollection
     {
-        internal readonly List<XmlForm> Opened = new List<XmlForm>();
-
-        private XmlForm Add(string uri) { XmlForm form = new XmlForm(uri); Opened.Add(form); return form; }
-        public XmlForm New(string uri) { return Add(uri); }
-        public XmlForm New(string uri, XmlFormOpenMode mode) { return Add(uri); }
-        public XmlForm Open(string uri) { return Add(uri); }
-        public XmlForm NewFromFormTemplate(string template) { return Add(template); }
-        public XmlForm NewFromFormTemplate(string template, string data) { return Add(template); }
-        public XmlForm NewFromFormTemplate(string template, string data, XmlFormOpenMode mode) { return Add(template); }
-        public XmlForm NewFromFormTemplate(string template, XPathNavigator data) { return Add(template); }
+        public XmlForm New(string uri) { return new XmlForm(); }
+        public XmlForm New(string uri, XmlFormOpenMode mode) { return new XmlForm(); }
+        public XmlForm Open(string uri) { return new XmlForm(); }
+        public XmlForm NewFromFormTemplate(string template) { return new XmlForm(); }
+        public XmlForm NewFromFormTemplate(string template, string data) { return new XmlForm(); }
+        public XmlForm NewFromFormTemplate(string template, string data, XmlFormOpenMode mode) { return new XmlForm(); }
+        public XmlForm NewFromFormTemplate(string template, XPathNavigator data) { return new XmlForm(); }
     }
 }
