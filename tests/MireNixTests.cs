@@ -73,6 +73,14 @@ namespace Norrevik.Tests
                 Assert.Null(manifest.SelectSingleNode("//xsf:file[contains(@name,'NorrevikRules') or contains(@name,'Norrevik.Tools.RulesLibrary.')]", Xsf(manifest)));
                 Assert.Null(manifest.SelectSingleNode("//xsf:dataObject[@name='NorrevikRules']", Xsf(manifest)));
                 Assert.False(File.Exists(Path.Combine(folder, "NorrevikRules.xml")));
+
+                // In the same window, after the injection: a SharePoint list form takes no code
+                File.WriteAllText(Manifest, File.ReadAllText(Manifest).Replace("</xsf:extensions>",
+                    "<xsf:extension name=\"SolutionPropertiesExtension\"><xsf3:solutionPropertiesExtension2009><xsf3:solutionMode mode=\"list\"/></xsf3:solutionPropertiesExtension2009></xsf:extension></xsf:extensions>"));
+                mireNix.Control<System.Windows.Forms.TextBox>("textBoxPath").Text = "";
+                mireNix.Control<System.Windows.Forms.TextBox>("textBoxPath").Text = Manifest;
+                Assert.Contains("This template appears to be a SharePoint List form and will not be injected.", mireNix.Log);
+                Assert.False(mireNix.Control<System.Windows.Forms.Button>("buttonInject").Enabled);
             }
         }
     
@@ -177,12 +185,6 @@ namespace Norrevik.Tests
                     }
                 }
 
-                // A SharePoint list form takes no code
-                File.WriteAllText(Manifest, File.ReadAllText(Manifest).Replace("solutionFormatVersion=\"1.0.0.0\"", "solutionFormatVersion=\"3.0.0.0\"").Replace("</xsf:extensions>",
-                    "<xsf:extension name=\"SolutionPropertiesExtension\"><xsf3:solutionPropertiesExtension2009><xsf3:solutionMode mode=\"list\"/></xsf3:solutionPropertiesExtension2009></xsf:extension></xsf:extensions>"));
-                mireNix.Control<System.Windows.Forms.TextBox>("textBoxPath").Text = Manifest;
-                Assert.Contains("This template appears to be a SharePoint List form and will not be injected.", mireNix.Log);
-                Assert.False(mireNix.Control<System.Windows.Forms.Button>("buttonInject").Enabled);
             }
         }
     }

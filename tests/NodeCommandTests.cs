@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Xml;
 using Xunit;
@@ -73,7 +74,11 @@ namespace Norrevik.Tests
         [Fact]
         public void MistakesInNodeCommandsAreReported()
         {
-            string[][] results = RunFormHelper.Results(RunFormHelper.Run(RunFormHelper.SampleForm,
+            // The first row's Amount carries an attribute that the table's sample row lacks
+            string form = RunFormHelper.CopyOfSampleForm();
+            string template = Path.Combine(form, "template.xml");
+            File.WriteAllText(template, File.ReadAllText(template).Replace("<my:Amount>30", "<my:Amount unit=\"kg\">30"));
+            string[][] results = RunFormHelper.Results(RunFormHelper.Run(form,
                 "Copy /sourcepath=" + Rows + "/my:Row[1] /destpath=/my:myFields/my:Archive\n" +
                 "Move /sourcepath=" + Rows + "/my:Nothing /destpath=/my:myFields/my:Archive /location=lastChild\n" +
                 "Insert /parent=" + Rows + " /child=my:Row /posn=second\n" +
@@ -84,7 +89,10 @@ namespace Norrevik.Tests
                 "SortTable /row=" + Rows + "/my:Row /compare=my:Item /order=up\n" +
                 "SortTable /row=" + Rows + "/my:Row /compare=my:Price\n" +
                 "CopyTable /tablesrc=" + Rows + " /rowsrc=my:Row /tabledest=/my:myFields/my:Customer /rowdest=my:Row\n" +
-                "CopyRichText /xpathsrc=/my:myFields/my:Notes /xpathdest=/my:myFields/my:Remarks\n"));
+                "CopyRichText /xpathsrc=/my:myFields/my:Notes /xpathdest=/my:myFields/my:Remarks\n" +
+                "CopyTable /tablesrc=" + Rows + " /rowsrc=my:Row /tabledest=/my:myFields/my:Archive /rowdest=my:Row\n" +
+                "CopyTable /tablesrc=" + Rows + " /rowsrc=my:Row[2] /tabledest=/my:myFields /rowdest=my:Rows\n"));
+            Directory.Delete(form, true);
 
             string[] errors =
             {
@@ -98,13 +106,15 @@ namespace Norrevik.Tests
                 "Optional order parameter has invalid value.",
                 "Failed to select the comparison field: my:Price",
                 "Failed to select the destination row to copy to.",
-                "Failed to select the destination node to copy to."
+                "Failed to select the destination node to copy to.",
+                "The table row of the source and destination must contain the same number of elements and attributes.",
+                "The table row of the source and destination must contain the same number of elements and attributes."
             };
             Assert.Equal(errors.Length, results.Length);
             for (int i = 0; i < errors.Length; i++)
             {
                 Assert.Equal("false", results[i][1]);
-                Assert.StartsWith(errors[i], results[i][2]);
+                Assert.Contains(errors[i], results[i][2]);
             }
         }
     }

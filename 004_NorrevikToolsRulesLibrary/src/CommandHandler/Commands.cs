@@ -981,6 +981,7 @@ namespace Norrevik.Tools.RulesLibrary
                                 XPathNavigator newRow = Utilities.Clone(destRow);
                                 AddNils(dsnamedest, newRow);
                                 table.AppendChild(newRow);
+                                isInside = false;
                                 CopyRow(row, table.SelectSingleNode(string.Format("{0}[last()]", rowdest), FormHost.NamespaceManager));
                                 count++;
                             }

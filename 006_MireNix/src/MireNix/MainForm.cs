@@ -105,7 +105,11 @@ namespace MireNix {
         }
 
         private void LogLine(string line) {
-            this.backgroundWorker.ReportProgress(0, line + Environment.NewLine);
+            if(this.backgroundWorker.IsBusy) {
+                this.backgroundWorker.ReportProgress(0, line + Environment.NewLine);
+            } else {
+                this.textBoxLog.AppendText(line + Environment.NewLine);
+            }
         }
 
         private void LogLine(string line, BackgroundWorker bw) {

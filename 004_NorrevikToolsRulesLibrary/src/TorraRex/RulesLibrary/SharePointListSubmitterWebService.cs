@@ -107,10 +107,10 @@ namespace Norrevik.Tools.RulesLibrary
                             result.AddItem(itemId, entityNode.Clone());
                         }
                     }
-
-                    if (!iter.MoveNext())
-                        break;
                 }
+
+                if (!iter.MoveNext())
+                    break;
             }
 
             return result;
