@@ -181,13 +181,26 @@ namespace Norrevik.Tests
             Assert.Equal(11, Count(output, "Success: false"));
         }
 
+        [Fact]
+        public void SharePointListConnectionsAnswerTheirSiteAndTheReadWriteOneMovesWithItsList()
+        {
+            string output = RunFormHelper.Run(Form("http://127.0.0.1:1/", null),
+                "GetConnectionUrl /dsname=Contacts\nGetConnectionUrl /dsname=Tasks\n" +
+                "ChangeConnectionUrl /dsname=Tasks /url=http://127.0.0.1:1/sites/north/ /listguid={66666666-7777-8888-9999-000000000000}\nGetConnectionUrl /dsname=Tasks\n" +
+                "ChangeConnectionUrl /dsname=Tasks /url=http://127.0.0.1:1/sites/west/\n");
+            Assert.Equal(2, Count(output, "Result: http://127.0.0.1:1/sites/sales/\nSuccess: true"));
+            Assert.Equal(2, Count(output, "Result: http://127.0.0.1:1/sites/north/\nSuccess: true"));
+            Assert.Contains("Error: You must provide the listguid parameter if changing the URL for a SharePoint List data connection.", output);
+        }
+
         private static int Count(string text, string part)
         {
             return text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
         }
 
-        /// <summary>The sample form with a file query (owssvr.dll on the server), a web service query, an ADO query, a file
-        /// submit (into the folder, if one is given) and an e-mail submit connection.</summary>
+        /// <summary>The sample form with a file query (owssvr.dll on the server), a web service query, an ADO query, two
+        /// SharePoint list queries (a site on the server), a file submit (into the folder, if one is given) and an e-mail
+        /// submit connection.</summary>
         private static string Form(string serverUrl, string submitFolder)
         {
             string folder = RunFormHelper.CopyOfSampleForm();
@@ -207,6 +220,12 @@ namespace Norrevik.Tests
     </xsf:query></xsf:dataObject>
     <xsf:dataObject name=""orders"" schema=""orders.xsd"" initOnLoad=""no""><xsf:query>
       <xsf:adoAdapter connectionString=""Provider=SQLOLEDB.1;Data Source=(local);Initial Catalog=shop"" commandText=""select item, amount from orders"" queryAllowed=""yes"" submitAllowed=""no"" name=""orders""></xsf:adoAdapter>
+    </xsf:query></xsf:dataObject>
+    <xsf:dataObject name=""Contacts"" schema=""Contacts.xsd"" initOnLoad=""no""><xsf:query>
+      <xsf:sharepointListAdapter siteUrl=""{0}sites/sales/"" sharepointGuid=""{11111111-2222-3333-4444-555555555555}"" infopathGroup=""Contacts"" queryAllowed=""yes"" submitAllowed=""no"" name=""Contacts""></xsf:sharepointListAdapter>
+    </xsf:query></xsf:dataObject>
+    <xsf:dataObject name=""Tasks"" schema=""Tasks.xsd"" initOnLoad=""no""><xsf:query>
+      <xsf2:sharepointListAdapterRW siteURL=""{0}sites/sales/"" sharePointListID=""{AAAAAAAA-2222-3333-4444-555555555555}"" queryAllowed=""yes"" submitAllowed=""no"" name=""Tasks""></xsf2:sharepointListAdapterRW>
     </xsf:query></xsf:dataObject>
   </xsf:dataObjects>
   <xsf:dataAdapters>

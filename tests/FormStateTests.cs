@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
+using Microsoft.Deployment.Compression.Cab;
 using Xunit;
 
 namespace Norrevik.Tests
@@ -42,6 +43,15 @@ namespace Norrevik.Tests
         private string FormLoadingWith(string command)
         {
             return SampleFormWith("NorrevikRules.xml", "<Command></Command>", "<Command>" + command + "</Command>");
+        }
+
+        /// <summary>A saved form of the sample form, "order 7.xml" in a folder of its own.</summary>
+        private string SavedForm()
+        {
+            string folder = SampleFormWith("template.xml", "href=\"manifest.xsf\"", "href=\"" + new Uri(Path.Combine(RunFormHelper.SampleForm, "manifest.xsf")) + "\"");
+            string saved = Path.Combine(folder, "order 7.xml");
+            File.Move(Path.Combine(folder, "template.xml"), saved);
+            return saved;
         }
 
         [Fact]
@@ -94,11 +104,28 @@ namespace Norrevik.Tests
             Assert.Equal(new[] { "true", "false", "" }, a[9]);
 
             // A saved form of the template opens as not new and not dirty, under its own name and address
-            string folder = SampleFormWith("template.xml", "href=\"manifest.xsf\"", "href=\"" + new Uri(Path.Combine(RunFormHelper.SampleForm, "manifest.xsf")) + "\"");
-            string saved = Path.Combine(folder, "order 7.xml");
-            File.Move(Path.Combine(folder, "template.xml"), saved);
+            string saved = SavedForm();
             a = Answers(RunFormHelper.Run(saved, "IsNew\nIsDirty\nGetFileName\nGetFormProperty /key=CurrentUri\n", "--client"));
             Assert.Equal(new[] { "false", "false", "order 7.xml", saved }, new[] { a[0][1], a[1][1], a[2][1], a[3][1] });
+        }
+
+        [Fact]
+        public void ASavedFormWhoseFileIsReadOnlyOpensReadOnly()
+        {
+            string saved = SavedForm();
+            File.SetAttributes(saved, FileAttributes.ReadOnly);
+            List<string[]> a = Answers(RunFormHelper.Run(saved, "IsReadOnly\nGetValue /dsname=NorrevikRules /xpath=/NorrevikRules/Form/@isReadOnly\n"));
+            Assert.Equal(new[] { "true", "true" }, new[] { a[0][1], a[1][1] });
+        }
+
+        [Fact]
+        public void AnXsnTemplateIsKnownByItsOwnUri()
+        {
+            string folder = RunFormHelper.CopyOfSampleForm();
+            folders.Add(folder);
+            string xsn = Path.Combine(folder, "orders.xsn");
+            new CabInfo(xsn).Pack(RunFormHelper.SampleForm);
+            Assert.Equal("file://" + xsn, Answers(RunFormHelper.Run(xsn, "GetValue /dsname=NorrevikRules /xpath=/NorrevikRules/Form/@uri\n"))[0][1]);
         }
 
         [Fact]
@@ -147,6 +174,14 @@ namespace Norrevik.Tests
             Assert.Equal(new[] { "false", "", "An error occurred trying to get the filename: Value does not fall within the expected range." }, a[0]);
             a = Answers(RunFormHelper.Run(RunFormHelper.SampleForm, "GetFileName\n", "--client"));
             Assert.Equal(new[] { "true", "SampleForm", "" }, a[0]);
+        }
+
+        [Fact]
+        public void ASavedFormInTheBrowserHasItsLocationAsXmlLocation()
+        {
+            string saved = SavedForm();
+            Assert.Equal(new[] { "true", "order 7.xml", "" }, Answers(RunFormHelper.Run(saved, "GetFileName\n"))[0]);
+            Assert.Equal("order 42.xml", Answers(RunFormHelper.Run(saved, "GetFileName\n", "--param", "XmlLocation=/sites/sales/Orders/order%2042.xml"))[0][1]);
         }
 
         [Fact]

@@ -2,7 +2,8 @@
 // template's manifest.xsf, each doing the host's part for real: xmlFileAdapter (a file or HTTP query), webServiceAdapter
 // (a SOAP request to its service URL), adoAdapter (SQL on PostgreSQL at INFOPATH_ADO_CONNECTION_STRING), davAdapter
 // (the form written to a file: folder, or to a SharePoint library in the SharePoint stand-in's store) and emailAdapter
-// (an .eml file in INFOPATH_EMAIL_FOLDER). Not Microsoft's code.
+// (an .eml file in INFOPATH_EMAIL_FOLDER); sharepointListAdapter and xsf2:sharepointListAdapterRW only hold their site
+// URL and list id (the library queries no list connection). Not Microsoft's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -54,6 +55,12 @@ namespace Microsoft.Office.InfoPath
                     break;
                 case "emailAdapter":
                     connection = new EmailSubmitConnection(context, adapter, xsf);
+                    break;
+                case "sharepointListAdapter":
+                    connection = new SharepointListQueryConnection { SiteUrl = new Uri(adapter.GetAttribute("siteUrl")) };
+                    break;
+                case "sharepointListAdapterRW":
+                    connection = new SharePointListRWQueryConnection { SiteUrl = new Uri(adapter.GetAttribute("siteURL")), ListId = adapter.GetAttribute("sharePointListID") };
                     break;
                 default:
                     return null;

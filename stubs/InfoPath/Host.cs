@@ -54,7 +54,8 @@ namespace Microsoft.Office.InfoPath
         public string TemplateFolder { get; private set; }
 
         /// <summary>Opens a form template: a folder, its manifest.xsf, or an .xsn file. With a document path the
-        /// form opens that saved form instead of a new one.</summary>
+        /// form opens that saved form instead of a new one: read-only when its file is, and in the browser (or mobile)
+        /// with its location as the XmlLocation input parameter, as Forms Services passes it.</summary>
         public static FormContext Open(string templatePath, string documentPath = null)
         {
             return new FormContext(templatePath, documentPath);
@@ -64,8 +65,10 @@ namespace Microsoft.Office.InfoPath
         {
             TemplateFolder = FindTemplateFolder(templatePath);
             DocumentPath = documentPath == null ? null : Path.GetFullPath(documentPath);
+            ReadOnly = DocumentPath != null && new FileInfo(DocumentPath).IsReadOnly;
             InputParameters = new Dictionary<string, string>();
             Environment = new HostEnvironment(Setting("INFOPATH_ENVIRONMENT", "browser").ToLowerInvariant());
+            if (DocumentPath != null && (Environment.IsBrowser || Environment.IsMobile)) InputParameters["XmlLocation"] = new Uri(DocumentPath).AbsoluteUri;
             User = new User(Setting("INFOPATH_USERNAME", System.Environment.UserName));
             string siteUrl = Setting("INFOPATH_SHAREPOINT_SITE_URL", null);
             ServerInfo = new ServerInfo(siteUrl == null ? null : new Uri(siteUrl));
@@ -73,7 +76,8 @@ namespace Microsoft.Office.InfoPath
             EventManager = new EventManager(this);
 
             XmlDocument manifest = Load(Path.Combine(TemplateFolder, "manifest.xsf"));
-            Template = new FormTemplate(TemplateFolder, manifest.CreateNavigator());
+            string templateFile = templatePath.EndsWith(".xsn", StringComparison.OrdinalIgnoreCase) ? Path.GetFullPath(templatePath) : Path.Combine(TemplateFolder, "manifest.xsf");
+            Template = new FormTemplate(TemplateFolder, manifest.CreateNavigator(), new Uri(templateFile).ToString());
             NamespaceManager = new XmlNamespaceManager(new NameTable());
             XmlNamespaceManager xsf = new XmlNamespaceManager(manifest.NameTable);
             xsf.AddNamespace("xsf", XsfNamespace);

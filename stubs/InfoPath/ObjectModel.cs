@@ -254,17 +254,20 @@ namespace Microsoft.Office.InfoPath
         public IEnumerator GetEnumerator() { return sources.Values.GetEnumerator(); }
     }
 
+    /// <summary>The opened template: Uri is the .xsn's, or the manifest.xsf's of a template folder; its files are read
+    /// from the folder it was unpacked into.</summary>
     public class FormTemplate
     {
         private readonly string folder;
-        internal FormTemplate(string folder, XPathNavigator manifest)
+        internal FormTemplate(string folder, XPathNavigator manifest, string uri)
         {
             this.folder = folder;
             Manifest = manifest;
+            Uri = uri;
         }
 
         public XPathNavigator Manifest { get; private set; }
-        public string Uri { get { return new Uri(Path.Combine(folder, "manifest.xsf")).ToString(); } }
+        public string Uri { get; private set; }
         public Stream OpenFileFromPackage(string fileName) { return File.OpenRead(Path.Combine(folder, fileName)); }
     }
 
