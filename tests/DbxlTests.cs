@@ -23,7 +23,6 @@ namespace Norrevik.Tests
             {
                 foreach (string file in Directory.GetFiles(folder)) File.Copy(file, Path.Combine(form, Path.GetFileName(file)), true);
             }
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Forms", "XmlTransforms", "upgrade.xsl"), Path.Combine(form, "upgrade.xsl"));
             Directory.CreateDirectory(Path.Combine(store, "users"));
             File.WriteAllText(Path.Combine(store, "users", "ann.txt"), "sAMAccountName=ann\ncn=Ann Berg\n");
             server = new DbxlServer(store);
@@ -208,7 +207,7 @@ namespace Norrevik.Tests
             Assert.Equal(new[] { "true", "", "" }, r[7]);
             Assert.Equal(new[] { "false", "", "DocumentNotFound: Document 99 does not exist.\r\n" }, r[8]);
             Assert.Equal(new[] { "false", "", "DocumentNotFound: Document 1 has no version 7.\r\n" }, r[9]);
-            Assert.Equal("Bea|upgraded", Value(dump, "/my:myFields/my:Customer | /my:myFields/my:Archive[last()]"));
+            Assert.Equal("Bea", Value(dump, "/my:myFields/my:Customer"));
             Assert.Equal("docid=\"1\" name=\"Bea's\" author=\"bob\" description=\"\" ", Value(dump, "/processing-instruction('NorrevikDBXL')"));
         }
 

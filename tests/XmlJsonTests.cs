@@ -9,7 +9,7 @@ using Xunit;
 namespace Norrevik.Tests
 {
     /// <summary>The XML, JSON, XSLT and processing-instruction commands, run through RunForm on a copy of the sample form
-    /// with the files of tests/Forms/XmlTransforms added to it.</summary>
+    /// with the files of tests/Forms/XmlTransforms added to it (its upgrade.xsl in place of the sample form's).</summary>
     public class XmlJsonTests : IDisposable
     {
         private const string MyNs = "http://schemas.microsoft.com/office/infopath/2003/myXSD/2026-12-18T00:00:00";
@@ -21,7 +21,7 @@ namespace Norrevik.Tests
             Directory.CreateDirectory(form);
             foreach (string folder in new[] { RunFormHelper.SampleForm, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Forms", "XmlTransforms") })
             {
-                foreach (string file in Directory.GetFiles(folder)) File.Copy(file, Path.Combine(form, Path.GetFileName(file)));
+                foreach (string file in Directory.GetFiles(folder)) File.Copy(file, Path.Combine(form, Path.GetFileName(file)), true);
             }
         }
 
