@@ -12,6 +12,8 @@ namespace Microsoft.SharePoint
 
         public bool Exists => File.Exists(path);
 
+        public byte[] OpenBinary() => File.ReadAllBytes(path);
+
         /// <summary>Writes the content at once (creating missing folders).</summary>
         public void SaveBinary(byte[] file)
         {
