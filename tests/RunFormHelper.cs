@@ -53,6 +53,17 @@ namespace Norrevik.Tests
             return folder;
         }
 
+        /// <summary>Copies a folder's files and subfolders into another (e.g. a seed into a web of the SharePoint store).</summary>
+        internal static void CopyFolder(string from, string to)
+        {
+            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(to, file.Substring(from.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+        }
+
         /// <summary>The main data source RunForm printed with --dump.</summary>
         internal static XmlDocument Dump(string output)
         {

@@ -1,23 +1,19 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using System.Xml;
 using System.Xml.Linq;
-using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
+using SharePointServices;
 using Xunit;
 
 namespace Norrevik.Tests
 {
     /// <summary>The SharePoint list and library commands through RunForm, on the SharePoint stand-in's store: the browser
-    /// form through the server object model, the InfoPath client through the Lists web service, owssvr.dll and WebDAV of a
-    /// loopback server that answers from the same store.</summary>
+    /// form through the server object model, the InfoPath client through the Lists web service, owssvr.dll and WebDAV of the
+    /// SharePoint web services replacement (stubs/SharePointServices), which answers from the same store.</summary>
     public class SharePointListTests : IDisposable
     {
         private const string Site = "http://localhost/sites/test";
@@ -198,40 +194,41 @@ namespace Norrevik.Tests
         [Fact]
         public void InTheClientTheListCommandsGoThroughTheListsWebServiceOwssvrAndWebDav()
         {
-            using (ListsService service = new ListsService())
+            using (SharePointServer server = new SharePointServer(store))
             {
-                Environment.SetEnvironmentVariable("INFOPATH_SHAREPOINT_SITE_URL", service.Site);
-                string submitted = Run(Form(service.Site), "SetValue /xpath=" + Rows + "[2]/my:File /value=" + Data + "\n" +
+                string site = server.Url + "sites/test";
+                Environment.SetEnvironmentVariable("INFOPATH_SHAREPOINT_SITE_URL", site);
+                string submitted = Run(Form(site), "SetValue /xpath=" + Rows + "[2]/my:File /value=" + Data + "\n" +
                     "SubmitToSharePointList /submit=UpdateListItems /dsname=AddAttachment\nSetValue /xpath=" + Rows + "[1]/my:Amount /value=35\n" +
                     "SubmitToSharePointList /submit=UpdateListItems\nSubmitToSharePointList\n", "--client");
-                string form = Form(service.Site);
+                string form = Form(site);
                 File.WriteAllText(Path.Combine(form, "template.xml"), RunFormHelper.Dump(submitted).OuterXml);
-                ChangeItems("Orders", rows => { SetValue(rows[1], "Title", "Green apples"); SetValue(rows[1], "Category", "2;#Vegetables"); SetValue(rows[1], "Modified", "2030-01-02T03:04:05"); }, service.Site);
-                string library = service.Site + "/Shared Documents";
+                ChangeItems("Orders", rows => { SetValue(rows[1], "Title", "Green apples"); SetValue(rows[1], "Category", "2;#Vegetables"); SetValue(rows[1], "Modified", "2030-01-02T03:04:05"); }, site);
+                string library = site + "/Shared Documents";
                 string output = Run(form, "RefreshSharePointListItems /dsname=Owssvr /mode=Update\nGetListGuid /dsname=GetListCollection /listname=Orders\n" +
                     "SetValue /xpath=/my:myFields/my:Files/my:File[1] /value=" + Notes + "\nSetValue /xpath=/my:myFields/my:Files/my:File[2] /value=" + Data + "\n" +
                     "AttachToSharePointList /dsname=AddAttachment /id=3 /xpath=/my:myFields/my:Files/my:File[1] /clear=no\n" +
                     "SaveToSharePoint /url=" + library + " /xpath=/my:myFields/my:Files/my:File /name=file\nDeleteFromSharePoint /url=" + library + "/file.txt\n" +
-                    "CreateSharePointFolder /webservice=UpdateListItems /siteurl=" + service.Site + " /library=Documents /name=2024/Q1\n", "--client");
+                    "CreateSharePointFolder /webservice=UpdateListItems /siteurl=" + site + " /library=Documents /name=2024/Q1\n", "--client");
 
                 string[][] first = RunFormHelper.Results(submitted), results = RunFormHelper.Results(output);
                 Assert.Equal(new[] { "true", "true", "true", "true", "false" }, first.Select(r => r[1]));
                 Assert.StartsWith("Usage is:\n\nSubmitToSharePointList\n\t/submit=", first[4][2]);
                 Assert.Equal("Report for mapping: Rows. Item 2 does not match. Warning: The field 'Notes' was not found in the list.\n2 matching items found. ", results[0][0]);
                 Assert.Equal("{5B1C1E38-0D1E-4C34-9A61-3F2B8C0A7D11}", results[1][0]);
-                Assert.Equal(service.Site + "/Lists/Orders/Attachments/3/notes.txt", results[4][0]);
+                Assert.Equal(site + "/Lists/Orders/Attachments/3/notes.txt", results[4][0]);
                 Assert.All(results, r => Assert.Equal("true", r[1]));
                 XmlDocument dump = RunFormHelper.Dump(output);
                 Assert.Equal(new[] { "Pears", "Green apples", "Leeks" }, Values(dump, Rows + "/my:Item"));
                 Assert.Equal(new[] { "1", "2", "2" }, Values(dump, Rows + "/my:Category"));
                 Assert.Equal("2030-01-02 03:04:05", Values(dump, Rows + "[2]/my:ID/@qRulesLastModified").Single());
-                Assert.Equal(new[] { "Pears", "35" }, new[] { "Title", "Amount" }.Select(f => Value(Items("Orders", service.Site)[0], f)));
-                Assert.Equal(3, Items("Orders", service.Site).Length);
-                Assert.Equal("hello", File.ReadAllText(StorePath("Lists/Orders/Attachments/3/notes.txt", service.Site)));
-                Assert.Equal("<a/>", File.ReadAllText(StorePath("Lists/Orders/Attachments/2/data.xml", service.Site)));
-                Assert.Equal("<a/>", File.ReadAllText(StorePath("Shared Documents/file.xml", service.Site)));
-                Assert.False(File.Exists(StorePath("Shared Documents/file.txt", service.Site)));
-                Assert.Equal(new[] { "2024", "2024/Q1" }, Items("Documents", service.Site).Select(i => Value(i, "BaseName")));
+                Assert.Equal(new[] { "Pears", "35" }, new[] { "Title", "Amount" }.Select(f => Value(Items("Orders", site)[0], f)));
+                Assert.Equal(3, Items("Orders", site).Length);
+                Assert.Equal("hello", File.ReadAllText(StorePath("Lists/Orders/Attachments/3/notes.txt", site)));
+                Assert.Equal("<a/>", File.ReadAllText(StorePath("Lists/Orders/Attachments/2/data.xml", site)));
+                Assert.Equal("<a/>", File.ReadAllText(StorePath("Shared Documents/file.xml", site)));
+                Assert.False(File.Exists(StorePath("Shared Documents/file.txt", site)));
+                Assert.Equal(new[] { "2024", "2024/Q1" }, Items("Documents", site).Select(i => Value(i, "BaseName")));
             }
         }
 
@@ -245,16 +242,7 @@ namespace Norrevik.Tests
         private string Form(string site)
         {
             string web = SPStandInUrl.WebDirectory(site);
-            if (!Directory.Exists(web))
-            {
-                string seed = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Forms", "SharePointStore");
-                foreach (string file in Directory.GetFiles(seed, "*", SearchOption.AllDirectories))
-                {
-                    string target = Path.Combine(web, file.Substring(seed.Length + 1));
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    File.Copy(file, target);
-                }
-            }
+            if (!Directory.Exists(web)) RunFormHelper.CopyFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Forms", "SharePointStore"), web);
             string folder = RunFormHelper.CopyOfSampleForm();
             foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Forms", "SharePointList")))
                 File.WriteAllText(Path.Combine(folder, Path.GetFileName(file)), File.ReadAllText(file).Replace("{site}", site));
@@ -307,164 +295,6 @@ namespace Norrevik.Tests
             writer.Write(Encoding.Unicode.GetBytes(name + "\0"));
             writer.Write(file);
             return Convert.ToBase64String(stream.ToArray());
-        }
-
-        /// <summary>A loopback SharePoint site answering, from the SharePoint stand-in's store, what the client posts: the
-        /// Lists web service (UpdateListItems, AddAttachment, GetListCollection), owssvr.dll rows, and WebDAV GET, PUT, DELETE.</summary>
-        private sealed class ListsService : IDisposable
-        {
-            private const string Soap = "http://schemas.microsoft.com/sharepoint/soap/";
-            private readonly HttpListener listener = new HttpListener();
-            private readonly string root;
-            internal string Site { get; private set; }
-
-            internal ListsService()
-            {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                root = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                Site = root + "/sites/test";
-                listener.Prefixes.Add(root + "/");
-                listener.Start();
-                new Thread(Serve) { IsBackground = true }.Start();
-            }
-
-            public void Dispose() { listener.Close(); }
-
-            private void Serve()
-            {
-                while (true)
-                {
-                    HttpListenerContext context;
-                    try { context = listener.GetContext(); }
-                    catch (Exception) { return; }
-                    MemoryStream body = new MemoryStream();
-                    context.Request.InputStream.CopyTo(body);
-                    int status = 200;
-                    string answer = "", url = root + context.Request.Url.AbsolutePath;
-                    try
-                    {
-                        using (SPSite site = new SPSite(url))
-                        using (SPWeb web = site.OpenWeb())
-                        {
-                            SPFile file = web.GetFile(url);
-                            switch (context.Request.HttpMethod)
-                            {
-                                case "POST": answer = Envelope(web, XElement.Parse(Encoding.UTF8.GetString(body.ToArray())).Descendants().First(e => e.Parent.Name.LocalName == "Body")); break;
-                                case "PUT": file.SaveBinary(body.ToArray()); status = 201; break;
-                                case "DELETE": if (file.Exists) file.Delete(); else status = 404; break;
-                                default:
-                                    if (url.EndsWith("owssvr.dll")) answer = Owssvr(web, context.Request.QueryString);
-                                    else if (!file.Exists) status = 404;
-                                    break;
-                            }
-                        }
-                    }
-                    catch (Exception e)
-                    {
-                        status = 500;
-                        answer = e.ToString();
-                    }
-                    byte[] bytes = Encoding.UTF8.GetBytes(answer);
-                    context.Response.StatusCode = status;
-                    context.Response.ContentType = "text/xml; charset=utf-8";
-                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                    context.Response.Close();
-                }
-            }
-
-            private string Envelope(SPWeb web, XElement request)
-            {
-                XNamespace s = Soap;
-                object result;
-                switch (request.Name.LocalName)
-                {
-                    case "GetListCollection":
-                        result = new XElement(s + "Lists", web.Lists.Cast<SPList>().Select(l => new XElement(s + "List", new XAttribute("Title", l.Title), new XAttribute("ID", l.ID.ToString("B").ToUpperInvariant()))));
-                        break;
-                    case "AddAttachment":
-                        SPListItem item = SharePointList(web, request.Element(s + "listName").Value).GetItemById(int.Parse(request.Element(s + "listItemID").Value));
-                        item.Attachments.AddNow(request.Element(s + "fileName").Value, Convert.FromBase64String(request.Element(s + "attachment").Value));
-                        result = item.Attachments.UrlPrefix.Substring(Site.Length + 1) + request.Element(s + "fileName").Value;
-                        break;
-                    default:
-                        result = new XElement(s + "Results", request.Descendants().Where(e => e.Name.LocalName == "Method")
-                            .Select(m => Update(SharePointList(web, request.Element(s + "listName").Value), m)));
-                        break;
-                }
-                return new XElement(XNamespace.Get("http://schemas.xmlsoap.org/soap/envelope/") + "Envelope", new XElement(XNamespace.Get("http://schemas.xmlsoap.org/soap/envelope/") + "Body",
-                    new XElement(s + (request.Name.LocalName + "Response"), new XElement(s + (request.Name.LocalName + "Result"), result)))).ToString();
-            }
-
-            private static SPList SharePointList(SPWeb web, string nameOrGuid)
-            {
-                Guid id;
-                return Guid.TryParse(nameOrGuid, out id) ? web.Lists[id] : web.Lists[nameOrGuid];
-            }
-
-            /// <summary>One Method of an UpdateListItems batch: New (an item, or a folder for FSObjType 1), Update or Delete.</summary>
-            private static XElement Update(SPList list, XElement method)
-            {
-                XNamespace s = Soap;
-                string command = (string)method.Attribute("Cmd");
-                Dictionary<string, string> fields = method.Elements().Where(f => f.Name.LocalName == "Field").GroupBy(f => (string)f.Attribute("Name")).ToDictionary(g => g.Key, g => g.First().Value);
-                string code = "0x00000000";
-                object row = null;
-                try
-                {
-                    bool folder = fields.ContainsKey("FSObjType") && fields["FSObjType"] == "1" || fields.ContainsKey("ContentType");
-                    if (folder && list.Folders.Cast<SPListItem>().Any(f => f.Url == list.RootFolder.Url + "/" + fields["BaseName"]))
-                        return Result(method, "0x8107090d", new XElement(s + "ErrorText", "A folder with this name already exists."));
-                    SPListItem item = command == "New" ? list.AddItem("", folder ? SPFileSystemObjectType.Folder : SPFileSystemObjectType.File) : list.GetItemById(int.Parse(fields["ID"]));
-                    if (command == "Delete")
-                    {
-                        item.Delete();
-                        return Result(method, code, null);
-                    }
-                    if (folder) item["Name"] = fields["BaseName"];
-                    foreach (KeyValuePair<string, string> field in fields.Where(f => f.Key != "ID"))
-                    {
-                        if (!folder) list.Fields.GetFieldByInternalName(field.Key);
-                        item[field.Key] = field.Value.Length == 0 ? null : field.Value;
-                    }
-                    item.Update();
-                    row = new XElement(XNamespace.Get("#RowsetSchema") + "row", new XAttribute("ows_ID", item.ID),
-                        new XAttribute("ows_Modified", ((DateTime)item["Modified"]).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)));
-                }
-                catch (ArgumentException e)
-                {
-                    code = "0x81020014";
-                    row = new XElement(s + "ErrorText", e.Message);
-                }
-                return Result(method, code, row);
-            }
-
-            private static XElement Result(XElement method, string code, object more)
-            {
-                XNamespace s = Soap;
-                return new XElement(s + "Result", new XAttribute("ID", method.Attribute("ID").Value + "," + method.Attribute("Cmd").Value), new XElement(s + "ErrorCode", code), more);
-            }
-
-            /// <summary>owssvr.dll?Cmd=Display&amp;List=&amp;XMLDATA=TRUE&amp;Query=columns&amp;FilterField1=ID&amp;FilterValue1=id: the item's row.</summary>
-            private static string Owssvr(SPWeb web, System.Collections.Specialized.NameValueCollection query)
-            {
-                XNamespace sc = "uuid:BDC6E3F0-6DA3-11d1-A2A3-00AA00C14882", dt = "uuid:C2F41010-65B3-11d1-A29F-00AA00C14882", rs = "urn:schemas-microsoft-com:rowset", z = "#RowsetSchema";
-                SPList list = web.Lists[new Guid(query["List"])];
-                string[] columns = query["Query"].Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                SPListItem item = list.GetItems(new SPQuery { Query = "<Where><Eq><FieldRef Name='ID'/><Value Type='Counter'>" + query["FilterValue1"] + "</Value></Eq></Where>" }).Cast<SPListItem>().FirstOrDefault();
-                return new XElement("xml", new XAttribute(XNamespace.Xmlns + "s", sc), new XAttribute(XNamespace.Xmlns + "dt", dt), new XAttribute(XNamespace.Xmlns + "rs", rs), new XAttribute(XNamespace.Xmlns + "z", z),
-                    new XElement(sc + "Schema", new XElement(sc + "ElementType", new XAttribute("name", "row"), columns.Select(c => new XElement(sc + "AttributeType", new XAttribute("name", "ows_" + c),
-                        new XElement(sc + "datatype", list.Fields.GetFieldByInternalName(c).Type == SPFieldType.Lookup ? new XAttribute(dt + "lookup", "true") : null))))),
-                    new XElement(rs + "data", item == null ? null : new XElement(z + "row", columns.Where(c => item[c] != null).Select(c => new XAttribute("ows_" + c, Owssvr(item[c])))))).ToString();
-            }
-
-            private static string Owssvr(object value)
-            {
-                if (value is DateTime) return ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                if (value is bool) return (bool)value ? "1" : "0";
-                return Convert.ToString(value, CultureInfo.InvariantCulture);
-            }
         }
     }
 }
