@@ -232,6 +232,21 @@ namespace Norrevik.Tests
             }
         }
 
+        [Fact]
+        public void InTheClientAnItemThatSharePointRefusesLeavesTheIdsOfTheNextItemsInTheirRows()
+        {
+            using (SharePointServer server = new SharePointServer(store))
+            {
+                string site = server.Url + "sites/test";
+                Environment.SetEnvironmentVariable("INFOPATH_SHAREPOINT_SITE_URL", site);
+                string output = Run(Form(site), "SetValue /xpath=" + Rows + "[2]/my:ID /value=99\nSubmitToSharePointList /submit=UpdateListItems\n", "--client");
+
+                Assert.Equal("false", RunFormHelper.Results(output)[1][1]);
+                Assert.Equal(new[] { "1", "99", "2" }, Values(RunFormHelper.Dump(output), Rows + "/my:ID"));
+                Assert.Equal(new[] { "Pears", "Leeks" }, Items("Orders", site).Select(i => Value(i, "Title")));
+            }
+        }
+
         private static string Run(string form, string commands, params string[] options)
         {
             try { return RunFormHelper.Run(form, commands, options.Concat(new[] { "--dump" }).ToArray()); }

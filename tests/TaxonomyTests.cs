@@ -54,7 +54,7 @@ namespace Norrevik.Tests
             Assert.Equal("<sspIds><sspId>" + Ssp + "</sspId><sspId>" + Ssp + "</sspId></sspIds>", browser[2][0]);
             Assert.Equal("<termSetIds></termSetIds>", browser[5][0]);
             Assert.Equal(both, browser[8][0]);
-            Assert.EndsWith("List 'Nothing' does not exist at site with URL '" + site + "'.", client[0][2]);
+            Assert.StartsWith("Exception of type 'Microsoft.SharePoint.SoapServer.SoapServerException' was thrown.", client[0][2]);
             Assert.Equal(new[] { "", "true", "" }, client[1]);
             Assert.Equal(both, client[2][0]);
         }
@@ -86,7 +86,7 @@ namespace Norrevik.Tests
                 list + "Documents\nGetTermSets /dsnamesrc=GetList /dsnamedest=GetTermSets\nGetValue /dsname=GetTermSets /xpath=" + Query + "sharedServiceIds\n" +
                 "QueryData /dsname=GetTermSets\nGetValue /dsname=GetTermSets /xpath=/dfs:myFields/dfs:dataFields/ns3:GetTermSetsResponse/ns3:GetTermSetsResult\n"));
 
-            Assert.EndsWith("List 'Nothing' does not exist at site with URL '" + site + "'.", results[1][2]);
+            Assert.StartsWith("Exception of type 'Microsoft.SharePoint.SoapServer.SoapServerException' was thrown.", results[1][2]);
             Assert.Equal("<termSetIds><termSetId>00000000-0000-0000-0000-000000000000</termSetId></termSetIds>", results[2][0]);
             Assert.Equal("<sspIds><sspId>" + Ssp + "</sspId><sspId>" + Ssp + "</sspId></sspIds>", results[5][0]);
             Assert.Equal(6, Regex.Matches(results[7][0], "<T a9=").Count);

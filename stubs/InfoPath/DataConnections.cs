@@ -188,7 +188,7 @@ namespace Microsoft.Office.InfoPath
 
     /// <summary>Posts a SOAP request (its input: the given node or its data source's query fields) to ServiceUrl with
     /// the SOAPAction of the manifest's operation, and puts the answer's body into the output (by default its data
-    /// source's dfs:dataFields); a SOAP fault goes into the errors node, or is thrown when there is none.</summary>
+    /// source's dfs:dataFields); a SOAP fault goes into the errors node (when given) and is thrown.</summary>
     public class WebServiceConnection : DataConnection
     {
         internal const string SoapNamespace = "http://schemas.xmlsoap.org/soap/envelope/";
@@ -227,9 +227,8 @@ namespace Microsoft.Office.InfoPath
                 try { if (e.Response != null) { answer.Load(e.Response.GetResponseStream()); fault = answer.SelectSingleNode("//soap:Fault", dfs); } }
                 catch (XmlException) { }
                 if (fault == null) throw;
-                if (errors == null) throw new WebException(fault.SelectSingleNode("faultstring").InnerText, e, e.Status, e.Response);
-                errors.AppendChild(fault.OuterXml);
-                return;
+                if (errors != null) errors.AppendChild(fault.OuterXml);
+                throw new WebException(fault.SelectSingleNode("faultstring").InnerText, null, e.Status, e.Response);
             }
             if (output == null && Source == null) return;
             if (output == null) output = EmptyDataFields();
