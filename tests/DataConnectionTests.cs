@@ -71,7 +71,7 @@ namespace Norrevik.Tests
 
                 Assert.Contains("Result: 10.5;11.25", output);
                 Assert.Contains("Result: " + server.Url + "v2/quotes.asmx\n", output);
-                Assert.Equal(new[] { "", "false", "Unknown symbol BAD" }, RunFormHelper.Results(output).Last().Select(r => r.Split(new[] { "\n Extended" }, 2, StringSplitOptions.None)[0]));
+                Assert.Contains("Success: false\nError: Unknown symbol BAD", output);
                 Assert.Equal(2, server.Requests.Count);
                 Assert.StartsWith("POST /quotes.asmx \"http://example.org/quotes/GetQuote\" <?xml", server.Requests[0]);
                 Assert.Contains("<soap:Body><tns:GetQuote xmlns:tns=\"http://example.org/quotes\">", server.Requests[0]);

@@ -18,7 +18,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security;
 using System.Text;
 using System.Threading;
@@ -40,16 +39,7 @@ namespace SharePointServices
         {
             this.store = Path.GetFullPath(store);
             Environment.SetEnvironmentVariable("NORREVIK_SHAREPOINT_STORE", this.store);
-            if (port == 0)
-            {
-                TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-            }
-            Url = "http://127.0.0.1:" + port + "/";
-            listener.Prefixes.Add(Url);
-            listener.Start();
+            Url = Loopback.Start(listener, port);
             new Thread(Serve) { IsBackground = true }.Start();
         }
 
@@ -57,17 +47,7 @@ namespace SharePointServices
 
         public static int Main(string[] args)
         {
-            if (args.Length == 0)
-            {
-                Console.Error.WriteLine("Usage: SharePointServices <store folder> [port]");
-                return 2;
-            }
-            using (SharePointServer server = new SharePointServer(args[0], args.Length > 1 ? int.Parse(args[1]) : 0))
-            {
-                Console.WriteLine(server.Url);
-                Thread.Sleep(Timeout.Infinite);
-            }
-            return 0;
+            return Loopback.Main(args, "SharePointServices", (folder, port) => new SharePointServer(folder, port).Url);
         }
 
         private void Serve()
