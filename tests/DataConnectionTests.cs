@@ -199,8 +199,8 @@ namespace Norrevik.Tests
         }
 
         /// <summary>The sample form with a file query (owssvr.dll on the server), a web service query, an ADO query, two
-        /// SharePoint list queries (a site on the server), a file submit (into the folder, if one is given) and an e-mail
-        /// submit connection.</summary>
+        /// SharePoint list queries (a site on the server, loaded with the form), a file submit (into the folder, if one is
+        /// given) and an e-mail submit connection.</summary>
         private static string Form(string serverUrl, string submitFolder)
         {
             string folder = RunFormHelper.CopyOfSampleForm();
@@ -221,10 +221,10 @@ namespace Norrevik.Tests
     <xsf:dataObject name=""orders"" schema=""orders.xsd"" initOnLoad=""no""><xsf:query>
       <xsf:adoAdapter connectionString=""Provider=SQLOLEDB.1;Data Source=(local);Initial Catalog=shop"" commandText=""select item, amount from orders"" queryAllowed=""yes"" submitAllowed=""no"" name=""orders""></xsf:adoAdapter>
     </xsf:query></xsf:dataObject>
-    <xsf:dataObject name=""Contacts"" schema=""Contacts.xsd"" initOnLoad=""no""><xsf:query>
+    <xsf:dataObject name=""Contacts"" schema=""Contacts.xsd"" initOnLoad=""yes""><xsf:query>
       <xsf:sharepointListAdapter siteUrl=""{0}sites/sales/"" sharepointGuid=""{11111111-2222-3333-4444-555555555555}"" infopathGroup=""Contacts"" queryAllowed=""yes"" submitAllowed=""no"" name=""Contacts""></xsf:sharepointListAdapter>
     </xsf:query></xsf:dataObject>
-    <xsf:dataObject name=""Tasks"" schema=""Tasks.xsd"" initOnLoad=""no""><xsf:query>
+    <xsf:dataObject name=""Tasks"" schema=""Tasks.xsd"" initOnLoad=""yes""><xsf:query>
       <xsf2:sharepointListAdapterRW siteURL=""{0}sites/sales/"" sharePointListID=""{AAAAAAAA-2222-3333-4444-555555555555}"" queryAllowed=""yes"" submitAllowed=""no"" name=""Tasks""></xsf2:sharepointListAdapterRW>
     </xsf:query></xsf:dataObject>
   </xsf:dataObjects>

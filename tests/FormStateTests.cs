@@ -45,10 +45,12 @@ namespace Norrevik.Tests
             return SampleFormWith("NorrevikRules.xml", "<Command></Command>", "<Command>" + command + "</Command>");
         }
 
-        /// <summary>A saved form of the sample form, "order 7.xml" in a folder of its own.</summary>
+        /// <summary>A saved form of the sample form, "order 7.xml" in a folder of its own, beside the template folder
+        /// "Sample Form" that its escaped relative href names.</summary>
         private string SavedForm()
         {
-            string folder = SampleFormWith("template.xml", "href=\"manifest.xsf\"", "href=\"" + new Uri(Path.Combine(RunFormHelper.SampleForm, "manifest.xsf")) + "\"");
+            string folder = SampleFormWith("template.xml", "href=\"manifest.xsf\"", "href=\"Sample%20Form/manifest.xsf\"");
+            RunFormHelper.CopyFolder(RunFormHelper.SampleForm, Path.Combine(folder, "Sample Form"));
             string saved = Path.Combine(folder, "order 7.xml");
             File.Move(Path.Combine(folder, "template.xml"), saved);
             return saved;

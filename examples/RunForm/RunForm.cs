@@ -31,7 +31,7 @@ namespace RunForm
                 XmlDocument saved = new XmlDocument();
                 saved.Load(document);
                 string solution = saved.SelectSingleNode("/processing-instruction('mso-infoPathSolution')").Value;
-                template = new Uri(new Uri(Path.GetFullPath(document)), Regex.Match(solution, "href=\"([^\"]*)\"").Groups[1].Value).LocalPath;
+                template = Uri.UnescapeDataString(new Uri(new Uri(Path.GetFullPath(document)), Regex.Match(solution, "href=\"([^\"]*)\"").Groups[1].Value).LocalPath);
             }
             FormContext context = FormContext.Open(template, document);
             for (int i = 1; i < args.Length - 1; i++)

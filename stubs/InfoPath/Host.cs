@@ -121,8 +121,9 @@ namespace Microsoft.Office.InfoPath
         }
 
         /// <summary>Starts the form's code (OnStartup, FinishInitialization), runs the queries of the data objects that
-        /// load with the form (their Changed events fire), learns the prefixes their roots declare, raises Loading, opens
-        /// the default view (the one Loading chose, if any) and raises ViewSwitched, as InfoPath does when a form opens.</summary>
+        /// load with the form but the list connections, which query nothing here (their Changed events fire), learns the
+        /// prefixes their roots declare, raises Loading, opens the default view (the one Loading chose, if any) and raises
+        /// ViewSwitched, as InfoPath does when a form opens.</summary>
         public void Start(XmlFormHostItem formCode)
         {
             form = formCode;
@@ -132,7 +133,7 @@ namespace Microsoft.Office.InfoPath
             foreach (XPathNavigator dataObject in Template.Manifest.Select("//xsf:dataObject[@initOnLoad = 'yes']/@name", xsf))
             {
                 DataConnection connection = DataConnections[dataObject.Value];
-                if (connection != null) connection.Execute();
+                if (connection != null && !(connection is SharepointListQueryConnection || connection is SharePointListRWQueryConnection)) connection.Execute();
             }
             foreach (DataSource source in DataSources)
             {
