@@ -46,6 +46,12 @@ namespace Norrevik.Tools.RulesLibrary
 
             #region [Support for exchanged TermSet format]
             resultNode = dsSrc.SelectSingleNode(xpath, FormHost.NamespaceManager);
+            if (resultNode == null || String.IsNullOrEmpty(resultNode.Value))
+            {
+                EnableAutoUpdate();
+                SetSuccess(SUCCESS_FALSE);
+                return;
+            }
 			
 			XmlDocument xmlDoc = new XmlDocument();
 			xmlDoc.LoadXml(resultNode.Value);
@@ -115,6 +121,7 @@ namespace Norrevik.Tools.RulesLibrary
                 #region[ERROR RESULT]
                 SetError(GETTERMSETS_ERROR_NORESULTS);
                 SetSuccess(SUCCESS_FALSE);
+                EnableAutoUpdate();
                 return;
                 #endregion
             }
@@ -245,7 +252,7 @@ namespace Norrevik.Tools.RulesLibrary
             XPathNodeIterator nodes = itemsNode.Select("//SharePointItem");
 
             //Remove any mapping items that are no longer present
-            if (nodes.Count != results.Count)
+            if (nodes.Count > 0)
             {
                 DeleteNodes(nodes);
             }
@@ -438,7 +445,10 @@ namespace Norrevik.Tools.RulesLibrary
                             itemNav = FormHost.MainDataSource.CreateNavigator().SelectSingleNode(
                                 idXpath, FormHost.NamespaceManager);
                             //Delete the row if it is still available
-                            itemNav.DeleteSelf();
+                            if (itemNav != null)
+                            {
+                                itemNav.DeleteSelf();
+                            }
                         }
                         //Otherwise, use the main datasource (currentNode/ current XPath not there)
                         else
@@ -630,17 +640,17 @@ namespace Norrevik.Tools.RulesLibrary
 
             string versionRegex = @"version=""[0-9]+""";
             string piValue = pi.Value;
-            string newPiValue = string.Empty;
+            string newPiValue = piValue;
 
             if (Regex.IsMatch(piValue, versionRegex, RegexOptions.IgnoreCase))
             {
                 if (string.IsNullOrEmpty(version))
                 {
-                    newPiValue = Regex.Replace(piValue, versionRegex, string.Empty);
+                    newPiValue = Regex.Replace(piValue, versionRegex, string.Empty, RegexOptions.IgnoreCase);
                 }
                 else
                 {
-                    newPiValue = Regex.Replace(piValue, versionRegex, @"version=""" + version + @"""");
+                    newPiValue = Regex.Replace(piValue, versionRegex, @"version=""" + version + @"""", RegexOptions.IgnoreCase);
                 }
             }
 
@@ -828,6 +838,8 @@ namespace Norrevik.Tools.RulesLibrary
             VerifyDataConnectionExists(dsname);
             WebServiceConnection ws = (WebServiceConnection)FormHost.DataConnections[dsname];
             ConfigureWebServiceConnection(ws, url);
+            try
+            {
 
             foreach (XPathNavigator node in attachmentNodes)
             {
@@ -858,9 +870,13 @@ namespace Norrevik.Tools.RulesLibrary
                 }
             }
             
-            ws.ServiceUrl = origUri;
-            FormHost.DataSources[((DataConnection)(ws)).Name].
-                CreateNavigator().SelectSingleNode("//*[starts-with(local-name(), 'listName')]").SetValue(origListName);
+            }
+            finally
+            {
+                ws.ServiceUrl = origUri;
+                FormHost.DataSources[((DataConnection)(ws)).Name].
+                    CreateNavigator().SelectSingleNode("//*[starts-with(local-name(), 'listName')]").SetValue(origListName);
+            }
         }
 
         private static void AddAttachment_Client(WebServiceConnection ws, XPathNavigator node)
@@ -901,6 +917,7 @@ namespace Norrevik.Tools.RulesLibrary
                 {
                     throw new RulesLibraryException(String.Format(ATTACHTOSHAREPOINTLIST_ERROR_FROM_LIST, error.Value));
                 }
+                throw;
             }
         }
 
