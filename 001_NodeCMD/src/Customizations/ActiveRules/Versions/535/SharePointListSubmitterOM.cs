@@ -138,6 +138,7 @@ namespace Norrevik.Tools.RulesLibrary
 				}
 				catch (ArgumentException)
 				{
+					if (item != null) throw;
 					var item_not_found_message = string.Format(SUBMITTOSHAREPOINTLIST_LIST_ITEM_NOT_FOUND, list.Title, id);
 					SubmitErrors.Add(item_not_found_message);
 				}
