@@ -165,7 +165,7 @@ namespace Norrevik.Tools.RulesLibrary
 			}
 			else
 			{
-				mappingXPath = "//Mappings[@mappingName = '" + mappingName + "']";
+				mappingXPath = "//*[local-name() = 'Mappings'][@mappingName = '" + mappingName + "']";
 			}
 			return mappingXPath;
 		}
