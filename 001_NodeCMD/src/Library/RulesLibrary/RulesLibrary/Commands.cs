@@ -250,12 +250,11 @@ namespace Norrevik.Tools.RulesLibrary
 
             if (!outputNav.CreateNavigator().OuterXml.Equals(""))
             {
+                SetSuccess(SUCCESS_TRUE);
                 PopulateIdsAndLastModified(outputNav, mapping, mappingNav, id);
 
                 if (!string.IsNullOrEmpty(dsname) && !string.IsNullOrEmpty(xpath))
                     AddAttachments(mapping, id, dsname, xpath, url, name, nameFormat);
-
-                SetSuccess(SUCCESS_TRUE);
             }
             else
             {
@@ -299,7 +298,7 @@ namespace Norrevik.Tools.RulesLibrary
                 XmlNodeList ids = mapping.SelectNodes("//SharePointItem/Id");
                 foreach (XmlNode currId in ids)
                 {
-                    if (FormHost.MainDataSource.CreateNavigator().SelectSingleNode((isRepeatingSubmit ? repeatingGroupPathSubmit + "/" + id : id) + "[.='" + currId.InnerText + "']", FormHost.NamespaceManager) == null)
+                    if (FormHost.MainDataSource.CreateNavigator().SelectSingleNode((isRepeatingSubmit ? Regex.Replace(repeatingGroupPathSubmit, @"\[.*\]", string.Empty) + "/" + id : id) + "[.='" + currId.InnerText + "']", FormHost.NamespaceManager) == null)
                     {
                         using (XmlWriter w = batch.CreateNavigator().AppendChild())
                         {
@@ -550,7 +549,8 @@ namespace Norrevik.Tools.RulesLibrary
                 XmlDocument doc = new XmlDocument();
                 try
                 {
-                    doc.Load(FormHost.Template.OpenFileFromPackage(fileName));
+                    using (Stream xslStream = FormHost.Template.OpenFileFromPackage(fileName))
+                        doc.Load(xslStream);
                     s_xslTransforms.Add(fileName, Transforms.GetTransform(doc));
                 }
                 catch (IOException)
@@ -667,7 +667,8 @@ namespace Norrevik.Tools.RulesLibrary
             }
 
             XmlDocument xmlDocument = new XmlDocument();
-            xmlDocument.Load(FormHost.Template.OpenFileFromPackage("sampledata.xml"));
+            using (Stream sampleStream = FormHost.Template.OpenFileFromPackage("sampledata.xml"))
+                xmlDocument.Load(sampleStream);
             domSampleData = xmlDocument.CreateNavigator();
 
             // Find the first command that the form designer checked.
