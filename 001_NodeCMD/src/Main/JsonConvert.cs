@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Web.Script.Serialization;
 using System.Xml;
@@ -36,7 +37,9 @@ namespace Norrevik.Tools.RulesLibrary
 		private static object ConvertNumber(string value)
 		{
 			decimal d;
-			return decimal.TryParse(value, out d) ? (object)d : double.Parse(value);
+			return decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out d)
+				? (object)d
+				: double.Parse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>
