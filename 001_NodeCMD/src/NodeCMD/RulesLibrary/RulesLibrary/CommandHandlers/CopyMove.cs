@@ -67,7 +67,7 @@ namespace Norrevik.Tools.RulesLibrary
             var sourcePath = Commands.GetParamValue(PARAM_SOURCEPATH, null);
             var destDS = Commands.GetParamValue(PARAM_DESTDS, null);
             var destPath = Commands.GetParamValue(PARAM_DESTPATH, null);
-            var location = Commands.GetParamValue(PARAM_LOCATION, null);
+            var location = Commands.GetParamValue(PARAM_LOCATION, LOCATION_LAST_CHILD);
 
             var sourceNodeIterator = Commands.GetValidNodeSet(Commands.GetDataSource(sourceDS), sourcePath, ERROR_FAILED_TO_SELECT_SOURCE);
             var sourceNodes = sourceNodeIterator.OfType<XPathNavigator>().ToList();
