@@ -308,6 +308,7 @@ namespace Norrevik.Tools.RulesLibrary
                 catch (Exception e)
                 {
                     SetError(e, e.Message);
+                    SetSuccess(SUCCESS_FALSE);
                 }
         }
 
@@ -345,12 +346,11 @@ namespace Norrevik.Tools.RulesLibrary
             }
             XPathNavigator mappingBatch = GetValidNode(mappingNav, "//Batch", SUBMITTOSHAREPOINTLIST_FAILED_TO_GET_BATCH);
             mappingBatch.InnerXml = batch.InnerXml;
+            SetSuccess(SUCCESS_TRUE);
             ProcessBatch_Browser(list, batch, idXpath);
 
             if (!string.IsNullOrEmpty(attachmentXpath))
                 AddAttachments_Browser(list, mapping, idXpath, attachmentXpath, webUrl, name, nameFormat);
-
-            SetSuccess(SUCCESS_TRUE);
         }
 
         private static void ProcessBatch_Browser(SPList list, XmlElement batch, string idXpath)
@@ -688,6 +688,10 @@ namespace Norrevik.Tools.RulesLibrary
                 {
                     throw new RulesLibraryException(GETWEEKDAY_ERROR_INVALID_DAY);
                 }
+            }
+            catch (RulesLibraryException)
+            {
+                throw;
             }
             catch
             {
