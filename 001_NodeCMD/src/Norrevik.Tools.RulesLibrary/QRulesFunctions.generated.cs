@@ -23,7 +23,8 @@ namespace Norrevik {
         }
 
         internal XmlWrapper SelectSingle(string xpath) {
-            return new XmlWrapper(this.Navigator.SelectSingleNode(xpath, this.NamespaceManager), this.NamespaceManager);
+            XPathNavigator node = this.Navigator.SelectSingleNode(xpath, this.NamespaceManager);
+            return node == null ? null : new XmlWrapper(node, this.NamespaceManager);
         }
 
         public XPathNavigator CreateNavigator() {
