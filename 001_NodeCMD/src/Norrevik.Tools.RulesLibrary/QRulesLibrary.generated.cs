@@ -283,16 +283,19 @@ AlterImage
 
             if (settings.ImageData != null) {
                 ImageFormat format;
-                var image = GetImage(settings.ImageData, out format);
-                SetResult(AlterImageInternal(settings, image, format));
+                using (var image = GetImage(settings.ImageData, out format)) {
+                    SetResult(AlterImageInternal(settings, image, format));
+                }
             } else {
                 var items = GetValidNodeSet(GetDataSource(settings.ImageDataSource), settings.ImageXPath, NODE_NOT_FOUND);
                 var count = 0;
                 foreach (XPathNavigator item in items) {
                     if (!string.IsNullOrEmpty(item.Value)) {
                         ImageFormat format;
-                        var image = GetImage(item.Value, out format);
-                        var newVal = AlterImageInternal(settings, image, format);
+                        string newVal;
+                        using (var image = GetImage(item.Value, out format)) {
+                            newVal = AlterImageInternal(settings, image, format);
+                        }
                         item.SetValue(newVal);
                         count++;
                     }
