@@ -36,7 +36,7 @@ namespace Norrevik.Tools.RulesLibrary
             {
                 siteUrl = url;
             }
-            else
+            else if (string.IsNullOrEmpty(siteUrl))
             {
                 siteUrl = FormHost.ServerInfo.SharePointSiteUrl.ToString();
             }
@@ -137,10 +137,10 @@ namespace Norrevik.Tools.RulesLibrary
 
                     if (!String.IsNullOrEmpty(name))
                     {
-                        name = name + "." + ext;
+                        filename = name + "." + ext;
                     }
 
-                    filename = String.Format(nameFormat, DateTime.Now, String.IsNullOrEmpty(name) ? fname : name);
+                    filename = String.Format(nameFormat, DateTime.Now, filename);
 
                     listItem.Attachments.AddNow(filename, dataBytes);
                     string url = listItem.Attachments.UrlPrefix + filename;
@@ -762,7 +762,7 @@ namespace Norrevik.Tools.RulesLibrary
                 {
                     SPUser u = web.CurrentUser;
                     //Second check here to avoid the same user sign-in name case issues.
-                    if (!string.IsNullOrEmpty(username) && !String.Equals(u.LoginName, username, StringComparison.InvariantCultureIgnoreCase))
+                    if (!string.IsNullOrEmpty(username) && (u == null || !String.Equals(u.LoginName, username, StringComparison.InvariantCultureIgnoreCase)))
                     {
                         u = web.EnsureUser(username);
                     }
