@@ -238,12 +238,12 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static void CheckIdNode(Mapping mapping, String idPath, IEnumerable<XPathNavigator> nodes)
         {
-            IEnumerable<XPathNavigator> refetchedNodes = nodes.Select(n => Commands.GetNode(n, idPath));
+            IEnumerable<XPathNavigator> refetchedNodes = nodes.Select(n => Commands.GetNode(n, idPath)).Where(n => n != null);
 
             if (!refetchedNodes.Any())
                 throw new RulesLibraryException(String.Format("Failed to select node for SharePoint List Id: {0}", idPath));
 
-            if (!refetchedNodes.Select(n => Commands.GetNode(n, @"@*[starts-with(local-name(), 'qRulesLastModified')]")).Any())
+            if (!refetchedNodes.Select(n => Commands.GetNode(n, @"@*[starts-with(local-name(), 'qRulesLastModified')]")).Where(n => n != null).Any())
                 throw new RulesLibraryException(UNABLE_TO_FIND_LASTMODIFIED_ATT);
         }
 
@@ -465,7 +465,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (!string.IsNullOrEmpty(xPathHolidays))
             {
                 holidays = Commands.GetValidNodeSet(Commands.GetDataSource(holidaysDS), xPathHolidays, "Holidays node could not be selected.");
-                if (component != "weekdays")
+                if (component.ToLower() != "weekdays")
                 {
                     throw new RulesLibraryException(DATEDIFF_ERROR_INVALID_PARAM_COMBINATION);
                 }
