@@ -184,7 +184,10 @@ namespace Norrevik.Tools.RulesLibrary
                         if (isRepeatingRefresh)
                         {
                             nav = FormHost.MainDataSource.CreateNavigator().SelectSingleNode(string.Format("{0}[{1} = '{2}']", repeatingGroupPathRefresh, id, itemId), FormHost.NamespaceManager);
-                            nav.DeleteSelf();
+                            if (nav != null)
+                            {
+                                nav.DeleteSelf();
+                            }
                         }
                         else
                         {
@@ -213,23 +216,29 @@ namespace Norrevik.Tools.RulesLibrary
             string FileLocation = UpdateFileLocation_Client(orginalFileLocation, listGuid, url);
             XmlNodeList mappedIds = mapping.SelectNodes("//SharePointItem/Id");
 
-            foreach (XmlNode node in mappedIds)
+            try
             {
-                //Generates the list data based on the ids stored in the mapping
-                string itemId = node.InnerText;
-                string filter = "&FilterField1=ID&FilterValue1=" + itemId;
-                queryConnection.FileLocation = FileLocation + filter;
-                queryConnection.Execute();
-
-                XPathNavigator navigateList = FormHost.DataSources[dsname].CreateNavigator().SelectSingleNode("/xml/rs:data/z:row", FormHost.NamespaceManager);
-                if (navigateList != null)
+                foreach (XmlNode node in mappedIds)
                 {
-                    XmlElement dataRow = returnDoc.CreateElement("dataRow");
-                    dataRow.InnerXml = navigateList.OuterXml;
-                    root.AppendChild(dataRow);
+                    //Generates the list data based on the ids stored in the mapping
+                    string itemId = node.InnerText;
+                    string filter = "&FilterField1=ID&FilterValue1=" + itemId;
+                    queryConnection.FileLocation = FileLocation + filter;
+                    queryConnection.Execute();
+
+                    XPathNavigator navigateList = FormHost.DataSources[dsname].CreateNavigator().SelectSingleNode("/xml/rs:data/z:row", FormHost.NamespaceManager);
+                    if (navigateList != null)
+                    {
+                        XmlElement dataRow = returnDoc.CreateElement("dataRow");
+                        dataRow.InnerXml = navigateList.OuterXml;
+                        root.AppendChild(dataRow);
+                    }
                 }
             }
-            queryConnection.FileLocation = orginalFileLocation;
+            finally
+            {
+                queryConnection.FileLocation = orginalFileLocation;
+            }
             return returnDoc;
         }
         private static string UpdateFileLocation_Client(string fileLocation, string listGuid, string url)
@@ -524,7 +533,9 @@ namespace Norrevik.Tools.RulesLibrary
             {
                 //Catches the rest of the errors that do not have their own error messages
                 //So it assumes the the current error was the Invalid Component
+                SetResult(string.Empty);
                 SetSuccess(SUCCESS_FALSE);
+                SetError(DATEDIFF_ERROR_COMPONENT_INVALID);
             }
         }
         /// <summary>
@@ -945,7 +956,7 @@ namespace Norrevik.Tools.RulesLibrary
 
                 #endregion
 
-                string originalCrudeLink = System.Web.HttpUtility.UrlDecode(queryConnection.FileLocation);
+                string originalCrudeLink = queryConnection.FileLocation;
                 queryConnection.FileLocation = queryConnection.FileLocation + newLink;
                 try
                 {
