@@ -229,7 +229,9 @@ namespace Norrevik.Tools.RulesLibrary
             http.AllowWriteStreamBuffering = true;
             HttpWebResponse response = null;
             response = (HttpWebResponse)http.GetResponse();
-            if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.NoContent)
+            HttpStatusCode status = response.StatusCode;
+            response.Close();
+            if (status == HttpStatusCode.OK || status == HttpStatusCode.NoContent)
             {
                 SetSuccess(SUCCESS_TRUE);
             }
@@ -624,7 +626,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (seconds != null)
             {
                 int value;
-                int.TryParse(seconds, out value);
+                if (!int.TryParse(seconds, out value)) value = Int32.MinValue;
                 if (value == Int32.MinValue) throw new RulesLibraryException(DATEADD_ERROR_INVALID_SECONDS);
                 date = date.AddSeconds(value);
             }
@@ -632,7 +634,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (minutes != null)
             {
                 int value;
-                int.TryParse(minutes, out value);
+                if (!int.TryParse(minutes, out value)) value = Int32.MinValue;
                 if (value == Int32.MinValue) throw new RulesLibraryException(DATEADD_ERROR_INVALID_MINUTES);
                 date = date.AddMinutes(value);
             }
@@ -640,7 +642,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (hours != null)
             {
                 int value;
-                int.TryParse(hours, out value);
+                if (!int.TryParse(hours, out value)) value = Int32.MinValue;
                 if (value == Int32.MinValue) throw new RulesLibraryException(DATEADD_ERROR_INVALID_HOURS);
                 date = date.AddHours(value);
             }
@@ -648,7 +650,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (days != null)
             {
                 int value;
-                int.TryParse(days, out value);
+                if (!int.TryParse(days, out value)) value = Int32.MinValue;
                 if (value == Int32.MinValue) throw new RulesLibraryException("The value specified for Days is not a valid whole number value.");
                 date = date.AddDays(value);
             }
@@ -664,7 +666,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (weeks != null)
             {
                 int value;
-                int.TryParse(weeks, out value);
+                if (!int.TryParse(weeks, out value)) value = Int32.MinValue;
                 if (value == Int32.MinValue) throw new RulesLibraryException(DATEADD_ERROR_INVALID_WEEKS);
                 date = date.AddDays(value*7);
             }
@@ -672,7 +674,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (months != null)
             {
                 int value;
-                int.TryParse(months, out value);
+                if (!int.TryParse(months, out value)) value = Int32.MinValue;
                 if (value == Int32.MinValue) throw new RulesLibraryException(DATEADD_ERROR_INVALID_MONTHS);
                 date = date.AddMonths(value);
             }
@@ -680,7 +682,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (years != null)
             {
                 int value;
-                int.TryParse(years, out value);
+                if (!int.TryParse(years, out value)) value = Int32.MinValue;
                 if (value == Int32.MinValue) throw new RulesLibraryException(DATEADD_ERROR_INVALID_YEARS);
                 date = date.AddYears(value);
             }
