@@ -111,10 +111,10 @@ namespace Norrevik.Tools.RulesLibrary
             var isAttachment = base64Value.StartsWith(BASE64_SIGNATURE_ATTACHMENT);
             if (qdimage)
             {
-                if (isAttachment)
+                if (!isAttachment)
                     SubmitQdImageToDbxl(submit, autoOpenUrl, fileName, docId, domainid);
                 else
-                    return true;   // A QdImage document was requested, but the value does not carry the attachment signature
+                    return true;   // A QdImage document was requested, but the value carries the attachment signature
             }
             else
             {
