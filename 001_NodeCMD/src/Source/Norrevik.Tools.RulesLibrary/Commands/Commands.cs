@@ -19,7 +19,7 @@ namespace Norrevik.Tools.RulesLibrary
 
             Regex regex = new Regex(@"^(?<Command>[a-zA-Z0-9]+)(?<Params>.+)?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
             Match match = regex.Match(commandline);
-            if (match.Groups.Count == 0)
+            if (!match.Success)
                 throw new RulesLibraryException(COMMANDS_ERROR_UNRECOGNIZED_COMMAND);
 
             g_Command = match.Groups["Command"].ToString();
