@@ -564,8 +564,15 @@ namespace Norrevik.Tools.RulesLibrary
                             // if we couldn't parse the guid, assume it's a title
                         }
                         if (listGuid != Guid.Empty) {
-                            if (web.Lists[listGuid] != null) {
-                                GetTermSetsForList(web.Lists[listGuid], infos);
+                            SPList foundList = null;
+                            try {
+                                foundList = web.Lists[listGuid];
+                            }
+                            catch (Exception) {
+                                // the list does not exist in the web
+                            }
+                            if (foundList != null) {
+                                GetTermSetsForList(foundList, infos);
                             }
                         }
                         else {
@@ -677,12 +684,19 @@ namespace Norrevik.Tools.RulesLibrary
                 using (SPWeb web = site.OpenWeb()) {
                     SPUser user = web.CurrentUser;
 
-                    if (!string.IsNullOrEmpty(username) && !string.Equals(user.LoginName, username, StringComparison.InvariantCultureIgnoreCase)) {
+                    if (!string.IsNullOrEmpty(username) && (user == null || !string.Equals(user.LoginName, username, StringComparison.InvariantCultureIgnoreCase))) {
                         // try to find the user by their login name
                         bool oldAllowUnsafeUpdates = web.AllowUnsafeUpdates;
                         web.AllowUnsafeUpdates = true;
-                        user = web.EnsureUser(username);
-                        web.AllowUnsafeUpdates = oldAllowUnsafeUpdates;
+                        try {
+                            user = web.EnsureUser(username);
+                        }
+                        catch (SPException) {
+                            user = null;
+                        }
+                        finally {
+                            web.AllowUnsafeUpdates = oldAllowUnsafeUpdates;
+                        }
                     }
                     if (user == null) {
                         SetResult(string.Format(GETUSERPROFILE_ERROR_USERNOTFOUND0, username));
@@ -828,9 +842,12 @@ namespace Norrevik.Tools.RulesLibrary
             nsmgr.AddNamespace("q", QRULES_TAXONOMY_NAMESPACE);
             nsmgr.AddNamespace("mstns", SHAREPOINT_TAXONOMY_NAMESPACE);
 
-            node = node.SelectSingleNode(path, nsmgr);
-            string resultPath = node.Value;
+            XPathNavigator pathNode = node.SelectSingleNode(path, nsmgr);
+            string resultPath = (pathNode != null) ? pathNode.Value : null;
             node = node.SelectSingleNode(labels, nsmgr);
+            if (node == null) {
+                throw new RulesLibraryException("Term label not found.");
+            }
             string resultLabel = node.Value;
             if (resultPath != null && resultPath.Length > 0) {
                 string foundPathSplitChar = "";
