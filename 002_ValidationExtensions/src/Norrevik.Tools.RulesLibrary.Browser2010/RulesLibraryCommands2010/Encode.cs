@@ -115,7 +115,7 @@ namespace Norrevik.Tools.RulesLibrary
         private static string EncodeUri(string text)
         {
             Uri uri = new Uri(text);
-            return uri.ToString();
+            return uri.AbsoluteUri;
         }
 
         private static string TryEncodeUrl(string text)
