@@ -239,13 +239,13 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static void CheckIdNode(Mapping mapping, string idPath, IEnumerable<XPathNavigator> nodes)
         {
-            var eleId = nodes.Select(n => Commands.GetNode(n, idPath));
+            var eleId = nodes.Select(n => Commands.GetNode(n, idPath)).Where(n => n != null);
             if (!eleId.Any())
             {
                 throw new RulesLibraryException(String.Format("Failed to select node for SharePoint List Id: {0}", idPath));
             }
 
-            var attrLastModified = eleId.Select(n => Commands.GetNode(n, "@*[starts-with(local-name(), 'qRulesLastModified')]"));
+            var attrLastModified = eleId.Select(n => Commands.GetNode(n, "@*[starts-with(local-name(), 'qRulesLastModified')]")).Where(n => n != null);
             if (!attrLastModified.Any())
             {
                 throw new RulesLibraryException(UNABLE_TO_FIND_LASTMODIFIED_ATT);
