@@ -149,17 +149,18 @@ namespace Norrevik.Tools.RulesLibrary
                 try
                 {
                     item = list.GetItemById(id);
-                    UpdateListItemFields(item, updateNode);
-                    item.Update();
-
-                    //Update the XML to reflect the ID and last modified
-                    return UpdateIDandLastModified(item, nodes, mapping, updateNode, idXpath);
                 }
                 catch (ArgumentException)
                 {
                     var message = String.Format(SUBMITTOSHAREPOINTLIST_LIST_ITEM_NOT_FOUND, list.Title, id);
                     SubmitErrors.Add(message);
+                    return null;
                 }
+                UpdateListItemFields(item, updateNode);
+                item.Update();
+
+                //Update the XML to reflect the ID and last modified
+                return UpdateIDandLastModified(item, nodes, mapping, updateNode, idXpath);
                 
             }
             catch (Exception ex)
