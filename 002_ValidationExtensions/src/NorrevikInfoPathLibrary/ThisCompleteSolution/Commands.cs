@@ -633,10 +633,12 @@ namespace Norrevik.Tools.RulesLibrary
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Credentials = CredentialCache.DefaultCredentials;
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                if (response.StatusCode == HttpStatusCode.OK)
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 {
-                    return true;
+                    if (response.StatusCode == HttpStatusCode.OK)
+                    {
+                        return true;
+                    }
                 }
 
                 return false;
@@ -647,7 +649,9 @@ namespace Norrevik.Tools.RulesLibrary
                     ex.Response != null)
                 {
                     var resp = (HttpWebResponse)ex.Response;
-                    if (resp.StatusCode == HttpStatusCode.NotFound)
+                    HttpStatusCode respStatus = resp.StatusCode;
+                    resp.Close();
+                    if (respStatus == HttpStatusCode.NotFound)
                     {
                         return false;
                     }
@@ -801,6 +805,8 @@ namespace Norrevik.Tools.RulesLibrary
             }
 
             asyncFileList = new List<AsyncFile>();
+            processedNodeCount = 0;
+            errorCount = 0;
 
             foreach (XPathNavigator node in nodes)
             {
@@ -815,6 +821,10 @@ namespace Norrevik.Tools.RulesLibrary
             {
                 SetNodeValue(progressNode, "Upload in progress...");
                 SetResult("Upload in progress...");
+            }
+            else
+            {
+                isRunningAsync = false;
             }
 
             try
@@ -867,32 +877,44 @@ namespace Norrevik.Tools.RulesLibrary
                     if (fileExists)
                     {
                         SetResult("File already exists and overwrite is set to no.");
+                        newFile.Url = null;
+                        if (CountAsyncResult(true))
+                        {
+                            mainDispatcher.Invoke(new UpdateLinkDelegate(UpdateLinks));
+                            mainDispatcher.Invoke(new CallBackDelegate(Callback), "Upload complete.");
+                        }
                         return;
                     }
                 }
             }
 
-            client.UploadDataAsync(new Uri(potentialUrl), "PUT", file);
             newFile.Url = potentialUrl;
+            client.UploadDataAsync(new Uri(potentialUrl), "PUT", file, newFile);
         }
 
         static void client_UploadDataCompleted(object sender, UploadDataCompletedEventArgs e)
         {
+            if (e.Error != null) ((AsyncFile)e.UserState).Url = null;
+            bool allDone = CountAsyncResult(e.Error != null);
             if (e.Error != null)
             {
-                errorCount += 1;
                 // need to call back to the main thread bc you can't modify the UI from a background thread
                 mainDispatcher.Invoke(new CallBackDelegate(Callback), "An error occurred uploading: " + e.Error.Message);
             }
-            else
+            if (allDone)
             {
-                processedNodeCount += 1;
-                if (asyncFileList.Count == (processedNodeCount + errorCount))
-                {
-                    // need to call back to the main thread bc you can't modify the UI from a background thread
-                    mainDispatcher.Invoke(new UpdateLinkDelegate(UpdateLinks));
-                    mainDispatcher.Invoke(new CallBackDelegate(Callback), "Upload complete.");
-                }
+                // need to call back to the main thread bc you can't modify the UI from a background thread
+                mainDispatcher.Invoke(new UpdateLinkDelegate(UpdateLinks));
+                mainDispatcher.Invoke(new CallBackDelegate(Callback), "Upload complete.");
+            }
+        }
+
+        private static bool CountAsyncResult(bool failed)
+        {
+            lock (asyncFileList)
+            {
+                if (failed) errorCount++; else processedNodeCount++;
+                return asyncFileList.Count == processedNodeCount + errorCount;
             }
         }
 
@@ -902,8 +924,14 @@ namespace Norrevik.Tools.RulesLibrary
             {
                 foreach (AsyncFile file in asyncFileList)
                 {
+                    if (file.Url == null) continue;
                     XPathNavigator fileNode = file.FileNode;
                     string url = file.Url;
+                    string fileName, fileExtension;
+                    int id;
+                    byte[] fileBytes;
+                    GetBase64Values(fileNode.Value, out fileName, out fileExtension, out id, out fileBytes);
+                    origFileName = fileName;
                     ClearFieldAndSetLink(fileNode, url, true);
                 }
             });
