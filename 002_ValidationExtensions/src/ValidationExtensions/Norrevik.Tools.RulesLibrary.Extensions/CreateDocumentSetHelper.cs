@@ -71,7 +71,7 @@ namespace Norrevik.Tools.RulesLibrary
         {
             try
             {
-                return string.IsNullOrEmpty(value) ? null : sPWeb.Users[value];
+                return string.IsNullOrEmpty(value) ? null : sPWeb.EnsureUser(value);
             }
             catch
             {
@@ -86,7 +86,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (CreationInfo.ContentTypeIsId) message = "No content type with the ID {0} could be found in the library {1}.";
             else message = "The {0} content type could not be found in the library {1}.";
 
-            throw new RulesLibraryException(string.Format(message, CreationInfo.ContentType, CreationInfo.LibraryName));
+            throw new RulesLibraryException(string.Format(message, string.IsNullOrEmpty(CreationInfo.ContentType) ? DefaultDocumentSetType : CreationInfo.ContentType, CreationInfo.LibraryName));
         }
 
         private static SPContentType GetContentType(SPList list, string type, bool byId)
