@@ -180,6 +180,10 @@ namespace Norrevik.Tools.RulesLibrary
         private void CreateFolderWebService(ContentTypeCreationInfo info, string webServiceDc)
         {
             var webService = Commands.GetDataConnection(webServiceDc) as WebServiceConnection;
+            if (webService == null)
+            {
+                throw new RulesLibraryException(string.Format("/{0} must be the name of a web service data connection.", PARAM_WEBSERVICE));
+            }
 
             var oldUrl = webService.ServiceUrl;
             try
