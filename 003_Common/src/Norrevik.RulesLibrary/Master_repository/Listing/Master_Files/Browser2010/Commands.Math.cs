@@ -175,7 +175,11 @@ namespace Norrevik.Tools.RulesLibrary
                 double dRate = Double.Parse(rate);
 
                 //convert values to array
-                double[] dValues = ConvertValuesToDoubleArray(values);
+                double[] dValues = values.Split(',').Select(v => Double.Parse(v)).ToArray();
+                if (dValues.Length < 2)
+                {
+                    throw new RulesLibraryException(VALUES_RANGE_ERROR);
+                }
 
                 double retVal = Microsoft.VisualBasic.Financial.NPV(dRate,ref dValues);
 
