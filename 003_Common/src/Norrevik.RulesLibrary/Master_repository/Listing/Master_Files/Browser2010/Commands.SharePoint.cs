@@ -35,7 +35,7 @@ namespace Norrevik.Tools.RulesLibrary
             {
                 serverUrl = url;
             }
-            else
+            else if (string.IsNullOrEmpty(serverUrl))
             {
                 serverUrl = FormHost.ServerInfo.SharePointSiteUrl.ToString();
             }
@@ -70,6 +70,8 @@ namespace Norrevik.Tools.RulesLibrary
                     siteUrl = string.IsNullOrEmpty(serverFileUrl) ? serverTemplateUrl : serverFileUrl;
                 }
 
+                SetResult("");
+
                 using (var site = new SPSite(siteUrl))
                 {
                     site.AllowUnsafeUpdates = true; // some versions of SP require this
@@ -84,8 +86,6 @@ namespace Norrevik.Tools.RulesLibrary
                         list.Update();
                     }
                 }
-                
-                SetResult("");
             }
             catch (Exception exc)
             {
@@ -96,15 +96,16 @@ namespace Norrevik.Tools.RulesLibrary
         internal static void AttachToSharePointList_Browser(SPList list, int id,
             XPathNodeIterator attachmentNodes, string name, string namexpath, string nameFormat, bool clear)
         {
+            SPListItem item;
             try
             {
-                var item = list.GetItemById(id);
-                AttachToSharePointList_Browser(item, attachmentNodes, name, namexpath, nameFormat, clear);
+                item = list.GetItemById(id);
             }
             catch (ArgumentException) // item does not exist
             {
                 throw new RulesLibraryException(string.Format(ATTACHTOSHAREPOINTLIST_ERROR_ID_DOES_NOT_EXIST, id));
             }
+            AttachToSharePointList_Browser(item, attachmentNodes, name, namexpath, nameFormat, clear);
         }
 
         private static void AttachToSharePointList_Browser(SPListItem listItem, XPathNodeIterator attachmentNodes, 
@@ -289,9 +290,11 @@ namespace Norrevik.Tools.RulesLibrary
                             using (SPSite elevatedSite = new SPSite(siteId))
                             {
                                 elevatedSite.AllowUnsafeUpdates = true;
-                                SPWeb elevatedWeb = elevatedSite.OpenWeb(webId);
-                                elevatedWeb.AllowUnsafeUpdates = true;
-                                user = elevatedWeb.EnsureUser(userName);
+                                using (SPWeb elevatedWeb = elevatedSite.OpenWeb(webId))
+                                {
+                                    elevatedWeb.AllowUnsafeUpdates = true;
+                                    user = elevatedWeb.EnsureUser(userName);
+                                }
                             }
                         });
                     }
