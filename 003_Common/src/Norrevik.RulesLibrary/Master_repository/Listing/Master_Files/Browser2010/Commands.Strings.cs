@@ -73,6 +73,10 @@ namespace Norrevik.Tools.RulesLibrary
                 SetResult(result.ToString());
                 SetSuccess(SUCCESS_TRUE);
             }
+            catch (RulesLibraryException)
+            {
+                throw;
+            }
             catch
             {
                 throw new RulesLibraryException(COMPARESTRINGS_ERROR);
