@@ -702,7 +702,7 @@ namespace Norrevik.Tools.RulesLibrary
                     i++;
                 }
 
-                string origUrl = Uri.UnescapeDataString(fileQueryConnection.FileLocation);
+                string origUrl = fileQueryConnection.FileLocation;
                 fileQueryConnection.FileLocation = fileQueryConnection.FileLocation + filterParamStr;
 
                 try
