@@ -235,6 +235,12 @@ namespace Norrevik.Tools.RulesLibrary
             var dc = Commands.GetDataConnection(webServiceDc);
 
             var webServiceConnection = dc as WebServiceConnection;
+            if (webServiceConnection == null)
+            {
+                throw new RulesLibraryException(string.Format(
+                        "The data connection \"{0}\" specified for /{1} is not a web service connection.",
+                        webServiceDc, PARAM_WEBSERVICE));
+            }
 
             var originalUri = webServiceConnection.ServiceUrl;
 
