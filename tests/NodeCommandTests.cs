@@ -23,13 +23,14 @@ namespace Norrevik.Tests
                 "Copy /sourcepath=" + Rows + "/my:Row[my:Item='Pears' or my:Item='Figs'] /destpath=/my:myFields/my:Archive /location=firstChild\n" +
                 "Move /sourcepath=" + Rows + "/my:Row[my:Item='Apples'] /destpath=/my:myFields/my:Archive/my:Row[1] /location=after\n" +
                 "Replace /xpathsrc=/my:myFields/my:Archive/my:Row[3] /xpathdest=" + Rows + "/my:Row[1]\n" +
-                "Delete /xpath=" + Rows + "/my:Row[my:Item='']\n", "--dump");
+                "Delete /xpath=" + Rows + "/my:Row[my:Item='']\n" +
+                "Copy /sourcepath=/my:myFields/my:Archive/my:Row[1] /destpath=/my:myFields/my:Archive\n", "--dump");
             XmlDocument form = RunFormHelper.Dump(output);
 
             Assert.Equal("2", RunFormHelper.Results(output)[0][0]);
             Assert.True(RunFormHelper.Results(output).All(r => r[1] == "true"));
             Assert.Equal(new[] { "Figs", "Figs" }, Items(form, Rows));
-            Assert.Equal(new[] { "Pears", "Apples", "Figs" }, Items(form, "/my:myFields/my:Archive"));
+            Assert.Equal(new[] { "Pears", "Apples", "Figs", "Pears" }, Items(form, "/my:myFields/my:Archive"));
         }
 
         [Fact]
@@ -79,7 +80,7 @@ namespace Norrevik.Tests
             string template = Path.Combine(form, "template.xml");
             File.WriteAllText(template, File.ReadAllText(template).Replace("<my:Amount>30", "<my:Amount unit=\"kg\">30"));
             string[][] results = RunFormHelper.Results(RunFormHelper.Run(form,
-                "Copy /sourcepath=" + Rows + "/my:Row[1] /destpath=/my:myFields/my:Archive\n" +
+                "Copy /sourcepath=" + Rows + "/my:Row[1] /destpath=/my:myFields/my:Archive /location=inside\n" +
                 "Move /sourcepath=" + Rows + "/my:Nothing /destpath=/my:myFields/my:Archive /location=lastChild\n" +
                 "Insert /parent=" + Rows + " /child=my:Row /posn=second\n" +
                 "Insert /parent=" + Rows + " /child=my:Row /count=0\n" +

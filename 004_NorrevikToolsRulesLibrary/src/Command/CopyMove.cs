@@ -64,6 +64,10 @@ namespace Norrevik.Tools.RulesLibrary
             var destDs = GetParamValue(PARAM_DESTDS);
             var dest = GetParamValue(PARAM_DESTPATH);
            var location = GetParamValue(PARAM_LOCATION);
+            if (string.IsNullOrEmpty(location))
+            {
+                location = LOCATION_LAST_CHILD;
+            }
 
             var sourceNodeSet = GetValidNodeSet(GetDataSource(sourceDs), source, ERROR_FAILED_TO_SELECT_SOURCE);
             var sourceNodes = sourceNodeSet.OfType<XPathNavigator>().ToList<XPathNavigator>();
