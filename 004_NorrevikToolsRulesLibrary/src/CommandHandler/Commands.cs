@@ -485,7 +485,10 @@ namespace Norrevik.Tools.RulesLibrary
         {
             XmlDocument dom = new XmlDocument();
             dom.XmlResolver = null;
-            dom.Load(FormHost.Template.OpenFileFromPackage("sampledata.xml"));
+            using (Stream sampleStream = FormHost.Template.OpenFileFromPackage("sampledata.xml"))
+            {
+                dom.Load(sampleStream);
+            }
 
             return dom.CreateNavigator();
         }
