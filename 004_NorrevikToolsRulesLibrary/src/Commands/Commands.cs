@@ -259,36 +259,43 @@ namespace Norrevik.Tools.RulesLibrary
 
             ConfigureWebServiceConnection(ws, url);
 
-            // Iterate all the attachment nodes
-            foreach (XPathNavigator node in attachmentNodes)
+            origListName = null;
+            try
             {
-                if (string.IsNullOrEmpty(node.Value))
+                // Iterate all the attachment nodes
+                foreach (XPathNavigator node in attachmentNodes)
                 {
-                    SetError(ATTACHTOSHAREPOINTLIST_BLANK_FIELD);
-                    SetSuccess(SUCCESS_FALSE);
-                    continue;
+                    if (string.IsNullOrEmpty(node.Value))
+                    {
+                        SetError(ATTACHTOSHAREPOINTLIST_BLANK_FIELD);
+                        SetSuccess(SUCCESS_FALSE);
+                        continue;
+                    }
+                    string b64value = node.Value;
+                    string attName, attExtension;
+                    int attFilesize;
+                    byte[] attFile;
+                    GetBase64Values(b64value, out attName, out attExtension, out attFilesize, out attFile);
+
+                    attName = GenerateAttachmentName(name, namexpath, attName, attExtension,
+                                                                    node, nameFormat, out origAttName);
+
+                    SetQueryFields(dsname, guid, id, attName, attFile);
+
+                    AddAttachment_Client( ws, node, clear);
                 }
-                string b64value = node.Value;
-                string attName, attExtension;
-                int attFilesize;
-                byte[] attFile;
-                GetBase64Values(b64value, out attName, out attExtension, out attFilesize, out attFile);
-
-                attName = GenerateAttachmentName(name, namexpath, attName, attExtension,
-                                                                node, nameFormat, out origAttName);
-
-                SetQueryFields(dsname, guid, id, attName, attFile);
-
-                AddAttachment_Client( ws, node, clear);
             }
-            // Need to reset things
-            if (origUri != null)
+            finally
             {
-                ws.ServiceUrl = origUri;
-            }
-            if (origListName != null)
-            {
-                FormHost.DataSources[ws.Name].CreateNavigator().SelectSingleNode("//*[starts-with(local-name(), 'listName')]").SetValue(origListName);
+                // Need to reset things
+                if (origUri != null)
+                {
+                    ws.ServiceUrl = origUri;
+                }
+                if (origListName != null)
+                {
+                    FormHost.DataSources[ws.Name].CreateNavigator().SelectSingleNode("//*[starts-with(local-name(), 'listName')]").SetValue(origListName);
+                }
             }
         }
 
@@ -379,7 +386,10 @@ namespace Norrevik.Tools.RulesLibrary
             XPathNavigator fileNameNode = dom.SelectSingleNode("//*[starts-with(local-name(), 'fileName')]");
             XPathNavigator attachmentNode = dom.SelectSingleNode("//*[starts-with(local-name(), 'attachment')]");
 
-            origListName = listNameNode.Value;
+            if (origListName == null)
+            {
+                origListName = listNameNode.Value;
+            }
             if (!string.IsNullOrEmpty(guid))
             {
                 listNameNode.SetValue(guid);
@@ -565,16 +575,26 @@ namespace Norrevik.Tools.RulesLibrary
 
             HttpWebResponse response = null;
 
-            response = (HttpWebResponse)r.GetResponse();
+            try
+            {
+                response = (HttpWebResponse)r.GetResponse();
 
-            if (response.StatusCode == HttpStatusCode.OK ||
-                response.StatusCode == HttpStatusCode.NoContent)
-            {
-                SetSuccess(SUCCESS_TRUE);
+                if (response.StatusCode == HttpStatusCode.OK ||
+                    response.StatusCode == HttpStatusCode.NoContent)
+                {
+                    SetSuccess(SUCCESS_TRUE);
+                }
+                else
+                {
+                    throw new RulesLibraryException(DELETEFROMSHAREPOINT_ERROR);
+                }
             }
-            else
+            finally
             {
-                throw new RulesLibraryException(DELETEFROMSHAREPOINT_ERROR);
+                if (response != null)
+                {
+                    response.Close();
+                }
             }
         }
 
