@@ -74,6 +74,7 @@ namespace Norrevik.Tests
             Assert.Equal("Sales/Export", results[3][0]);
             Assert.Equal("Finance", results[4][0]);
             Assert.Equal("false", results[5][1]);
+            Assert.StartsWith("Term not found: 99999999-0000-4000-8000-000000000009", results[5][2]);
             Assert.Equal(new[] { "", "false", "GetTermSets returned no result" }, results[7]);
         }
 

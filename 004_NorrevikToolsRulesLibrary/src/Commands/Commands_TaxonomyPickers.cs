@@ -35,8 +35,12 @@ namespace Norrevik.Tools.RulesLibrary
             ns.AddNamespace("mstns", SHAREPOINT_TAXONOMY_NAMESPACE);
 
             XPathNavigator node = destDataSourceRoot.SelectSingleNode(xpath, ns);
-            string termPath = node.Value;
+            string termPath = (node != null) ? node.Value : null;
             node = destDataSourceRoot.SelectSingleNode(xpathLabel, ns);
+            if (node == null)
+            {
+                throw new RulesLibraryException(string.Format("Term not found: {0}", termId));
+            }
             string termLabel = node.Value;
 
            // Check if there is an existing path value..
@@ -73,8 +77,8 @@ namespace Norrevik.Tools.RulesLibrary
             string dsnamedest = GetParamValue("dsnamedest", null);
             string timeout = GetParamValue("timeout", null);
 
-            dsnamesrc = "GetTermsByLabel";
-            dsnamedest = "NorrevikRules_TermSets";
+            if (string.IsNullOrEmpty(dsnamesrc)) dsnamesrc = "GetTermsByLabel";
+            if (string.IsNullOrEmpty(dsnamedest)) dsnamedest = "NorrevikRules_TermSets";
 
             int iTimeout;
             if (!int.TryParse(timeout, out iTimeout))
@@ -106,16 +110,16 @@ namespace Norrevik.Tools.RulesLibrary
                                                 if (node.SelectSingleNode("./mname[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager) != null)
                                                 {
                                                     mname = (string)node.SelectSingleNode("./mname[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
-                                                    tname = (string)node.SelectSingleNode("./tname[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
-                                                    tpname = (string)node.SelectSingleNode("./tpname[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
-                                                    tpath = (string)node.SelectSingleNode("./tpath[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
-                                                    sspid = (string)node.SelectSingleNode("./sspid[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
-                                                    termsetid = (string)node.SelectSingleNode("./termsetid[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
-                                                    termid = (string)node.SelectSingleNode("./termid[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
-                                                    tpid = (string)node.SelectSingleNode("./tpid[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
-                                                    tpidcreated = (string)node.SelectSingleNode("./tpidcreated[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
-                                                    tsidname = (string)node.SelectSingleNode("./tsidname[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
-                                                    tsidpath = (string)node.SelectSingleNode("./tsidpath[. = 'ManagedPropertyCopy : ManagedPropertyCopy.CopyIndex0_1460045765']", FormHost.NamespaceManager).TypedValue;
+                                                    tname = (string)node.SelectSingleNode("./tname", FormHost.NamespaceManager).TypedValue;
+                                                    tpname = (string)node.SelectSingleNode("./tpname", FormHost.NamespaceManager).TypedValue;
+                                                    tpath = (string)node.SelectSingleNode("./tpath", FormHost.NamespaceManager).TypedValue;
+                                                    sspid = (string)node.SelectSingleNode("./sspid", FormHost.NamespaceManager).TypedValue;
+                                                    termsetid = (string)node.SelectSingleNode("./termsetid", FormHost.NamespaceManager).TypedValue;
+                                                    termid = (string)node.SelectSingleNode("./termid", FormHost.NamespaceManager).TypedValue;
+                                                    tpid = (string)node.SelectSingleNode("./tpid", FormHost.NamespaceManager).TypedValue;
+                                                    tpidcreated = (string)node.SelectSingleNode("./tpidcreated", FormHost.NamespaceManager).TypedValue;
+                                                    tsidname = (string)node.SelectSingleNode("./tsidname", FormHost.NamespaceManager).TypedValue;
+                                                    tsidpath = (string)node.SelectSingleNode("./tsidpath", FormHost.NamespaceManager).TypedValue;
 
                                                     destNavigator.SetValue(destNavigator.Value + mname + ";" + tname + ";" + tpname + ";" + tpath + ";" + sspid + ";" + termsetid + ";" + termid + ";" + tpid + ";" + tpidcreated + ";" + tsidname + ";" + tsidpath);
                                                 }
