@@ -8,7 +8,7 @@ namespace Norrevik.Tools.RulesLibrary.SharedCode
 {
     internal abstract class WebServiceWrapper
     {
-        private static XmlNamespaceManager NamespaceManager { get; set; }
+        private XmlNamespaceManager NamespaceManager { get; set; }
         private XPathNavigator DataSource { get; set; }
         private IList<string> ServiceNamespaces { get; set; }
 
