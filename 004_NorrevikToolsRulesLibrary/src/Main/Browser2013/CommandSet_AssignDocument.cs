@@ -82,8 +82,9 @@ namespace Norrevik.Tools.RulesLibrary
 			string modifiedByName;
 			GetUserIdentity(myInfo, out modifiedByAlias, out modifiedByName);
 
-			string date = System.DateTime.Now.ToString("s").Substring(0, 10);
-			string time = System.DateTime.Now.ToString("s").Substring(11, 8);
+			string now = System.DateTime.Now.ToString("s");
+			string date = now.Substring(0, 10);
+			string time = now.Substring(11, 8);
 
 			//
 			// Create an empty XML Document with the correct fields and structure:
