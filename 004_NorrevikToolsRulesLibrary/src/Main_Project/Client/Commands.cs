@@ -568,7 +568,7 @@ namespace Norrevik.Tools.RulesLibrary
                 bool saveSuccessful = SaveFileToSharepoint_Client(node, ref link, fileName, fileNameXPath, overwriteExisting, dsnameprog, xpathprog, copyServiceName, copyServiceUrl, preserveName, timeout);
                 if (saveSuccessful)
                 {
-                    if (async == "no")
+                    if (async != "yes")
                     {
                         ClearFieldAndSetLink(node, link, clear);
                     }
@@ -715,7 +715,9 @@ namespace Norrevik.Tools.RulesLibrary
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                 request.Credentials = CredentialCache.DefaultCredentials;
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                if (response.StatusCode == HttpStatusCode.OK)
+                HttpStatusCode responseStatus = response.StatusCode;
+                response.Close();
+                if (responseStatus == HttpStatusCode.OK)
                 {
                     return true;
                 }
@@ -726,7 +728,9 @@ namespace Norrevik.Tools.RulesLibrary
                 if (ex.Status == WebExceptionStatus.ProtocolError && ex.Response != null)
                 {
                     HttpWebResponse webresponse = (HttpWebResponse)ex.Response;
-                    if (webresponse.StatusCode == HttpStatusCode.NotFound)
+                    HttpStatusCode webStatus = webresponse.StatusCode;
+                    webresponse.Close();
+                    if (webStatus == HttpStatusCode.NotFound)
                     {
                         return false;
                     }
@@ -874,6 +878,8 @@ namespace Norrevik.Tools.RulesLibrary
             if (!string.IsNullOrEmpty(xpathprog)) progressNode = GetValidNode(GetDataSource(dsnameprog), xpathprog, SAVETOSHAREPOINT_ERROR_INVALID_PROGRESS_NODE);
 
             asyncFileList = new List<AsyncFile>();
+            processedNodeCount = 0;
+            errorCount = 0;
 
             //Get the list of files to upload.
             foreach (XPathNavigator node in nodes)
@@ -890,6 +896,12 @@ namespace Norrevik.Tools.RulesLibrary
             {
                 SetNodeValue(progressNode, "Upload in progress...");
                 SetResult("Upload in progress...");
+            }
+            else
+            {
+                isRunningAsync = false;
+                SetSuccess(SUCCESS_FALSE);
+                return;
             }
 
             //Upload each file.
@@ -942,12 +954,18 @@ namespace Norrevik.Tools.RulesLibrary
                 if (filePreExists)
                 {
                     SetResult("File already exists and overwrite is set to no.");
+                    newFile.Url = null;
+                    if (CountAsyncResult(true))
+                    {
+                        mainDispatcher.Invoke(new UpdateLinkDelegate(UpdateLinks));
+                        mainDispatcher.Invoke(new CallBackDelegate(Callback), new object[] { "Upload complete." });
+                    }
                     return;
                 }
             }
 
-            client.UploadDataAsync(new Uri(url), "PUT", file);
             newFile.Url = url; //Return the URL to the calling method.
+            client.UploadDataAsync(new Uri(url), "PUT", file, newFile);
         }
 
         /// <summary>
@@ -955,20 +973,27 @@ namespace Norrevik.Tools.RulesLibrary
         /// </summary>
         private static void client_UploadDataCompleted(object sender, UploadDataCompletedEventArgs e)
         {
+            if (e.Error != null) ((AsyncFile)e.UserState).Url = null;
+            bool allDone = CountAsyncResult(e.Error != null);
             if (e.Error != null)
             {
                 mainDispatcher.Invoke(new CallBackDelegate(Callback), new object[] { "An error occurred uploading: " + e.Error.Message });
             }
-            else
+            if (allDone)
             {
-                processedNodeCount++;
-                if (asyncFileList.Count == processedNodeCount + errorCount)
-                {
-                    //To be executed after all uploads are complete.
-                    mainDispatcher.Invoke(new UpdateLinkDelegate(UpdateLinks));
+                //To be executed after all uploads are complete.
+                mainDispatcher.Invoke(new UpdateLinkDelegate(UpdateLinks));
 
-                    mainDispatcher.Invoke(new CallBackDelegate(Callback), new object[] { "Upload complete." });
-                }
+                mainDispatcher.Invoke(new CallBackDelegate(Callback), new object[] { "Upload complete." });
+            }
+        }
+
+        private static bool CountAsyncResult(bool failed)
+        {
+            lock (asyncFileList)
+            {
+                if (failed) errorCount++; else processedNodeCount++;
+                return asyncFileList.Count == processedNodeCount + errorCount;
             }
         }
 
@@ -979,8 +1004,13 @@ namespace Norrevik.Tools.RulesLibrary
                 //Update the link node for each successfully uploaded image.
                 foreach (AsyncFile nf in asyncFileList)
                 {
+                    if (nf.Url == null) continue;
                     XPathNavigator fileNode = nf.FileNode;
                     string fileLink = nf.Url;
+                    string fileExtension;
+                    int fileLen;
+                    byte[] file;
+                    GetBase64Values(fileNode.Value, out origFileName, out fileExtension, out fileLen, out file);
                     ClearFieldAndSetLink(fileNode, fileLink, /* clear = */ true);
                 }
             });
