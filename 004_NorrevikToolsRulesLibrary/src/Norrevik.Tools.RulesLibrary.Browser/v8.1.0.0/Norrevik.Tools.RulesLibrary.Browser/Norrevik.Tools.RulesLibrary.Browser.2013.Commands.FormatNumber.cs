@@ -67,8 +67,15 @@ namespace Norrevik.Tools.RulesLibrary
                 }
                 catch (System.FormatException)
                 {
-                    int intVal = int.Parse(settings.NumberToFormat.ToString());
-                    return intVal.ToString(settings.Format, culture);
+                    try
+                    {
+                        int intVal = int.Parse(settings.NumberToFormat.ToString());
+                        return intVal.ToString(settings.Format, culture);
+                    }
+                    catch (Exception)
+                    {
+                        throw new RulesLibraryException(FORMATNUMBER_ERROR);
+                    }
                 }
                 catch (Exception)
                 {
