@@ -571,7 +571,8 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static string GetRepeatingItemPath(XPathNavigator mappingNode)
         {
-            return mappingNode.SelectSingleNode(".//*[local-name() = 'RepeatingGroup']").Value;
+            XPathNavigator groupNode = mappingNode.SelectSingleNode(".//*[local-name() = 'RepeatingGroup']");
+            return groupNode == null ? null : groupNode.Value;
         }
 
         private string GetSharePointListUrl()
