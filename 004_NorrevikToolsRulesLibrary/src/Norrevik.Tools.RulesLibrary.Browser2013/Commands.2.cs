@@ -23,14 +23,14 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static void CopyAttributes(XPathNavigator srcNode, XPathNavigator destNode)
         {
-            XPathNodeIterator srcNodeAttributes = srcNode.Select(@"@*");
+            XPathNodeIterator srcNodeAttributes = srcNode.Select(string.Format("@*[namespace-uri() != '{0}']", XSL_NAMESPACE_URI_NIL));
 
             for (int i = 1; i <= srcNodeAttributes.Count; i++)
             {
-                XPathNavigator singleAttribute = srcNode.SelectSingleNode(@"@*[position() = " + i + "]");
+                XPathNavigator singleAttribute = srcNode.SelectSingleNode(string.Format("@*[namespace-uri() != '{0}'][position() = {1}]", XSL_NAMESPACE_URI_NIL, i));
                 if (singleAttribute.NamespaceURI == XSL_NAMESPACE_URI_NIL) continue;
 
-                XPathNavigator destAttribute = destNode.SelectSingleNode(@"@*[position() = " + i + "]");
+                XPathNavigator destAttribute = destNode.SelectSingleNode(string.Format("@*[namespace-uri() != '{0}'][position() = {1}]", XSL_NAMESPACE_URI_NIL, i));
 
                 SetNodeValue(destAttribute, singleAttribute.Value);
             }
