@@ -789,7 +789,7 @@ namespace Norrevik.Tools.RulesLibrary
             {
                 siteUrl = url;
             }
-            else
+            else if (siteUrl == null)
             {
                 siteUrl = FormHost.ServerInfo.SharePointSiteUrl.ToString();
             }
