@@ -82,9 +82,11 @@ namespace Norrevik.Tools.RulesLibrary
             if (settings.ImageData != null)
             {
                 ImageFormat format;
-                Image image = GetImage(settings.ImageData, out format);
-                string resultImage = AlterImageInternal(settings, image, format);
-                SetResult(resultImage);
+                using (Image image = GetImage(settings.ImageData, out format))
+                {
+                    string resultImage = AlterImageInternal(settings, image, format);
+                    SetResult(resultImage);
+                }
             }
             else
             {
@@ -97,9 +99,11 @@ namespace Norrevik.Tools.RulesLibrary
                     if (!String.IsNullOrEmpty(nav.Value))
                     {
                         ImageFormat format;
-                        Image image = GetImage(nav.Value, out format);
-                        string resultImage = AlterImageInternal(settings, image, format);
-                        nav.SetValue(resultImage);
+                        using (Image image = GetImage(nav.Value, out format))
+                        {
+                            string resultImage = AlterImageInternal(settings, image, format);
+                            nav.SetValue(resultImage);
+                        }
                         numImagesModified++;
                     }
                 }
@@ -117,7 +121,8 @@ namespace Norrevik.Tools.RulesLibrary
             try
             {
                 Size dimensions = DetermineDimensions(settings, image);
-                Bitmap resizedImage = new Bitmap(dimensions.Width, dimensions.Height);
+                using (Bitmap resizedImage = new Bitmap(dimensions.Width, dimensions.Height))
+                {
                 ImageFormat format = GetFormat(settings.Format, originalFormat);
 
                 int quality = settings.Quality ?? 100;
@@ -129,6 +134,7 @@ namespace Norrevik.Tools.RulesLibrary
                 }
 
                 return ImageToBytes(resizedImage, format, quality);
+                }
             }
             catch (Exception ex)
             {
