@@ -183,15 +183,17 @@ namespace Norrevik.Tools.RulesLibrary
                 try
                 {
                     listItem = list.GetItemById(id);
-                    UpdateListItemFields(listItem, updateNode);
-                    listItem.Update();
-                    return UpdateIDandLastModified(listItem, nodes, mapping, updateNode, idXpath);
                 }
                 catch (ArgumentException)
                 {
                     var error = string.Format(SUBMITTOSHAREPOINTLIST_LIST_ITEM_NOT_FOUND, list.Title, id);
                     SubmitErrors.Add(error);
+                    return null;
                 }
+
+                UpdateListItemFields(listItem, updateNode);
+                listItem.Update();
+                return UpdateIDandLastModified(listItem, nodes, mapping, updateNode, idXpath);
 
             }
             catch (Exception ex)
