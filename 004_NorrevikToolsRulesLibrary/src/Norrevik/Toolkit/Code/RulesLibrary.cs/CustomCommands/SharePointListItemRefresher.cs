@@ -202,12 +202,12 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static void CheckIdNode(Mapping mapping, string idPath, IEnumerable<XPathNavigator> nodes)
         {
-            var idNodes = nodes.Select(n => Commands.GetNode(n, idPath));
+            var idNodes = nodes.Select(n => Commands.GetNode(n, idPath)).Where(n => n != null);
             if ( ! idNodes.Any())
             {
                 throw new RulesLibraryException(string.Format("Failed to select node for SharePoint List Id: {0}", idPath));
             }
-            var modifiedNodes = idNodes.Select(n => Commands.GetNode(n, "@*[starts-with(local-name(), 'qRulesLastModified')]"));
+            var modifiedNodes = idNodes.Select(n => Commands.GetNode(n, "@*[starts-with(local-name(), 'qRulesLastModified')]")).Where(n => n != null);
             if ( ! modifiedNodes.Any())
             {
                 throw new RulesLibraryException(UNABLE_TO_FIND_LASTMODIFIED_ATT);
