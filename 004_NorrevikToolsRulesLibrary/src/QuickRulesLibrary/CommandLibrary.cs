@@ -59,7 +59,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (!String.IsNullOrEmpty(xpathHol))
             {
                 holidays = Commands.GetValidNodeSet(Commands.GetDataSource(dsHol), xpathHol, "Holidays node could not be selected.");
-                if (component != "weekdays") { throw new RulesLibraryException(DATEDIFF_ERROR_INVALID_PARAM_COMBINATION); }
+                if (component.ToLower() != "weekdays") { throw new RulesLibraryException(DATEDIFF_ERROR_INVALID_PARAM_COMBINATION); }
             }
             string resultCode = GetComponent(date1, date2, holidays, component);
             return CommandResult.Succeeded.WithResult(resultCode);
