@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Web.Script.Serialization;
 using System.Xml;
@@ -24,11 +25,11 @@ namespace Norrevik.Tools.RulesLibrary
 		private static object ConvertNumber(string value)
 		{
 			decimal result;
-			if (decimal.TryParse(value, out result))
+			if (decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out result))
 			{
 				return result;
 			}
-			return double.Parse(value);
+			return double.Parse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture);
 		}
 
 		/// <summary>
