@@ -134,7 +134,7 @@ namespace Norrevik.Tests
 
             string documents = server.Url + "DbxlWorkspace/Documents/";
             Assert.Equal(new[] { "true", "2", "" }, r[0]);
-            Assert.Equal(new[] { "true", "1", "" }, r[1]);
+            Assert.Equal(new[] { "true", "1", "In order to create a QdImage document type along with the QdFile document type, the file must be attached using a picture control, not a file attachment control, and /qdimage must be set to yes." }, r[1]);
             Assert.Equal(new[] { "false", "0", "" }, r[2]);
             Assert.Equal(new[] { "false", "", "Error: The required attributes are missing: 'qRulesFilename' and 'qRulesLink'." }, r[3]);
             Assert.Equal(new[] { "false", "", "Error: The specified secondary DOM is not present." }, r[4]);
@@ -142,23 +142,25 @@ namespace Norrevik.Tests
             Assert.Equal(documents + "1/1.xml|" + documents + "4/4.xml|" + documents + "5/5.xml?cmd=file", Value(dump, files + "/@my:qRulesLink"));
             Assert.Equal("true|true|true", Value(dump, files + "/@xsi:nil"));
             Assert.Equal(new[] { "QdFile|notes.txt|tester|||1", "QdAttachment|notes.txt|tester|||1", "QdEmailFlow|Document Assignment|tester|||1",
-                "QdFile|Picture.png|tester|||1", "QdFile|notes.txt|tester|||1", "QdImage|[New Untitled - tester]|tester|||1", "QdEmailFlow|Document Assignment|tester|||1" },
-                Enumerable.Range(1, 7).Select(Info));
+                "QdFile|Picture.png|tester|||1", "QdFile|notes.txt|tester|||1" },
+                Enumerable.Range(1, 5).Select(Info));
             Assert.Contains("<my:File>x0lGQRQAAAABAAAAAAAAAAoAAAAKAAAAbgBvAHQAZQBzAC4AdAB4AHQAAABoZWxsbyBkYnhs</my:File><my:DomainId xsi:nil=\"true\" /></my:QdFile>", Stored(1, 1));
             Assert.Contains("<my:DomainId>7</my:DomainId>", Stored(5, 1));
-            Assert.Contains("my:qRulesLink=\"" + documents + "5/5.xml?cmd=file\" my:qRulesFilename=\"notes.txt\" my:qdFileDocId=\"5\" my:qdDomainId=\"7\"", Stored(6, 1));
-            Assert.Contains("<my:HostDocId>6</my:HostDocId>", Stored(7, 1));
+            Assert.False(Directory.Exists(Path.Combine(store, "documents", "6")));
         }
 
         [Fact]
-        public void SaveToDbxlReportsThatOnlyAttachmentsMakeQdImages()
+        public void SaveToDbxlMakesQdImagesOfPictures()
         {
             XmlDocument dump;
-            string[][] r = Run(out dump, "SaveToDbxl /submit=Submit /xpath=/my:myFields/my:Files/my:File[2] /qdimage=yes");
+            string[][] r = Run(out dump, "SaveToDbxl /submit=Submit /xpath=/my:myFields/my:Files/my:File[2] /qdimage=yes /autoopen=yes /domainid=7");
 
-            Assert.Equal(new[] { "true", "1", "In order to create a QdImage document type along with the QdFile document type, the file must be attached using a picture control, not a file attachment control, and /qdimage must be set to yes." }, r[0]);
-            Assert.Equal("QdFile|Picture.png|tester|||1", Info(1));
-            Assert.False(Directory.Exists(Path.Combine(store, "documents", "2")));
+            string documents = server.Url + "DbxlWorkspace/Documents/";
+            Assert.Equal(new[] { "true", "1", "" }, r[0]);
+            Assert.Equal(new[] { "QdFile|Picture.png|tester|||1", "QdImage|[New Untitled - tester]|tester|||1", "QdEmailFlow|Document Assignment|tester|||1" },
+                Enumerable.Range(1, 3).Select(Info));
+            Assert.Contains("my:qRulesLink=\"" + documents + "1/1.xml?cmd=file\" my:qRulesFilename=\"Picture.png\" my:qdFileDocId=\"1\" my:qdDomainId=\"7\"", Stored(2, 1));
+            Assert.Contains("<my:HostDocId>2</my:HostDocId>", Stored(3, 1));
         }
 
         [Fact]

@@ -130,7 +130,7 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static bool SubmitMetaDocument(string submit, bool qdimage, string domainid, string base64Value, string autoOpenUrl, string fileName, string docId)
         {
-            bool isImage = base64Value.StartsWith(BASE64_SIGNATURE_ATTACHMENT);
+            bool isImage = !base64Value.StartsWith(BASE64_SIGNATURE_ATTACHMENT);
 
             if (qdimage)
             {
@@ -145,7 +145,7 @@ namespace Norrevik.Tools.RulesLibrary
                     return true;
                 }
             }
-            else if (isImage)
+            else if (!isImage)
             {
                 // create QdAttachment
                 SubmitQdAttachmentToDbxl(submit, autoOpenUrl, fileName, docId, domainid);
