@@ -329,6 +329,11 @@ namespace Norrevik.Tools.RulesLibrary
 
             result = FixNamespaces(result);
 
+            if (parameters.ExcludeRoot && parameters.ProduceStringResult)
+            {
+                result = RemoveRoot(result);
+            }
+
             return result;
         }
 
