@@ -110,7 +110,7 @@ namespace Norrevik.Tools.RulesLibrary
 
 		private static string EncodeUri(string text)
 		{
-			return new Uri(text).ToString();
+			return Uri.EscapeUriString(text);
 		}
 
 		private static string TryEncodeUrl(string text)
