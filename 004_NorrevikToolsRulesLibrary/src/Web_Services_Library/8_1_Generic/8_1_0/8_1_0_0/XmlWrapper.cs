@@ -51,7 +51,8 @@ namespace Norrevik
         /// <param name="xpath">The xpath to select.</param>
         /// <returns>A new XpathWrapper representing the given node.</returns>
         internal XmlWrapper SelectSingle(string xpath) {
-            return new XmlWrapper(Navigator.SelectSingleNode(xpath, NamespaceManager), NamespaceManager);
+            XPathNavigator node = Navigator.SelectSingleNode(xpath, NamespaceManager);
+            return node == null ? null : new XmlWrapper(node, NamespaceManager);
         }
 
         // IXpathNavigable Methods
