@@ -851,7 +851,7 @@ namespace Norrevik.Tools.RulesLibrary
 
 				string prefix = FormHost.NamespaceManager.LookupPrefix(SHAREPOINT_TAXONOMY_NAMESPACE);
 				string xpathSsp = string.Format("/dfs:myFields/dfs:queryFields/{0}:GetTermSets/{0}:sharedServiceIds", prefix);
-				string xpathTerm = "/dfs:myFields/dfs:queryFields/ns3:GetTermSets/ns3:termSetIds";
+				string xpathTerm = string.Format("/dfs:myFields/dfs:queryFields/{0}:GetTermSets/{0}:termSetIds", prefix);
 
 				XPathNavigator nodeSsp = domGetTermSets.SelectSingleNode(xpathSsp, FormHost.NamespaceManager);
 				string sspSsp = nodeSsp == null ? null : nodeSsp.Value;
@@ -896,9 +896,9 @@ namespace Norrevik.Tools.RulesLibrary
 				System.Text.StringBuilder clientVersions = new System.Text.StringBuilder();
 
 				sspIds.Append("<sspIds>");
-				clientTimeStamps.Append("<clientTimeStamps>");
+				clientTimeStamps.Append("<dateTimes>");
 				termSetIdsNew.Append("<termSetIds>");
-				clientVersions.Append("<clientVersions>");
+				clientVersions.Append("<versions>");
 
 				foreach (TermInfo term in dtermSets.Values)
 				{
@@ -909,9 +909,9 @@ namespace Norrevik.Tools.RulesLibrary
 				}
 
 				sspIds.Append("</sspIds>");
-				clientTimeStamps.Append("</clientTimeStamps>");
+				clientTimeStamps.Append("</dateTimes>");
 				termSetIdsNew.Append("</termSetIds>");
-				clientVersions.Append("</clientVersions>");
+				clientVersions.Append("</versions>");
 
 
 				string xpathSspNew = string.Format("/dfs:myFields/dfs:queryFields/{0}:GetTermSets/{0}:sharedServiceIds", prefix);
