@@ -94,14 +94,20 @@ namespace Norrevik.Tools.RulesLibrary.HelperCode
             XmlSchemaSet schemaSet = new XmlSchemaSet();
 
             XmlDocument manifest = new XmlDocument();
-            manifest.Load(formHost.Template.OpenFileFromPackage("manifest.xsf"));
+            using (Stream manifestStream = formHost.Template.OpenFileFromPackage("manifest.xsf"))
+            {
+                manifest.Load(manifestStream);
+            }
 
             Dictionary<string, string> schemaList = TemplateUtility.GetSchemaList(manifest);
 
             foreach (KeyValuePair<string, string> schemaFile in schemaList)
             {
-                XmlReader schemaReader = XmlReader.Create(formHost.Template.OpenFileFromPackage(schemaFile.Value));
-                XmlSchema schema = schemaSet.Add(schemaFile.Key, schemaReader);
+                using (Stream schemaStream = formHost.Template.OpenFileFromPackage(schemaFile.Value))
+                using (XmlReader schemaReader = XmlReader.Create(schemaStream))
+                {
+                    XmlSchema schema = schemaSet.Add(schemaFile.Key, schemaReader);
+                }
             }
 
             return schemaSet;
