@@ -41,7 +41,7 @@ namespace Norrevik.Tools.RulesLibrary
                     return viewInfo.Caption;
             }
 
-            throw new RulesLibraryException("Invalid property name: ", new[]{ property});
+            throw new RulesLibraryException("Invalid property name: {0}", new[]{ property});
         }
     }
 }
