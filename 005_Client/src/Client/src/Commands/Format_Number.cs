@@ -67,8 +67,15 @@ namespace Norrevik.Tools.RulesLibrary
             }
             catch (FormatException)
             {
-                int numberAsInt = int.Parse(settings.NumberToFormat.ToString());
-                return numberAsInt.ToString(settings.Format, culture);
+                try
+                {
+                    int numberAsInt = int.Parse(settings.NumberToFormat.ToString());
+                    return numberAsInt.ToString(settings.Format, culture);
+                }
+                catch (Exception)
+                {
+                    throw new RulesLibraryException(FORMATNUMBER_ERROR);
+                }
             }
             catch (Exception)
             {
