@@ -134,21 +134,27 @@ AlterImage
 			try
 			{
 				Size size = DetermineDimensions(settings, image);
-				Bitmap bitmap = new Bitmap(size.Width, size.Height);
-				ImageFormat format = GetFormat(settings.Format, originalFormat);
-				int quality = settings.Quality ?? 100;
-
-				using (Graphics graphics = Graphics.FromImage(bitmap))
+				using (Bitmap bitmap = new Bitmap(size.Width, size.Height))
 				{
-					graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-					graphics.DrawImage(image, 0, 0, size.Width, size.Height);
-				}
+					ImageFormat format = GetFormat(settings.Format, originalFormat);
+					int quality = settings.Quality ?? 100;
 
-				return ImageToBytes(bitmap, format, quality);
+					using (Graphics graphics = Graphics.FromImage(bitmap))
+					{
+						graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
+						graphics.DrawImage(image, 0, 0, size.Width, size.Height);
+					}
+
+					return ImageToBytes(bitmap, format, quality);
+				}
 			}
 			catch (Exception e)
 			{
 				throw new RulesLibraryException("An error occurred executing the rule.", e);
+			}
+			finally
+			{
+				image.Dispose();
 			}
 		}
 
