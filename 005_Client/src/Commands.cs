@@ -804,10 +804,14 @@ namespace Norrevik.Tools.RulesLibrary
 
             // Get the path
             var nodeTerm = nav.SelectSingleNode(strTermXpath, nsmgr);
-            var path = nodeTerm.Value;
+            var path = nodeTerm == null ? null : nodeTerm.Value;
 
             // Get the term name
             nodeTerm = nav.SelectSingleNode(strTermSetXpath, nsmgr);
+            if (nodeTerm == null)
+            {
+                throw new RulesLibraryException(string.Format("Term not found: {0}", termId));
+            }
             var termName = nodeTerm.Value;
 
             // Full path (can include redundant delims, listed as is...)
@@ -862,8 +866,8 @@ namespace Norrevik.Tools.RulesLibrary
             string timeout = GetParamValue("timeout", null);
 
             // Set the source, destination and timeout values
-            dsnamesrc = "GetTermsByLabel";
-            dsnamedest = "NorrevikRules_TermSets";
+            if (string.IsNullOrEmpty(dsnamesrc)) dsnamesrc = "GetTermsByLabel";
+            if (string.IsNullOrEmpty(dsnamedest)) dsnamedest = "NorrevikRules_TermSets";
 
             int iTimeout;
             if (!int.TryParse(timeout, out iTimeout))
@@ -875,6 +879,7 @@ namespace Norrevik.Tools.RulesLibrary
             QueryData(dsnamesrc, null, iTimeout);
             XPathNavigator domSource = GetDataSource(dsnamesrc);
             XPathNavigator domDest = GetDataSource(dsnamedest);
+            var hasResults = true;
             DisableAutoUpdate(() =>
             {
                 // Copy info, possibly using a namespace-recognized xml doc
@@ -883,6 +888,15 @@ namespace Norrevik.Tools.RulesLibrary
 
                 string strXpath = string.Format("/dfs:myFields/dfs:dataFields/{0}:GetTermsByLabelResponse/{0}:GetTermsByLabelResult", tsNsPrefix);
                 var navResult = domSource.SelectSingleNode(strXpath, FormHost.NamespaceManager);
+
+                // Set to 0 results if none were returned
+                if (navResult == null || string.IsNullOrEmpty(navResult.Value))
+                {
+                    SetError(CommandConstants.GETTERMSETS_ERROR_NORESULTS);
+                    SetSuccess(CommandConstants.SUCCESS_FALSE);
+                    hasResults = false;
+                    return;
+                }
 
                 var xdoc = new XmlDocument { XmlResolver = null };
                 xdoc.LoadXml(navResult.Value);
@@ -899,7 +913,7 @@ namespace Norrevik.Tools.RulesLibrary
                 navDestData.InnerXml = nodeResult.InnerXml;
             });
             // Success!
-            SetSuccess(CommandConstants.SUCCESS_TRUE);
+            if (hasResults) SetSuccess(CommandConstants.SUCCESS_TRUE);
         }
 
         /// <summary>
@@ -1094,7 +1108,7 @@ namespace Norrevik.Tools.RulesLibrary
             // <? norrevik-data-xl-definition version="1" filename="CompanyInformation.xml"?>
             string versionPattern = "version=\"[0-9]+\"";
             var sourcePI = navPI.Value;
-            string replacedPI = string.Empty;
+            string replacedPI = sourcePI;
             if (System.Text.RegularExpressions.Regex.IsMatch(sourcePI, versionPattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
             {
                 if (string.IsNullOrEmpty(version))
