@@ -38,7 +38,7 @@ namespace Norrevik.Tools.RulesLibrary
             if ((XPathNodeType.Attribute != node.NodeType) && (value.CompareTo(string.Empty) != 0))
             {
                 // select (then delete) an xsi:nil attribute if it exists
-                XPathNavigator nilAttribute = node.SelectSingleNode(string.Format("@*[namespace-uri() = '{0}']", XSL_NAMESPACE_URI_NIL));
+                XPathNavigator nilAttribute = node.SelectSingleNode(string.Format("@*[local-name() = 'nil' and namespace-uri() = '{0}']", XSL_NAMESPACE_URI_NIL));
                 if (nilAttribute != null)
                 {
                     nilAttribute.DeleteSelf();
