@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Xml;
 using System.Xml.XPath;
@@ -17,7 +18,7 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static object ConvertNumber(string value) {
             decimal resultAsDec;
-            return decimal.TryParse(value, out resultAsDec) ? (object)resultAsDec : (object)double.Parse(value);
+            return decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out resultAsDec) ? (object)resultAsDec : (object)double.Parse(value, CultureInfo.InvariantCulture);
         }
 
         private static object XmlToObject(XPathNavigator xml) {
