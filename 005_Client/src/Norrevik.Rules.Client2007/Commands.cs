@@ -92,7 +92,7 @@ namespace Norrevik.Tools.RulesLibrary
 
             // Force Retrieve
             FileQueryConnection dataSource = (FileQueryConnection)FormHost.DataConnections[dsname];
-            string urlTemp = Uri.UnescapeDataString(dataSource.FileLocation);  // Save temp to restore later
+            string urlTemp = dataSource.FileLocation;  // Save temp to restore later
             dataSource.FileLocation += append;
 
             try
@@ -753,7 +753,7 @@ namespace Norrevik.Tools.RulesLibrary
 
             DisableAutoUpdate(() =>
                 {
-                    addedCount = PerformInsertOuter(child, before, posn, count, firstOnly ? dom.SelectSingleNode(parentXPath) : dom.Select(parentXPath).Cast<XPathNavigator>().First(), childNode);
+                    addedCount = firstOnly ? PerformInsertOuter(child, before, posn, count, dom.SelectSingleNode(parentXPath, FormHost.NamespaceManager), childNode) : dom.Select(parentXPath, FormHost.NamespaceManager).Cast<XPathNavigator>().Select(n => n.Clone()).ToList().Sum(p => PerformInsertOuter(child, before, posn, count, p, childNode));
                 }
             );
 
@@ -1304,7 +1304,10 @@ namespace Norrevik.Tools.RulesLibrary
         protected static XPathNavigator GetSampleData()
         {
             XmlDocument doc = new XmlDocument();
-            doc.Load(FormHost.Template.OpenFileFromPackage("sampledata.xml"));
+            using (Stream sampleStream = FormHost.Template.OpenFileFromPackage("sampledata.xml"))
+            {
+                doc.Load(sampleStream);
+            }
             return doc.CreateNavigator();
         }
 
