@@ -130,7 +130,7 @@ namespace Norrevik.Tools.RulesLibrary
          var name = System.IO.Path.GetFileNameWithoutExtension(fileName);
          var ext = System.IO.Path.GetExtension(fileName);
          var nameExt = name.Substring(0, 128 - (ext.Length) - 1); // trim to 128 - (extension length + 1)
-         var newFileName = string.IsNullOrEmpty(ext) ? nameExt : System.IO.Path.ChangeExtension(nameExt, ext);
+         var newFileName = string.IsNullOrEmpty(ext) ? nameExt : nameExt + ext;
          return MakeSharePointFileName(newFileName);
       }
       return fileName;
