@@ -114,7 +114,8 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static string EncodeUri(string text)
         {
-            return new Uri(text).ToString();
+            var uri = new Uri(text, UriKind.RelativeOrAbsolute);
+            return uri.IsAbsoluteUri ? uri.AbsoluteUri : Uri.EscapeUriString(text);
         }
 
         private static string TryEncodeUrl(string text)
