@@ -18,7 +18,7 @@ namespace Norrevik.Utility.Extensions
 
         public static Object CallPublicMethod(this Object target, string name, params Object[] parameters)
         {
-            return InvokeMember(target, name, BindingFlags.InvokeMethod | BindingFlags.Public, parameters);
+            return InvokeMember(target, name, BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public, parameters);
         }
         public static void SetPublicProperty(this Object target, string propertyName, Object value)
         {
