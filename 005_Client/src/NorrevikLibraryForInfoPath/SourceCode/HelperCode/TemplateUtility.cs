@@ -23,14 +23,20 @@ namespace Norrevik.Tools.RulesLibrary.HelperCode
 
             XmlDocument manifest = new XmlDocument();
             manifest.XmlResolver = null;
-            manifest.Load(formHost.Template.OpenFileFromPackage("manifest.xsf"));
+            using (Stream manifestStream = formHost.Template.OpenFileFromPackage("manifest.xsf"))
+            {
+                manifest.Load(manifestStream);
+            }
 
             Dictionary<string, string> schemaList = GetSchemaList(manifest);
 
             foreach (KeyValuePair<string, string> entry in schemaList)
             {
-                XmlReader schema = XmlReader.Create(formHost.Template.OpenFileFromPackage(entry.Value));
-                result.Add(entry.Key, schema);
+                using (Stream schemaStream = formHost.Template.OpenFileFromPackage(entry.Value))
+                using (XmlReader schema = XmlReader.Create(schemaStream))
+                {
+                    result.Add(entry.Key, schema);
+                }
             }
 
             return result;
