@@ -247,7 +247,7 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static readonly Regex RxGetShpLookupId = new Regex("^(?<id>\\d+);#.+");
         private static readonly Regex RxUnquotedAttributes =
-            new Regex("(?<=<[^<>]*\\w+\\s*=\\s*)(?!\")[^\\s>]*(?=[^<>]*>)");
+            new Regex("(?<=<(?:[^<>\"]*\"[^\"]*\")*[^<>\"]*\\w+\\s*=\\s*)(?!\")[^\\s>]*(?=[^<>]*>)");
 
         //---------------------------------------------------------------------
 
@@ -258,13 +258,13 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static void CheckIdNode(Mapping mapping, string idPath, IEnumerable<XPathNavigator> nodes)
         {
-            var idNodes = nodes.Select(n => Commands.GetNode(n, idPath));
+            var idNodes = nodes.Select(n => Commands.GetNode(n, idPath)).Where(n => n != null);
             if (!idNodes.Any())
             {
                 throw new RulesLibraryException(string.Format("Failed to select node for SharePoint List Id: {0}", idPath));
             }
 
-            var lastModifiedNodes = idNodes.Select(n => Commands.GetNode(n, "@*[starts-with(local-name(), 'qRulesLastModified')]"));
+            var lastModifiedNodes = idNodes.Select(n => Commands.GetNode(n, "@*[starts-with(local-name(), 'qRulesLastModified')]")).Where(n => n != null);
             if (!lastModifiedNodes.Any())
             {
                 throw new RulesLibraryException(UNABLE_TO_FIND_LASTMODIFIED_ATT);
