@@ -46,7 +46,7 @@ namespace Norrevik.Tools.RulesLibrary
             String dstDsName = GetParamValue(PARAM_DESTDS, null);
             String dstPath = GetParamValue(PARAM_DESTPATH, null);
 
-            string location = GetParamValue(PARAM_LOCATION, null);
+            string location = GetParamValue(PARAM_LOCATION, LOCATION_LAST_CHILD);
 
             var iter = GetValidNodeSet(GetDataSource(srcDsName), srcPath, ERROR_FAILED_TO_SELECT_SOURCE);
             var sourceNodes = iter.OfType<XPathNavigator>().ToList();
