@@ -144,6 +144,10 @@ namespace Norrevik.Tools.RulesLibrary
         internal string RenderViewsToString(IEnumerable<string> viewNames)
         {
             XmlDocument html = PerformRenderViews(viewNames);
+            if (html == null)
+            {
+                throw new RulesLibraryException("No views were specified to render.");
+            }
             FixEmptyNodes(html);
             return html.OuterXml;
         }
