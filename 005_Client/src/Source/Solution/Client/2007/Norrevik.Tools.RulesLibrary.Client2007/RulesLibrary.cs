@@ -30,6 +30,9 @@ namespace Norrevik.Tools.RulesLibrary
 			WebServiceConnection ws = (WebServiceConnection)FormHost.DataConnections[dsname];
 			ConfigureWebServiceConnection(ws, url);
 
+			string firstListName = null;
+			try
+			{
 			foreach (XPathNavigator attachmentNode in attachmentNodes)
 			{
 				if (string.IsNullOrEmpty(attachmentNode.Value))
@@ -49,12 +52,17 @@ namespace Norrevik.Tools.RulesLibrary
 				attName = GenerateAttachmentName(name, namexpath, attName, attExtension, attachmentNode, nameFormat, out origAttName);
 
 				SetQueryFields(dsname, guid, id, attName, file);
+				if (firstListName == null) firstListName = origListName;
 
 				//Add Attachment
 				AddAttachment_Client(ws, attachmentNode, clear);
 			}
+			}
+			finally
+			{
 			if (origUri != null) ws.ServiceUrl = origUri;
-			if (origListName != null) FormHost.DataSources[((DataConnection)ws).Name].CreateNavigator().SelectSingleNode("//*[starts-with(local-name(), 'listName')]").SetValue(origListName);
+			if (firstListName != null) FormHost.DataSources[((DataConnection)ws).Name].CreateNavigator().SelectSingleNode("//*[starts-with(local-name(), 'listName')]").SetValue(firstListName);
+			}
 		}
 
 		private static string GenerateAttachmentName(string name, string namexpath, string attName, string attExtension, XPathNavigator attachmentNode, string nameFormat, out string originalName)
@@ -315,9 +323,11 @@ namespace Norrevik.Tools.RulesLibrary
 
 			//Get the response
 			response = (HttpWebResponse)request.GetResponse();
+			HttpStatusCode status = response.StatusCode;
+			response.Close();
 
 			//Verify that the file was succesfully deleted
-			if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.NoContent)
+			if (status == HttpStatusCode.OK || status == HttpStatusCode.NoContent)
 			{
 				SetSuccess(SUCCESS_TRUE);
 				return;
