@@ -171,7 +171,7 @@ namespace Norrevik.Tools.RulesLibrary
             bool isattachmenttype = base64Value.StartsWith(BASE64_SIGNATURE_ATTACHMENT);
             if (qdimage)
             {
-                if(isattachmenttype)
+                if(!isattachmenttype)
                     SubmitQdImageToDbxl(submit, autoOpenUrl, fileName, docId, domainid);
                 else
                     return true;
