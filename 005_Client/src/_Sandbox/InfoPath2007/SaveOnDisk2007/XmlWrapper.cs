@@ -29,11 +29,11 @@ namespace Norrevik
 
     internal XmlWrapper SelectSingle(string xpath)
     {
-      return
-        new XmlWrapper(
-          Navigator.SelectSingleNode(
+      XPathNavigator node =
+        Navigator.SelectSingleNode(
           xpath,
-          NamespaceManager), NamespaceManager);
+          NamespaceManager);
+      return node == null ? null : new XmlWrapper(node, NamespaceManager);
     }
 
     public XPathNavigator CreateNavigator()
