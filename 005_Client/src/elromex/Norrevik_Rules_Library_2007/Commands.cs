@@ -21,7 +21,7 @@ namespace Norrevik.Tools.RulesLibrary
         {
             this.FormApplication = application;
             this.InstanceFormHost = formHost;
-            this.QRulesDom = domQRules;
+            this.QRulesDom = commandsNavigator;
         }
 
         // Takes two enumerables, required parameters and optional parameters, and combines them into
