@@ -69,7 +69,7 @@ namespace Norrevik.Tools.RulesLibrary
             {
                 holList = Commands.GetValidNodeSet(Commands.GetDataSource(holShortName), holXPath,
                                  "Holidays node could not be selected.");
-                if (component != "weekdays")
+                if (component.ToLower() != "weekdays")
                     throw new RulesLibraryException(DATEDIFF_ERROR_INVALID_PARAM_COMBINATION);
 
             }
