@@ -272,7 +272,7 @@ namespace Norrevik.Tools.RulesLibrary.XsltExtensions
             bool flag2 = (text2 == null) || text2.Equals("none", StringComparison.InvariantCulture);
             string text3 = flag1 ? string.Empty : this.fmtDate(val, options);
             string text4 = flag2 ? string.Empty : this.fmtTime(val, options);
-            return (text3 + text4);
+            return (text3 + (((text3.Length > 0) && (text4.Length > 0)) ? " " : string.Empty) + text4);
         }
 
         private string fmtNumber(string value, NameValueCollection options)
