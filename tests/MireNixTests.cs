@@ -59,7 +59,8 @@ namespace Norrevik.Tests
                 XmlNamespaceManager ns = Xsf(manifest);
                 Assert.NotNull(manifest.SelectSingleNode("//xsf:file[@name='Norrevik.Tools.RulesLibrary.Browser2010.dll']/xsf:fileProperties/xsf:property[@name='fileType' and @value='rootAssembly']", ns));
                 Assert.NotNull(manifest.SelectSingleNode("//xsf:dataObject[@name='NorrevikRules']/xsf:query/xsf:xmlFileAdapter[@fileUrl='x-soln:///NorrevikRules.xml']", ns));
-                Assert.NotNull(manifest.SelectSingleNode("//xsf2:solutionDefinition[@scriptLanguage='managedCode']/xsf2:managedCode", ns));
+                Assert.NotNull(manifest.SelectSingleNode("//xsf2:solutionDefinition/xsf2:managedCode", ns));
+                Assert.NotNull(manifest.SelectSingleNode("//xsf:solutionProperties[@scriptLanguage='managedCode']", ns));
                 Assert.Null(manifest.SelectSingleNode("/xsf:xDocumentClass/@trustLevel", ns));
                 XmlDocument sample = Load(Path.Combine(folder, "sampledata.xml"));
                 Assert.NotNull(sample.SelectSingleNode("//xd:DataConnection[@Name='NorrevikRules']", Xsf(sample)));

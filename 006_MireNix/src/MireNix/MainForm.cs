@@ -84,6 +84,7 @@ namespace MireNix {
             if(MessageBox.Show("Please back up your form, as qRules injects data connections and a compiled dll.", "qRules", MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk) == DialogResult.OK) {
                 this.Injecting = true;
                 this.buttonInject.Enabled = false;
+                this.buttonUninject.Enabled = false;
                 this.textBoxLog.Text = string.Empty;
                 this.backgroundWorker.RunWorkerAsync(parameters);
             }
@@ -181,7 +182,7 @@ namespace MireNix {
             } finally {
                 //Cleanup
                 try {
-                    Directory.Delete(tempFolder, true);
+                    Directory.Delete(Path.GetDirectoryName(tempFolder), true);
                 } catch(Exception) { }
             }
         }
@@ -276,13 +277,14 @@ namespace MireNix {
                 this.LogLine("xsf2:managedCode node already exists, skipping");
             }
 
-            if(manifestDocument.GetNode("/xsf:xDocumentClass/xsf:applicationParameters/xsf:solutionProperties") == null) {
+            XmlNode solutionPropertiesNode = manifestDocument.GetNode("/xsf:xDocumentClass/xsf:applicationParameters/xsf:solutionProperties");
+            if(solutionPropertiesNode == null) {
                 throw new ApplicationException("xsf:solutionProperties");
             }
 
-            if(manifestDocument.GetNode(solutionDefinitionNode, "@scriptLanguage") == null) {
+            if(manifestDocument.GetNode(solutionPropertiesNode, "@scriptLanguage") == null) {
                 this.LogLine("Adding the missing scriptLanguage attribute on the xsf:solutionsProperties node");
-                solutionDefinitionNode.CreateNavigator().CreateAttribute(string.Empty, "scriptLanguage", string.Empty, "managedCode");
+                solutionPropertiesNode.CreateNavigator().CreateAttribute(string.Empty, "scriptLanguage", string.Empty, "managedCode");
             } else {
                 this.LogLine("scriptLanguage attribute already present, skipping");
             }
@@ -551,6 +553,7 @@ namespace MireNix {
         private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
             this.Injecting = false;
             this.buttonInject.Enabled = true;
+            this.buttonUninject.Enabled = true;
             InjectionResult? result = e.Result as InjectionResult?;
             if(result == InjectionResult.Success || result == InjectionResult.Failed) {
                 MessageBox.Show((result == InjectionResult.Success) ? "Injected successfully" : "An error occurred during the injection", "qRules");
@@ -813,7 +816,7 @@ namespace MireNix {
             } finally {
                 //Cleanup
                 try {
-                    Directory.Delete(tempFolder, true);
+                    Directory.Delete(Path.GetDirectoryName(tempFolder), true);
                 } catch(Exception) { }
             }
         }
