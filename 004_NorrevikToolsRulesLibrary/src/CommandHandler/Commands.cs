@@ -829,7 +829,7 @@ namespace Norrevik.Tools.RulesLibrary
             g_Command = ""; g_Parameter = null;
             Regex rex = new Regex("^(?<Command>\\w+)(?<Params>.+)?$", RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.IgnoreCase);
             Match m = rex.Match(commandline);
-            if (m.Groups.Count == 0)
+            if (!m.Success)
             {
                 throw new RulesLibraryException(COMMANDS_ERROR_UNRECOGNIZED_COMMAND);
             }
