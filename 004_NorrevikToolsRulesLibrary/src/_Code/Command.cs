@@ -973,9 +973,18 @@ namespace Norrevik.Tools.RulesLibrary
                         }
 						if (listGuid != Guid.Empty)
 						{
-							if (spWeb.Lists[listGuid] != null)
+							SPList foundList = null;
+							try
 							{
-								GetTermSetsForList(spWeb.Lists[listGuid], infos);
+								foundList = spWeb.Lists[listGuid];
+							}
+							catch (Exception)
+							{
+								// the list does not exist in the web
+							}
+							if (foundList != null)
+							{
+								GetTermSetsForList(foundList, infos);
 							}
 						}
 						else
@@ -1141,12 +1150,22 @@ namespace Norrevik.Tools.RulesLibrary
 				using (SPWeb spWeb = spSite.OpenWeb())
 				{
 					SPUser spUser = spWeb.CurrentUser;
-					if (!String.IsNullOrEmpty(username) && !String.Equals(spUser.LoginName, username, StringComparison.InvariantCultureIgnoreCase))
+					if (!String.IsNullOrEmpty(username) && (spUser == null || !String.Equals(spUser.LoginName, username, StringComparison.InvariantCultureIgnoreCase)))
 					{
 						bool aus = spWeb.AllowUnsafeUpdates;
 						spWeb.AllowUnsafeUpdates = true;
-						spUser = spWeb.EnsureUser(username);
-						spWeb.AllowUnsafeUpdates = aus;
+						try
+						{
+							spUser = spWeb.EnsureUser(username);
+						}
+						catch (Exception)
+						{
+							spUser = null;
+						}
+						finally
+						{
+							spWeb.AllowUnsafeUpdates = aus;
+						}
 					}
 
 					if (spUser == null)
