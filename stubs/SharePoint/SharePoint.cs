@@ -57,8 +57,8 @@ namespace Microsoft.SharePoint
             }
         }
 
-        /// <summary>Finds a user listed in users.xml; null when unknown.</summary>
-        public SPUser EnsureUser(string logonName) => FindUser(logonName);
+        /// <summary>Finds a user listed in users.xml; throws, as SharePoint does, when unknown.</summary>
+        public SPUser EnsureUser(string logonName) => FindUser(logonName) ?? throw new ArgumentException("The user does not exist or is not unique: " + logonName);
 
         public SPFile GetFile(string strUrl) => new SPFile(this, SiteRelative(strUrl));
 

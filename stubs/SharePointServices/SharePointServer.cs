@@ -138,7 +138,9 @@ namespace SharePointServices
                     break;
                 case "GetUserProfileByName":
                     string account = Field(request, "AccountName") ?? "";
-                    SPUser user = account.Length == 0 ? web.CurrentUser : web.EnsureUser(account) ?? throw new ArgumentException("A user with the account name " + account + " could not be found.");
+                    SPUser user;
+                    try { user = account.Length == 0 ? web.CurrentUser : web.EnsureUser(account); }
+                    catch (ArgumentException) { throw new ArgumentException("A user with the account name " + account + " could not be found."); }
                     XNamespace profile = request.Name.Namespace;
                     result = new[] { Tuple.Create("AccountName", user.LoginName), Tuple.Create("PreferredName", user.Name) }.Select(p => new XElement(profile + "PropertyData",
                         new XElement(profile + "Name", p.Item1), new XElement(profile + "Values", new XElement(profile + "ValueData", new XElement(profile + "Value", p.Item2)))));

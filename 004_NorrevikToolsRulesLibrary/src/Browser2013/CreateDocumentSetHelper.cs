@@ -94,7 +94,7 @@ namespace Norrevik.Tools.RulesLibrary
         {
             try
             {
-                return string.IsNullOrEmpty(value) ? null : sPWeb.Users[value];
+                return string.IsNullOrEmpty(value) ? null : sPWeb.EnsureUser(value);
             }
             catch
             {
@@ -117,7 +117,7 @@ namespace Norrevik.Tools.RulesLibrary
 
             throw new RulesLibraryException(
                     string.Format(message,
-                                  CreationInfo.ContentType,
+                                  string.IsNullOrEmpty(CreationInfo.ContentType) ? DefaultDocumentSetType : CreationInfo.ContentType,
                                   CreationInfo.LibraryName));
         }
 
