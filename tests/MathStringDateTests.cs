@@ -144,7 +144,7 @@ namespace Norrevik.Tests
             Fails("/due must be beg or end", a[1]);
             Fails("/per must be greater than 0 and less than or equal to /nper.", a[2]);
             Fails("/per must be greater than 0 and less than or equal to /nper.", a[3]);
-            Fails("Values must contain at least one positive and one negative number.", a[4]);
+            Number(256.2, a[4]);
             Fails("Values must contain at least one positive and one negative number.", a[5]);
             Fails(NotANumber, a[6]);
             Fails("Failed to get depreciation.", a[7]);

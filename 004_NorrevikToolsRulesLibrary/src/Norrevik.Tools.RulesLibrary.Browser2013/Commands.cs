@@ -290,7 +290,11 @@ namespace Norrevik.Tools.RulesLibrary
             try
             {
                 double dbl_rate = double.Parse(rate);
-                double[] dblarr_values = ConvertValuesToDoubleArray(values);
+                double[] dblarr_values = values.Split(',').Select(v => double.Parse(v)).ToArray();
+                if (dblarr_values.Length < 2)
+                {
+                    throw new RulesLibraryException(VALUES_RANGE_ERROR);
+                }
 
                 double result = Financial.NPV(dbl_rate, ref dblarr_values);
                 SetResult(result.ToString());
@@ -829,6 +833,7 @@ namespace Norrevik.Tools.RulesLibrary
                     siteUrl = string.IsNullOrEmpty(userDefinedSiteUrl) ? templateUrl : userDefinedSiteUrl; 
                 }
 
+                SetResult("");
                 using (Microsoft.SharePoint.SPSite site = new Microsoft.SharePoint.SPSite(siteUrl))
                 {
                     site.AllowUnsafeUpdates = true;
@@ -841,7 +846,6 @@ namespace Norrevik.Tools.RulesLibrary
                         list.Update();
                     }
                 }
-                SetResult("");
             }
             catch (Exception e)
             {
@@ -861,15 +865,16 @@ namespace Norrevik.Tools.RulesLibrary
         /// <param name="clear">If true- the base64 node will be deleted after populating the list attachment if possible.  If it's a QDImage control, the attributes will be left and the link will be updated to the attachment path.  If it's a multi-valued/repeating node only the first value will delete or the link updated.</param>
         internal static void AttachToSharePointList_Browser(Microsoft.SharePoint.SPList list, int id, System.Xml.XPath.XPathNodeIterator attachmentNodes, string name, string namexpath, string nameFormat, bool clear)
         {
+            Microsoft.SharePoint.SPListItem listItem;
             try
             {
-                Microsoft.SharePoint.SPListItem listItem = list.GetItemById(id);
-                AttachToSharePointList_Browser(listItem, attachmentNodes, name, namexpath, nameFormat, clear);
+                listItem = list.GetItemById(id);
             }
             catch (ArgumentException)
             {
                 throw new RulesLibraryException(String.Format(ATTACHTOSHAREPOINTLIST_ERROR_ID_DOES_NOT_EXIST, id));
             }
+            AttachToSharePointList_Browser(listItem, attachmentNodes, name, namexpath, nameFormat, clear);
         }
         
         /// <summary>
