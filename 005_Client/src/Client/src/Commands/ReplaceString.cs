@@ -18,10 +18,13 @@ namespace Norrevik.Tools.RulesLibrary
         internal static Regex GetRegex(string regexString)
         {
             Regex regex;
-            if (!s_regexCache.TryGetValue(regexString, out regex))
+            lock (s_regexCache)
             {
-                regex = new Regex(regexString);
-                s_regexCache.Add(regexString, regex);
+                if (!s_regexCache.TryGetValue(regexString, out regex))
+                {
+                    regex = new Regex(regexString);
+                    s_regexCache.Add(regexString, regex);
+                }
             }
             return regex;
         }
