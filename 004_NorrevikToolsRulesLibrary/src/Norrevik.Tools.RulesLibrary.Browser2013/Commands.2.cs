@@ -549,7 +549,7 @@ namespace Norrevik.Tools.RulesLibrary
             if (XPathNodeType.Attribute != node.NodeType && value.CompareTo(string.Empty) != 0)
             {
                 //If we're giving a non-blank value to a node that is NIL, remove the NIL attribute
-                XPathNavigator nilAttr = node.SelectSingleNode(string.Format("@*[namespace-uri() = '{0}']", XSL_NAMESPACE_URI_NIL));
+                XPathNavigator nilAttr = node.SelectSingleNode(string.Format("@*[local-name() = 'nil' and namespace-uri() = '{0}']", XSL_NAMESPACE_URI_NIL));
                 if (nilAttr != null) nilAttr.DeleteSelf();
             }
 
