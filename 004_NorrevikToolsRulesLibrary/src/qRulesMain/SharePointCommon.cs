@@ -31,7 +31,7 @@ namespace Norrevik.Tools.RulesLibrary
             XPathNavigator shpItemsGroup = GetShpItemsGroup(mapping);
             XPathNodeIterator shpItemsIt = shpItemsGroup.Select("SharePointItem");
 
-            if (shpItemsIt.Count != shpListItems.Count())
+            if (shpItemsIt.Count > 0)
             {
                 Commands.DeleteNodes(shpItemsIt);
             }
@@ -237,7 +237,7 @@ namespace Norrevik.Tools.RulesLibrary
                 string ext = Path.GetExtension(fileName);
                 string checkedName = name.Substring(0, maxLength - ext.Length - 1);
                 string finalName = string.IsNullOrEmpty(ext)
-                    ? checkedName : Path.ChangeExtension(checkedName, ext);
+                    ? checkedName : checkedName + ext;
                 return MakeSharePointFileName(finalName);
             }
             else
