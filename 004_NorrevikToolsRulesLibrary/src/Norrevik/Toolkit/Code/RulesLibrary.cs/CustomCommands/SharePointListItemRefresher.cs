@@ -21,7 +21,7 @@ namespace Norrevik.Tools.RulesLibrary
         protected const string UNABLE_TO_FIND_LASTMODIFIED_ATT = "Unable to find qRulesLastModified attribute.";
         protected const string UNABLE_TO_UPDATE_RT_NODE = "Unable to update rich text node for item {0}.";
         private static Regex RxGetShpLookupId = new Regex(@"^(?<id>\d+);#.+");
-        private static Regex RxUnquotedAttributes = new Regex(@"(?<=<[^<>]*\w+\s*=\s*)(?!"")[^\s>]*(?=[^<>]*>)");
+        private static Regex RxUnquotedAttributes = new Regex(@"(?<=<(?:[^<>""]*""[^""]*"")*[^<>""]*\w+\s*=\s*)(?!"")[^\s>]*(?=[^<>]*>)");
 
         internal void RefreshSharePointListItems(RefreshListItemSettings settings, Mapping mapping, IEnumerable<XPathNavigator> baseNodes)
         {
