@@ -49,11 +49,11 @@ namespace Norrevik.Tools.RulesLibrary
 					{
 						if(string.IsNullOrEmpty(version))
 						{
-							replVer = Regex.Replace(dbxl,patt,string.Empty);
+							replVer = Regex.Replace(dbxl,patt,string.Empty,RegexOptions.IgnoreCase);
 						}
 						else
 						{
-							replVer = Regex.Replace(dbxl,patt,"version=\"" + version + "\"");
+							replVer = Regex.Replace(dbxl,patt,"version=\"" + version + "\"",RegexOptions.IgnoreCase);
 						}
 
 					}
