@@ -185,7 +185,7 @@ namespace Norrevik.Tools.RulesLibrary
         {
             string nodeXPath = string.IsNullOrEmpty(mappingName)
                                    ? "//*[local-name() = 'Mappings']"
-                                   : "//Mappings[@mappingName = " + ToXPathLiteral(mappingName) + "]";
+                                   : "//*[local-name() = 'Mappings'][@mappingName = " + ToXPathLiteral(mappingName) + "]";
             return nodeXPath;
         }
 
