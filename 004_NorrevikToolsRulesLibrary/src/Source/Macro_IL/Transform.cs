@@ -215,7 +215,10 @@ namespace Norrevik.Tools.RulesLibrary
             {
                 var xmlDocument = new XmlDocument();
                 xmlDocument.XmlResolver = null;
-                xmlDocument.Load(Commands.GetTemplateFile(sourceFile));
+                using (Stream stream = Commands.GetTemplateFile(sourceFile))
+                {
+                    xmlDocument.Load(stream);
+                }
                 return xmlDocument.CreateNavigator();
             }
             catch (Exception e)
@@ -288,7 +291,10 @@ namespace Norrevik.Tools.RulesLibrary
         {
             var transformXml = new XmlDocument();
             transformXml.XmlResolver = null;
-            transformXml.Load(Commands.GetTemplateFile(fileName));
+            using (Stream stream = Commands.GetTemplateFile(fileName))
+            {
+                transformXml.Load(stream);
+            }
             if (isView)
             {
                 // Files generated from the builder view the transform on another page, pre transform them to make the relative resource references work properly.
