@@ -46,7 +46,7 @@ namespace Norrevik.Tests
                 Assert.Contains("Result: Pears;Apples;Figs;Pears", output);
                 Assert.Contains("Result: " + list + "&FilterField1=Item&FilterValue1=Pears\n", output);
                 Assert.Contains("Result: 30;5", output);
-                Assert.Contains("XMLDATA=TRUE&FilterField1=Item&FilterValue1=Pears&FilterField2=Amount&FilterValue2=5\n", output);
+                Assert.Contains("Result: " + list + "&FilterField1=Item&FilterValue1=Pears&FilterField2=Amount&FilterValue2=5\n", output);
                 Assert.Contains("Result: 5\n", output);
                 Assert.Contains("Error: Parameter count mismatch for filter and value.", output);
                 Assert.Contains("Result: " + file + "\n", output);

@@ -75,7 +75,8 @@ namespace Norrevik.Tests
                 "SetValue /xpath=/my:myFields/my:Nothing /value=1\n" +
                 "GetValue /xpath=/my:myFields/my:Customer /resultxpath=/my:myFields/my:Total\n" +
                 "GetValue /xpath=/my:myFields/my:Customer /resultdestds=NorrevikRules /resultxpath=/NorrevikRules/Missing\n" +
-                Rules("/NorrevikRules/ExecutionHistory/History[8]/Command"), "--dump");
+                Rules("/NorrevikRules/ExecutionHistory/History[8]/Command") +
+                "-SetValue /xpath=/my:myFields/my:Customer /value=1\n", "--dump");
             string[][] results = RunFormHelper.Results(output);
 
             Assert.Equal("true", results[0][1]);
@@ -91,6 +92,7 @@ namespace Norrevik.Tests
             Assert.StartsWith("Failed to select the destination node. Result has been returned to the result node.", results[8][2]);
             // every command line but the comment leaves a History entry
             Assert.Equal("GetValue /xpath=/my:myFields/my:Customer /resultdestds=NorrevikRules /resultxpath=/NorrevikRules/Missing", results[9][0]);
+            Assert.StartsWith("Command not recognized.", results[10][2]);
 
             XmlDocument form = RunFormHelper.Dump(output);
             Assert.Equal("Ann Lee", form.SelectSingleNode("/my:myFields/my:Total", RunFormHelper.My(form)).InnerText);

@@ -198,7 +198,8 @@ namespace Norrevik.Tests
                 "Decrypt /xpath=" + Row2Item + " /pass=/my:myFields/my:OrderDate\n" +
                 "Decrypt /xpath=" + Row2Item + " /pass=/my:myFields/my:Total\n" +
                 "Encrypt /xpath=" + Row2Item + " /pass=/my:myFields/my:Total\n" +
-                "GenerateGuid /format=N\nGenerateGuid /format=X\n", out form);
+                "GenerateGuid /format=N\nGenerateGuid /format=X\nEncode /text=http://x/a b /type=uri\n" +
+                "Encode /text=v1.2" + new string('x', 130) + ".txt /type=sharePointFilename\n", out form);
 
             Assert.Equal(new[] { "a%20b/%c3%a9", "a b/c", "&lt;b&gt;Tom &amp; &quot;Jerry&quot;&lt;/b&gt;", "<b>&'", "a%20b%2Fc" }, a.Take(5).Select(x => x.Result));
             Fails("Could not encode text. Message Unknown value for /type parameter: rot13", a[5]);
@@ -213,6 +214,8 @@ namespace Norrevik.Tests
             Assert.Equal("", Field(form, "/my:myFields/my:Total"));
             Assert.Matches("^[0-9a-f]{32}$", a[15].Result);
             Fails("GenerateGuid Format must be one of the following: N, D, B or P", a[16]);
+            Assert.Equal("http://x/a%20b", a[17].Result);
+            Assert.Equal("v1.2" + new string('x', 119) + ".txt", a[18].Result);
         }
 
         [Fact]
@@ -230,7 +233,8 @@ namespace Norrevik.Tests
                 "ConvertTimeZone /datetime=2024-07-01 12:00 /tzresult=" + TimeZoneInfo.Local.Id + " /format=HH:mm\nGetTimeZone\n" +
                 "DateAdd /date=2024-01-01\nDateAdd /date=2024-01-01 /days=one\nDateDiff /date1=2024-01-01 /date2=later\n" +
                 "DateDiff /date1=2024-01-01 /date2=2024-01-02 /component=fortnights\nGetWeekDay /day=funday\n" +
-                "ConvertTimeZone /datetime=2024-07-01 /tzresult=Mars/Olympus\nFormatDate /date=someday\n", out form);
+                "ConvertTimeZone /datetime=2024-07-01 /tzresult=Mars/Olympus\nFormatDate /date=someday\n" +
+                "DateDiff /date1=2024-03-15 /date2=2024-03-01 /component=WeekDays /xpathhol=/my:myFields/my:OrderDate\n", out form);
 
             Assert.Equal(new[] { "", "2024-02-29", "2024-12-30T22:30:00", "10", "26.5", "20240305 14:07", "366", "2024-03-04",
                 DateTime.Now.Year.ToString(), "2024-07-01 08:00", "12:00", TimeZoneInfo.Local.Id }, a.Take(12).Select(x => x.Result));
@@ -242,6 +246,7 @@ namespace Norrevik.Tests
             Fails("Invalid day parameter", a[16]);
             Fails("An error occurred trying to get information for a time zone.", a[17]);
             Fails("Usage is:", a[18]);
+            Assert.Equal("10", a[19].Result);
         }
     }
 }

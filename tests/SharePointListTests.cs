@@ -116,6 +116,7 @@ namespace Norrevik.Tests
 
             string[][] results = RunFormHelper.Results(output);
             Assert.Equal(new[] { "true", "true", "true" }, results.Skip(3).Take(3).Select(r => r[1]));
+            Assert.Equal(Site + "/Lists/Orders/Attachments/1/notes.txt", results[3][0]);
             Assert.Equal("notes.txt", results[4][0]);
             Assert.Equal("An error occurred adding the attachment: Item '9' does not exist. It may have been deleted by another user.", results[6][2].Split(new[] { " Extended" }, 2, StringSplitOptions.None)[0]);
             Assert.StartsWith("ID provided is not a valid numeric value", results[7][2]);

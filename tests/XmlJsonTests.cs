@@ -170,7 +170,8 @@ namespace Norrevik.Tests
                 "Transform /xsltfile=items.xsl /sourcefile=orders.xml /destds=NorrevikRules /destpath=/NorrevikRules/Context/@filtered /tostring=true",
                 "GetValue /dsname=NorrevikRules /xpath=/NorrevikRules/Context/@filtered",
                 "Transform /xsltfile=declared.xsl /destpath=/my:myFields/my:Total /excluderoot=true",
-                "Transform /xsltfile=rows.xsl /destpath=/my:myFields/my:OrderDate /format=base64 /resultfilename=rows.xml"));
+                "Transform /xsltfile=rows.xsl /destpath=/my:myFields/my:OrderDate /format=base64 /resultfilename=rows.xml",
+                "Transform /xsltfile=rows.xsl /destpath=/my:myFields/my:Summary /tostring=true /excluderoot=true /setresult=true"));
 
             Assert.All(r, reply => AssertReply(reply, "true"));
             XmlNamespaceManager my = RunFormHelper.My(dump);
@@ -184,6 +185,7 @@ namespace Norrevik.Tests
             string attachment = Value(dump, "/my:myFields/my:OrderDate[not(@*[local-name() = 'nil'])]");
             Assert.StartsWith("x0lGQRQAAAAB", attachment);
             Assert.EndsWith("<my:Line>Figs=7</my:Line></my:Summary>", Encoding.UTF8.GetString(Convert.FromBase64String(attachment)));
+            Assert.StartsWith("<my:Line", r[9][0]);
         }
 
         [Fact]
