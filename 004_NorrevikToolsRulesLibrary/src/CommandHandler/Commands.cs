@@ -485,7 +485,10 @@ namespace Norrevik.Tools.RulesLibrary
         {
             XmlDocument dom = new XmlDocument();
             dom.XmlResolver = null;
-            dom.Load(FormHost.Template.OpenFileFromPackage("sampledata.xml"));
+            using (Stream sampleStream = FormHost.Template.OpenFileFromPackage("sampledata.xml"))
+            {
+                dom.Load(sampleStream);
+            }
 
             return dom.CreateNavigator();
         }
@@ -826,7 +829,7 @@ namespace Norrevik.Tools.RulesLibrary
             g_Command = ""; g_Parameter = null;
             Regex rex = new Regex("^(?<Command>\\w+)(?<Params>.+)?$", RegexOptions.Compiled | RegexOptions.Singleline | RegexOptions.IgnoreCase);
             Match m = rex.Match(commandline);
-            if (m.Groups.Count == 0)
+            if (!m.Success)
             {
                 throw new RulesLibraryException(COMMANDS_ERROR_UNRECOGNIZED_COMMAND);
             }

@@ -851,7 +851,7 @@ namespace Norrevik.Tools.RulesLibrary
 
 				string prefix = FormHost.NamespaceManager.LookupPrefix(SHAREPOINT_TAXONOMY_NAMESPACE);
 				string xpathSsp = string.Format("/dfs:myFields/dfs:queryFields/{0}:GetTermSets/{0}:sharedServiceIds", prefix);
-				string xpathTerm = "/dfs:myFields/dfs:queryFields/ns3:GetTermSets/ns3:termSetIds";
+				string xpathTerm = string.Format("/dfs:myFields/dfs:queryFields/{0}:GetTermSets/{0}:termSetIds", prefix);
 
 				XPathNavigator nodeSsp = domGetTermSets.SelectSingleNode(xpathSsp, FormHost.NamespaceManager);
 				string sspSsp = nodeSsp == null ? null : nodeSsp.Value;
@@ -896,9 +896,9 @@ namespace Norrevik.Tools.RulesLibrary
 				System.Text.StringBuilder clientVersions = new System.Text.StringBuilder();
 
 				sspIds.Append("<sspIds>");
-				clientTimeStamps.Append("<clientTimeStamps>");
+				clientTimeStamps.Append("<dateTimes>");
 				termSetIdsNew.Append("<termSetIds>");
-				clientVersions.Append("<clientVersions>");
+				clientVersions.Append("<versions>");
 
 				foreach (TermInfo term in dtermSets.Values)
 				{
@@ -909,9 +909,9 @@ namespace Norrevik.Tools.RulesLibrary
 				}
 
 				sspIds.Append("</sspIds>");
-				clientTimeStamps.Append("</clientTimeStamps>");
+				clientTimeStamps.Append("</dateTimes>");
 				termSetIdsNew.Append("</termSetIds>");
-				clientVersions.Append("</clientVersions>");
+				clientVersions.Append("</versions>");
 
 
 				string xpathSspNew = string.Format("/dfs:myFields/dfs:queryFields/{0}:GetTermSets/{0}:sharedServiceIds", prefix);
@@ -973,9 +973,18 @@ namespace Norrevik.Tools.RulesLibrary
                         }
 						if (listGuid != Guid.Empty)
 						{
-							if (spWeb.Lists[listGuid] != null)
+							SPList foundList = null;
+							try
 							{
-								GetTermSetsForList(spWeb.Lists[listGuid], infos);
+								foundList = spWeb.Lists[listGuid];
+							}
+							catch (Exception)
+							{
+								// the list does not exist in the web
+							}
+							if (foundList != null)
+							{
+								GetTermSetsForList(foundList, infos);
 							}
 						}
 						else
@@ -1141,12 +1150,22 @@ namespace Norrevik.Tools.RulesLibrary
 				using (SPWeb spWeb = spSite.OpenWeb())
 				{
 					SPUser spUser = spWeb.CurrentUser;
-					if (!String.IsNullOrEmpty(username) && !String.Equals(spUser.LoginName, username, StringComparison.InvariantCultureIgnoreCase))
+					if (!String.IsNullOrEmpty(username) && (spUser == null || !String.Equals(spUser.LoginName, username, StringComparison.InvariantCultureIgnoreCase)))
 					{
 						bool aus = spWeb.AllowUnsafeUpdates;
 						spWeb.AllowUnsafeUpdates = true;
-						spUser = spWeb.EnsureUser(username);
-						spWeb.AllowUnsafeUpdates = aus;
+						try
+						{
+							spUser = spWeb.EnsureUser(username);
+						}
+						catch (Exception)
+						{
+							spUser = null;
+						}
+						finally
+						{
+							spWeb.AllowUnsafeUpdates = aus;
+						}
 					}
 
 					if (spUser == null)

@@ -21,7 +21,7 @@ namespace Norrevik.Tools.RulesLibrary
         protected const string UNABLE_TO_FIND_LASTMODIFIED_ATT = "Unable to find qRulesLastModified attribute.";
         protected const string UNABLE_TO_UPDATE_RT_NODE = "Unable to update rich text node for item {0}.";
         private static Regex RxGetShpLookupId = new Regex(@"^(?<id>\d+);#.+");
-        private static Regex RxUnquotedAttributes = new Regex(@"(?<=<[^<>]*\w+\s*=\s*)(?!"")[^\s>]*(?=[^<>]*>)");
+        private static Regex RxUnquotedAttributes = new Regex(@"(?<=<(?:[^<>""]*""[^""]*"")*[^<>""]*\w+\s*=\s*)(?!"")[^\s>]*(?=[^<>]*>)");
 
         internal void RefreshSharePointListItems(RefreshListItemSettings settings, Mapping mapping, IEnumerable<XPathNavigator> baseNodes)
         {
@@ -202,12 +202,12 @@ namespace Norrevik.Tools.RulesLibrary
 
         private static void CheckIdNode(Mapping mapping, string idPath, IEnumerable<XPathNavigator> nodes)
         {
-            var idNodes = nodes.Select(n => Commands.GetNode(n, idPath));
+            var idNodes = nodes.Select(n => Commands.GetNode(n, idPath)).Where(n => n != null);
             if ( ! idNodes.Any())
             {
                 throw new RulesLibraryException(string.Format("Failed to select node for SharePoint List Id: {0}", idPath));
             }
-            var modifiedNodes = idNodes.Select(n => Commands.GetNode(n, "@*[starts-with(local-name(), 'qRulesLastModified')]"));
+            var modifiedNodes = idNodes.Select(n => Commands.GetNode(n, "@*[starts-with(local-name(), 'qRulesLastModified')]")).Where(n => n != null);
             if ( ! modifiedNodes.Any())
             {
                 throw new RulesLibraryException(UNABLE_TO_FIND_LASTMODIFIED_ATT);
