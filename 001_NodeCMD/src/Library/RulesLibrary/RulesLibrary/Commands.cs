@@ -943,7 +943,7 @@ namespace Norrevik.Tools.RulesLibrary
             {
                 // Keep this stuff no matter what.
                 ClearCommand();
-                try //See issue 168: hard to reproduce, but always seems to fail with a null reference exception when using firefox
+                try //Hard to reproduce, but always seems to fail with a null reference exception when using firefox
                 {
                     FormHost.CurrentView.EnableAutoUpdate();
                 }
