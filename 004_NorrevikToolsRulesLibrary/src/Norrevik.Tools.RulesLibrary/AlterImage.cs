@@ -123,17 +123,17 @@ namespace Norrevik.Tools.RulesLibrary
                 Size dimensions = DetermineDimensions(settings, image);
                 using (Bitmap resizedImage = new Bitmap(dimensions.Width, dimensions.Height))
                 {
-                ImageFormat format = GetFormat(settings.Format, originalFormat);
+                    ImageFormat format = GetFormat(settings.Format, originalFormat);
 
-                int quality = settings.Quality ?? 100;
+                    int quality = settings.Quality ?? 100;
 
-                using (Graphics g = Graphics.FromImage(resizedImage))
-                {
-                    g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(image, 0, 0, dimensions.Width, dimensions.Height);
-                }
+                    using (Graphics g = Graphics.FromImage(resizedImage))
+                    {
+                        g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+                        g.DrawImage(image, 0, 0, dimensions.Width, dimensions.Height);
+                    }
 
-                return ImageToBytes(resizedImage, format, quality);
+                    return ImageToBytes(resizedImage, format, quality);
                 }
             }
             catch (Exception ex)

@@ -194,7 +194,6 @@ namespace Norrevik.Tools.RulesLibrary
                 UpdateListItemFields(listItem, updateNode);
                 listItem.Update();
                 return UpdateIDandLastModified(listItem, nodes, mapping, updateNode, idXpath);
-
             }
             catch (Exception ex)
             {
