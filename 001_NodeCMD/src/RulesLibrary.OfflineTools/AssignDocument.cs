@@ -130,7 +130,7 @@ namespace Norrevik.Tools.RulesLibrary
             Commands.SetResult(submissionResult);
 
             SuccessValue success = (submissionResult.Equals("")) ? SuccessValue.Failed : SuccessValue.OK;
-            return new CommandResult { Success = success };
+            return new CommandResult { Result = submissionResult, Success = success };
         }
 
         private static void GetUserIdentity(string userInfo, out string modifiedByAlias, out string modifiedByName)
