@@ -23,8 +23,8 @@ namespace Norrevik.Tools.RulesLibrary
             string dsNameDest = GetParamValue("dsnamedest");
             string sTimeOut = GetParamValue("timeout");
 
-            dsNameSrc = "GetTermsByLabel"; //hardcoded the "GetTermsByLabel" datasource as a part of aligning with the calling code.
-            dsNameDest = "NorrevikRules_TermSets";
+            if (string.IsNullOrEmpty(dsNameSrc)) dsNameSrc = "GetTermsByLabel"; //defaults to the "GetTermsByLabel" datasource as a part of aligning with the calling code.
+            if (string.IsNullOrEmpty(dsNameDest)) dsNameDest = "NorrevikRules_TermSets";
 
             int iTimeOut;
             if (!int.TryParse(sTimeOut, out iTimeOut))

@@ -24,8 +24,8 @@ namespace Norrevik.Tools.RulesLibrary
             string dsnamedest = GetParamValue("dsnamedest", null);
             string sTimeout = GetParamValue("timeout", null);
 
-            dsnamesrc = "GetTermsByLabel";
-            dsnamedest = "NorrevikRules_TermSets";
+            if (string.IsNullOrEmpty(dsnamesrc)) dsnamesrc = "GetTermsByLabel";
+            if (string.IsNullOrEmpty(dsnamedest)) dsnamedest = "NorrevikRules_TermSets";
             
             int iTimeout;
             if (!int.TryParse(sTimeout, out iTimeout))
