@@ -194,7 +194,7 @@ namespace Norrevik.Tools.RulesLibrary
 
             string regex = "version=\"[0-9]+\"";
             string strOldVal = navPi.Value;
-            string strNewVal = String.Empty;
+            string strNewVal = strOldVal;
 
             if (Regex.IsMatch(strOldVal, regex, RegexOptions.IgnoreCase))
             {
