@@ -361,6 +361,9 @@ namespace Norrevik.Tools.RulesLibrary
             WebServiceConnection ws = (WebServiceConnection)FormHost.DataConnections[dsname];
             ConfigureWebServiceConnection(ws, url);
 
+            string firstListName = null;
+            try
+            {
             foreach (XPathNavigator node in attachmentNodes)
             {
                 if (string.IsNullOrEmpty(node.Value))
@@ -378,18 +381,22 @@ namespace Norrevik.Tools.RulesLibrary
                 GetBase64Values(base64Value, out attName, out attExtension, out attLength, out fileBytes);
                 attName = GenerateAttachmentName(name, namexpath, attName, attExtension, node, nameFormat, out origAttName);
                 SetQueryFields(dsname, guid, id, attName, fileBytes);
+                if (firstListName == null) firstListName = origListName;
 
                 AddAttachment_Client(ws, node, clear);
             }
-
+            }
+            finally
+            {
             if (origUri != null)
             {
                 ws.ServiceUrl = origUri;
             }
 
-            if (origListName != null)
+            if (firstListName != null)
             {
-                FormHost.DataSources[ws.Name].CreateNavigator().SelectSingleNode("//*[starts-with(local-name(), 'listName')]").SetValue(origListName);
+                FormHost.DataSources[ws.Name].CreateNavigator().SelectSingleNode("//*[starts-with(local-name(), 'listName')]").SetValue(firstListName);
+            }
             }
         }
 
@@ -661,8 +668,10 @@ namespace Norrevik.Tools.RulesLibrary
 
             HttpWebResponse response = null;
             response = (HttpWebResponse)request.GetResponse();
+            HttpStatusCode status = response.StatusCode;
+            response.Close();
 
-            if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.NoContent)
+            if (status == HttpStatusCode.OK || status == HttpStatusCode.NoContent)
             {
                 SetSuccess(SUCCESS_TRUE);
             }
