@@ -199,7 +199,10 @@ namespace Norrevik.Tests
                 "Decrypt /xpath=" + Row2Item + " /pass=/my:myFields/my:Total\n" +
                 "Encrypt /xpath=" + Row2Item + " /pass=/my:myFields/my:Total\n" +
                 "GenerateGuid /format=N\nGenerateGuid /format=X\nEncode /text=http://x/a b /type=uri\n" +
-                "Encode /text=v1.2" + new string('x', 130) + ".txt /type=sharePointFilename\n", out form);
+                "Encode /text=v1.2" + new string('x', 130) + ".txt /type=sharePointFilename\n" +
+                "SetValue /xpath=/my:myFields/my:Rows/my:Row[1]/my:Item /value=\nSetValue /xpath=/my:myFields/my:Total /value=k\n" +
+                "Encrypt /xpath=/my:myFields/my:Rows/my:Row/my:Item /pass=/my:myFields/my:Total /clear=false\n" +
+                "Decrypt /xpath=/my:myFields/my:Rows/my:Row/my:Item /pass=/my:myFields/my:Total\n", out form);
 
             Assert.Equal(new[] { "a%20b/%c3%a9", "a b/c", "&lt;b&gt;Tom &amp; &quot;Jerry&quot;&lt;/b&gt;", "<b>&'", "a%20b%2Fc" }, a.Take(5).Select(x => x.Result));
             Fails("Could not encode text. Message Unknown value for /type parameter: rot13", a[5]);
@@ -216,6 +219,7 @@ namespace Norrevik.Tests
             Fails("GenerateGuid Format must be one of the following: N, D, B or P", a[16]);
             Assert.Equal("http://x/a%20b", a[17].Result);
             Assert.Equal("v1.2" + new string('x', 119) + ".txt", a[18].Result);
+            Assert.Equal(new[] { "", "Apples", "Figs" }, new[] { 1, 2, 3 }.Select(i => Field(form, "/my:myFields/my:Rows/my:Row[" + i + "]/my:Item")));
         }
 
         [Fact]

@@ -485,7 +485,7 @@ namespace Norrevik.Tools.RulesLibrary
         {
             bool toBeReturned = false;
 
-            if (target != null && !password.Equals(String.Empty))
+            if (target != null && !password.Equals(String.Empty) && !target.Value.Equals(String.Empty))
             {
                 toBeReturned = true;
             }

@@ -715,7 +715,7 @@ namespace Norrevik.Tools.RulesLibrary
         private static bool ValidToDecrypt(XPathNavigator target, string password)
         {
             bool valid = false;
-            if (target != null && !password.Equals(string.Empty))
+            if (target != null && !password.Equals(string.Empty) && !target.Value.Equals(string.Empty))
             {
                 valid = true;
             }
