@@ -633,7 +633,7 @@ namespace Norrevik.Tools.RulesLibrary
             XPathNavigator column = fieldMappingNode.SelectSingleNode(@"*[local-name() = 'SharePointColumn']");
             Debug.Assert(column != null, "SharePointColumn element not found");
 
-            SharePointColumn = column.Value;
+            SharePointColumn = column == null ? string.Empty : column.Value;
             XPath = formField.Value;
 
             IsRichText = IsAttributeTrue(formField, "IsRichText");

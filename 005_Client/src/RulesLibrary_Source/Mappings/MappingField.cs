@@ -25,12 +25,12 @@ namespace Norrevik.Tools.RulesLibrary
             //	<d:FormField>/my:group1/my:textBox2</d:FormField>
             // </d:Mapping>
 
-            // Note: field maps with FormField nodes with no SharePointColumn nodes will not be passed in to the constructor
+            // Note: field maps with FormField nodes with no SharePointColumn nodes get an empty SharePointColumn
 
             XPathNavigator nFormField = fieldMappingNode.SelectSingleNode("*[local-name() = 'FormField']");
             XPathNavigator nColumn = fieldMappingNode.SelectSingleNode("*[local-name() = 'SharePointColumn']");
 
-            this.SharePointColumn = nColumn.Value;
+            this.SharePointColumn = nColumn == null ? string.Empty : nColumn.Value;
             this.XPath = nFormField.Value;
 
             IsRichText = IsAttributeTrue(nFormField, "IsRichText");
