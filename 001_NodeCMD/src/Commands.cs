@@ -379,11 +379,11 @@ namespace Norrevik.Tools.RulesLibrary
                                                 {
                                                     String strValue = (String)value;
 
-                                                    Regex rgx = new Regex(@"(?<=<[^<>]*\w+\s*=\s*)(?!"")[^\s>]*(?=[^<>]*>)");
+                                                    Regex rgx = new Regex(@"(?<=<(?:[^<>""]*""[^""]*"")*[^<>""]*\w+\s*=\s*)(?!"")[^\s>]*(?=[^<>]*>)");
                                                     String newStrValue = strValue;
                                                     newStrValue = rgx.Replace(newStrValue, "\"$0\"");
-                                                    // remove whitespace
-                                                    newStrValue = newStrValue.Replace("&nbsp;", "");
+                                                    // keep non-breaking spaces as character references
+                                                    newStrValue = newStrValue.Replace("&nbsp;", "&#xA0;");
 
                                                     try
                                                     {

@@ -22,7 +22,7 @@ namespace Norrevik.Tools.RulesLibrary
       var sharepointitems = GetShpItemsGroup(mapping);
       var sharepointItemNodes = sharepointitems.Select("SharePointItem");
 
-      if (sharepointItemNodes.Count != idNodes.Count())
+      if (sharepointItemNodes.Count > 0)
       {
         Commands.DeleteNodes(sharepointItemNodes);
       }

@@ -196,7 +196,7 @@ namespace Norrevik.Tools.RulesLibrary
         }
 
         private static Regex RxGetShpLookupId = new Regex(@"^(?<id>\d+);#.+");
-        private static Regex RxUnquotedAttributes = new Regex(@"(?<=<[^<>]*\w+\s*=\s*)(?!"")[^\s>]*(?=[^<>]*>)");
+        private static Regex RxUnquotedAttributes = new Regex(@"(?<=<(?:[^<>""]*""[^""]*"")*[^<>""]*\w+\s*=\s*)(?!"")[^\s>]*(?=[^<>]*>)");
 
         protected void SetRichTextValue(string shpItemId, XPathNavigator targetField, string sourceFieldValue)
         {

@@ -30,7 +30,7 @@ namespace Norrevik.Tools.RulesLibrary
             var shpItemsGroup = GetShpItemsGroup(mapping);
 
             var shpItems = shpItemsGroup.Select("SharePointItem");
-            if (shpItems.Count != items.Count())
+            if (shpItems.Count > 0)
                 Commands.DeleteNodes(shpItems);
 
             foreach (var item in items)

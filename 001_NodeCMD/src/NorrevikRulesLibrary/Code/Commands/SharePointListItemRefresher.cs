@@ -26,7 +26,7 @@ namespace Norrevik.Tools.RulesLibrary
         protected const String UNABLE_TO_UPDATE_RT_NODE = "Unable to update rich text node for item {0}.";
 
         private static Regex RxGetShpLookupId = new Regex(@"^(?<id>\d+);#.+");
-        private static Regex RxUnquotedAttributes = new Regex(@"(?<=<[^<>]*\w+\s*=\s*)(?!"")[^\s>]*(?=[^<>]*>)");
+        private static Regex RxUnquotedAttributes = new Regex(@"(?<=<(?:[^<>""]*""[^""]*"")*[^<>""]*\w+\s*=\s*)(?!"")[^\s>]*(?=[^<>]*>)");
 
         internal List<String> RefreshErrors = new List<String>();
 

@@ -37,8 +37,8 @@ namespace Norrevik.Tools.RulesLibrary
             }
 
             XPathNodeIterator sharePointItems1 = mappingNavigator.Select("//SharePointItem");
-            //Validates if the size of the repeating element is the same as SharePointItems/SharePointItem. If it isn't, the mapping will remove those items differences.
-            if (sharePointItems1.Count != formItems.Count)
+            //Removes the stored SharePointItems/SharePointItem entries; they are rebuilt below from the items of the repeating element.
+            if (sharePointItems1.Count > 0)
             {
                 DeleteNodes(sharePointItems1);
             }
@@ -133,10 +133,10 @@ namespace Norrevik.Tools.RulesLibrary
                                                 {
                                                     //If its selected as rich text, the form field is updated using the list data as xhtml
                                                     //Quotes all attribute values so the markup can be parsed
-                                                    Regex p = new Regex("(?<=<[^<>]*\\w+\\s*=\\s*)(?!\")[^\\s>]*(?=[^<>]*>)");
+                                                    Regex p = new Regex("(?<=<(?:[^<>\"]*\"[^\"]*\")*[^<>\"]*\\w+\\s*=\\s*)(?!\")[^\\s>]*(?=[^<>]*>)");
                                                     string input = nextItem.Value;
                                                     input = p.Replace(input, "\"$0\"");
-                                                    input = input.Replace("&nbsp;", "");
+                                                    input = input.Replace("&nbsp;", "&#xA0;");
                                                     try
                                                     {
                                                         XPathNodeIterator selectedNode = sharePointNav.SelectChildren(XPathNodeType.All);
